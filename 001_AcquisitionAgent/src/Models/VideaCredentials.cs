@@ -1,0 +1,16 @@
+using Agent.Common.Models;
+
+namespace Acquisition_Agent.Models
+{
+    /// <summary>
+    /// Videa organization and location identifiers, plus the location secret.
+    /// </summary>
+    public class VideaCredentials
+    {
+        public string VideaOrganizationId { get; set; }
+
+        public string VideaLocationId { get; set; }
+
+        public string VideaLocationSecret { get; set; }
+    }
+}

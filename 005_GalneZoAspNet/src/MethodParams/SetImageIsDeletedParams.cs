@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+
+namespace GalneZo.AspNet.MethodParams
+{
+    /// <summary>
+    /// Fields bind by position through "ParamN" names; a missing IsDeleted deserializes as false.
+    /// </summary>
+    public class SetImageIsDeletedParams
+    {
+        [JsonPropertyName("Param0")]
+        public long ImageId { get; set; }
+        [JsonPropertyName("Param1")]
+        public bool IsDeleted { get; set; }
+        [JsonPropertyName("Param2")]
+        public long PatientId { get; set; }
+    }
+}

@@ -1,0 +1,34 @@
+namespace GalneZo.Common.DataAccess
+{
+    /// <summary>
+    /// Implicitly numbered from 1; append only, since stored values depend on position.
+    /// </summary>
+    public enum AuditAction : short
+    {
+        PatientImagesViewed = 1,
+        ExamAdded,
+        ExamModified,
+        ExamArchived,
+        ExamDeleted,
+        ExamImageAdded,
+        ExamImageModified,
+        ExamImageArchived,
+        ExamImageDeleted,
+        ExamReassigned,
+        ExamImageReassigned,
+        PatientAdded,
+        PatientModified,
+        ExamImageGradeAdded,
+        ExamImageGradeModified,
+        ExamImageGradeDeleted,
+        ExamImageCustomFilterLevelAdded,
+        ExamImageCustomFilterLevelModified,
+        ExamImageJustificationAdded,
+        ExamImageJustificationModified,
+        ExamImageJustificationDeleted,
+        ExamExported,
+        ExamPrinted,
+        ExamImageExported,
+        ExamImagePrinted,
+    }
+}
