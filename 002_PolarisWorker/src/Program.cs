@@ -120,8 +120,12 @@ namespace PolarisWorker
         {
             try
             {
-                System.Diagnostics.Process parent = System.Diagnostics.Process.GetProcessById(parentPid);
-                parent.WaitForExit();
+                // Polls, because under Mono WaitForExit returns at once for a process that is not
+                // this one's child; GetProcessById throws once the parent is gone.
+                while (!System.Diagnostics.Process.GetProcessById(parentPid).HasExited)
+                {
+                    System.Threading.Thread.Sleep(1000);
+                }
             }
             catch (Exception)
             {
