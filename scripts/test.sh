@@ -7,4 +7,10 @@ export MONO_IOMAP=all
 make -s -C stubs/native
 bash scripts/postgres.sh start
 dotnet build GalneZo.sln -nologo -v q
-dotnet test GalneZo.sln --no-build -nologo -v q
+log=$(mktemp)
+dotnet test GalneZo.sln --no-build -nologo -v q 2>&1 | tee "$log"
+status=${PIPESTATUS[0]}
+# One closing line for the whole run.
+grep -oE "Failed: +[0-9]+, Passed: +[0-9]+" "$log" |
+  awk '{f+=$2; p+=$4} END {printf "%d passed, %d failed\n", p, f}'
+exit "$status"

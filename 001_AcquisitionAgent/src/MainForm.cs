@@ -5,7 +5,6 @@ using Acquisition_Agent.Behaviors;
 using Acquisition_Agent.Properties;
 using Acquisition_Agent.Wrappers.AgentNative;
 using BitFactory.Logging;
-using INIFileParser.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Agent.Common;
 using Agent.Common.Behaviors;

@@ -1,13 +1,9 @@
 using Agent.Common;
 using Agent.Common.Behaviors;
-using Agent.Common.Enums;
+using AcquisitionCategory = Agent.Common.Models.AgentCategory;
 using Agent.Common.Models;
 using Acquisition_Agent.Behaviors;
-using Acquisition_Agent.Enums;
-using Acquisition_Agent.ExtensionMethods;
-using Acquisition_Agent.Factories;
 using Acquisition_Agent.Properties;
-using Acquisition_Agent.Utility;
 using Acquisition_Agent.Wrappers.DSD;
 using Acquisition_Agent.Wrappers.ITero;
 using Acquisition_Agent.Wrappers.Medit;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Http;
 using System.Windows.Forms;
 
-using Acquisition_Agent.Extensions;
 using Acquisition_Agent.Properties;
 using Acquisition_Agent.Wrappers.DSD;
 

@@ -3,8 +3,8 @@ using System;
 namespace ImageUtility
 {
     /// <summary>
-    /// The values follow the order of System.Drawing's first eight RotateFlipType members, without
-    /// their numeric aliases.
+    /// The values follow the order of System.Drawing's first eight RotateFlipType members, with two
+    /// of its numeric aliases.
     /// </summary>
     public enum RotateFlipType
     {
@@ -15,7 +15,9 @@ namespace ImageUtility
         RotateNoneFlipX,
         Rotate90FlipX,
         RotateNoneFlipY,
-        Rotate90FlipY
+        Rotate90FlipY,
+        Rotate180FlipX = RotateNoneFlipY,
+        Rotate270FlipX = Rotate90FlipY
     }
 
     public static class Extensions

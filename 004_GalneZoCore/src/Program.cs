@@ -364,7 +364,7 @@ namespace GalneZo.Core
             redisSection = builder.Configuration.GetSection("Redis");
 
             authorizeMode = builder.Configuration.GetValue(
-                "AuthorizeMode", AuthorizeMode.Local);
+                "AuthorizeMode", AuthorizeMode.Internal);
 
             // Desktop reads the provider name from the INI; Enum.Parse throws on an unknown or
             // empty name, which aborts startup.
@@ -447,7 +447,7 @@ namespace GalneZo.Core
             // Both Anonymous and Local count as no external authorisation for the page models,
             // even though Local still requires sign-in via /Login.
             var authorizationEnabled = authorizeMode != AuthorizeMode.Anonymous &&
-                                       authorizeMode != AuthorizeMode.Local;
+                                       authorizeMode != AuthorizeMode.Internal;
 
             var countryCode = builder.Configuration.GetValue<string>("CountryCode", "US");
             var toothNotation = builder.Configuration.GetValue<string>("ToothNotation", "UNI");
@@ -670,7 +670,7 @@ namespace GalneZo.Core
                             options.Conventions.AllowAnonymousToFolder("/");
                             break;
 
-                        case AuthorizeMode.Local:
+                        case AuthorizeMode.Internal:
                             options.Conventions.AuthorizeFolder("/");
                             options.Conventions.AllowAnonymousToPage("/Login");
                             break;
@@ -794,7 +794,7 @@ namespace GalneZo.Core
                     switch (authorizeMode)
                     {
                         case AuthorizeMode.Anonymous:
-                        case AuthorizeMode.Local:
+                        case AuthorizeMode.Internal:
                             options.LoginPath = "/Login";
                             break;
 

@@ -39,7 +39,7 @@ public partial class BasePageModel : PageModel
     private static string ToothNotation { get; set; }
     private static string Brand { get; set; }
 
-    private bool UsingAwsStorage => DeployMode == DeployMode.Server && Configuration.GetSection("AWS").Exists();
+    private bool UsingAwsStorage => DeployMode == DeployMode.Imaging && Configuration.GetSection("AWS").Exists();
 
     protected BasePageModel(ILogger<BasePageModel> logger, IConfiguration configuration, SessionVariables sessionVariables)
     {

@@ -8,5 +8,7 @@ namespace GalneZo.AspNet
         Imaging,
         Offline,
         Desktop,
+        Sample,
+        WebsiteReadOnly,
     }
 }

@@ -396,7 +396,7 @@ public class ParentPageModel : PageModel
         // mode, Location.Timezone is whatever LocationPageData set.
         switch (DeployMode)
         {
-            case DeployMode.Cloud:
+            case DeployMode.Imaging:
             case DeployMode.Desktop:
                 pageData.Location.Timezone = Configuration.GetValue<string>("Timezone");
                 break;

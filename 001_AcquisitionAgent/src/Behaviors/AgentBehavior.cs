@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Agent.Common;
-using Agent.Common.App;
 using Agent.Common.Behaviors;
-using Agent.Common.Handlers;
 using Agent.Common.Models;
 
 namespace Acquisition_Agent.Behaviors

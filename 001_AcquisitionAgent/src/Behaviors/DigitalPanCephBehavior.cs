@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 using Agent.Common.Models;
-using Agent.Common.Utilities;
 using ImageUtility;
 using Acquisition_Agent.Wrappers.GxPicture;
 using Acquisition_Agent.Wrappers.DSD;

@@ -32,7 +32,6 @@ using IniParser;
 using JazzClientSDK_NET;
 using JazzSDKTypes;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
@@ -558,7 +557,7 @@ namespace Acquisition_Agent.Behaviors
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var binning = AgentSettings.DexisUseBinnedCapture ? AgentNativeWrapper.BinningMode.BIN2 : AgentNativeWrapper.BinningMode.BIN1;
+                var binning = AgentSettings.DexisUseBinnedCapture ? AgentNativeWrapper.BinningMode.Binned : AgentNativeWrapper.BinningMode.UnBinned;
 
                 var sensorSerial = new StringBuilder(256);
                 retcode = AgentNativeWrapper.GetSensorSerial(sensorSerial, sensorSerial.Capacity);
@@ -571,7 +570,7 @@ namespace Acquisition_Agent.Behaviors
                 var deviceAttributes = new DeviceAttributes
                 {
                     SerialNumber = sensorSerial.ToString(),
-                    PixelSpacing = binning == AgentNativeWrapper.BinningMode.BIN1 ? pixelSpacing / 1000.0 : pixelSpacing * 2 / 1000.0
+                    PixelSpacing = binning == AgentNativeWrapper.BinningMode.UnBinned ? pixelSpacing / 1000.0 : pixelSpacing * 2 / 1000.0
                 };
 
 

@@ -1,5 +1,3 @@
-using Agent.Common.Models;
-
 namespace Acquisition_Agent.Models
 {
     /// <summary>

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using GalneZo.AspNet.MethodParams;
 using GalneZo.AspNet;
 using GalneZo.Common.Models;
-using GalneZo.Core.Controllers;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 

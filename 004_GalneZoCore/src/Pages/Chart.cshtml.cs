@@ -2,9 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using GalneZo.AspNet;
 using GalneZo.AspNet.MethodParams;
-using GalneZo.Common.Enumerations;
 using GalneZo.Common.Models;
-using GalneZo.Core.Controllers;
 using Microsoft.Extensions.Configuration;
 
 namespace GalneZo.Core.Pages

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using GalneZo.AspNet;
 using GalneZo.Common.Models;
-using GalneZo.Core.Controllers;
+using GalneZo.AspNet.MethodParams;
 using Microsoft.Extensions.Configuration;
 
 namespace GalneZo.Core.Pages

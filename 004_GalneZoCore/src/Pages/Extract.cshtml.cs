@@ -5,13 +5,8 @@ using Microsoft.Extensions.Logging;
 using GalneZo.AspNet;
 using GalneZo.AspNet.MethodParams;
 using GalneZo.Common;
-using GalneZo.Common.Analysis;
 using GalneZo.Common.DataAccess;
-using GalneZo.Common.DataAccess.AbnormalityFiltering;
-using GalneZo.Common.DataAccess.Entities;
-using GalneZo.Common.Exceptions;
 using GalneZo.Common.Models;
-using GalneZo.Common.Room;
 using System.Linq;
 
 

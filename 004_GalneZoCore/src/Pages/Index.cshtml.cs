@@ -19,7 +19,7 @@ public class IndexModel : PageModel
 
     public IActionResult OnGet()
     {
-        if (ParentPageModel.DeployMode == DeployMode.Hosted)
+        if (ParentPageModel.DeployMode == DeployMode.Imaging)
             return RedirectToPage("/Default");
         return Page();
     }
@@ -74,7 +74,7 @@ public class IndexModel : PageModel
         _logger.LogDebug("DatabaseRevision: " + revision);
 
         var dbRevision = int.Parse(revision);
-        if (dbRevision < DataStore.HighestDataStoreRevision)
+        if (dbRevision < DataStore.DatabaseRevision)
         {
             _logger.LogInformation("Database requires update. Creating backup.");
             var filename = Path.Combine(databaseFolder, $"GalneZo_{DateTime.UtcNow.Ticks}.bak");
@@ -82,7 +82,7 @@ public class IndexModel : PageModel
             _logger.LogInformation("Backup created at: " + filename);
         }
 
-        while (dbRevision < DataStore.HighestDataStoreRevision)
+        while (dbRevision < DataStore.DatabaseRevision)
         {
             var upgradeTo = dbRevision + 1;
             _logger.LogInformation($"Upgrading revision {dbRevision} to {upgradeTo}.");
@@ -128,16 +128,16 @@ public class IndexModel : PageModel
         _logger.LogDebug("Initialize called.");
 
         var revision = DataStore.GetShardConfigurationValue(ShardConfigurationValueType.DatabaseRevision);
-        _logger.LogDebug("Database revision/DataStore revision: " + $"{revision}/{DataStore.HighestDataStoreRevision}");
+        _logger.LogDebug("Database revision/DataStore revision: " + $"{revision}/{DataStore.DatabaseRevision}");
 
         var dbRevProp = int.Parse(revision);
-        var same = dbRevProp == DataStore.HighestDataStoreRevision;
+        var same = dbRevProp == DataStore.DatabaseRevision;
 
         if (!same)
-            _logger.LogError($"This version of the application: {DataStore.HighestDataStoreRevision} does not match the version of the configured database {dbRevProp}.");
+            _logger.LogError($"This version of the application: {DataStore.DatabaseRevision} does not match the version of the configured database {dbRevProp}.");
         
         _logger.LogDebug("Initialization complete.");
-        return new JsonResult(DataStore.HighestDataStoreRevision-dbRevProp);
+        return new JsonResult(DataStore.DatabaseRevision-dbRevProp);
     }
 
     private void RunSqlScript(string scriptPath)

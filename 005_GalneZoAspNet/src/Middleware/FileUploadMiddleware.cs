@@ -151,7 +151,7 @@ public class FileUploadMiddleware
       Path.DirectorySeparatorChar + 
       path;
     
-    return storagePath.StartsWith("/")
+    return storagePath.StartsWith("/") && !Directory.Exists(storagePath)
       ? contentRootPath + relativePath
       : relativePath;
 	}

@@ -75,7 +75,7 @@ public class FeatureFlag
         using var conn = DataStore.GetConnection();
         using var cmd = DataStore.GetCommand("INSERT INTO FeatureFlag (FlagName, Description, Enabled, CreationDate) VALUES (@FlagName, @Description, @Enabled, @CreationDate)", conn);
         cmd.Parameters.AddWithValue("@FlagName", flagName);
-        cmd.Parameters.AddWithValue("@Description", description);
+        cmd.Parameters.AddWithValue("@Description", description ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@Enabled", enabled);
         // The creation time is stamped here in UTC, not taken from the caller, so CreationDate is
         // always the moment of the insert.

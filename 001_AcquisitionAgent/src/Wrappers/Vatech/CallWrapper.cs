@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.Processing;
 
 namespace Acquisition_Agent.Wrappers.Vatech {

@@ -53,7 +53,7 @@ namespace GalneZo.AspNet.HealthChecks.Database
                             }
                         }
                         break;
-                    case DataProvider.PostgreSQL:
+                    case DataProvider.Postgresql:
                         await using (var connection = new Npgsql.NpgsqlConnection(_options.ConnectionString)) // Newer driver allows for NpgsqlConnection
                         {
                             await connection

@@ -14,6 +14,8 @@ namespace Agent.Common.Behaviors
 
         public String BehaviorName { get; set; }
 
+        protected WebSocketSharp.WebSocketState ReadyState => State;
+
         protected override void OnOpen()
         {
             MessageBroker.Logger.LogInfo(BehaviorName + " Opened.");
@@ -34,6 +36,16 @@ namespace Agent.Common.Behaviors
             {
                 Error(e.Message, e.Exception);
             }
+        }
+
+        protected void Error(String message)
+        {
+            Error(message, null);
+        }
+
+        protected void Warning(String message)
+        {
+            MessageBroker.Logger.LogWarning(BehaviorName + " Warning: " + message);
         }
 
         protected void Error(String message, Exception exception)

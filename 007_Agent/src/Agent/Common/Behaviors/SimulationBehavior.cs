@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 
 using Agent.Common.Models;
+using AcquisitionCategory = Agent.Common.Models.AgentCategory;
 
 namespace Agent.Common.Behaviors
 {

@@ -9,6 +9,8 @@ namespace GalneZo.Common.DataAccess
         DentiaClinical = 1,
         PearlClinical,
         VideaClinical,
-        DentiaImageVerify
+        DentiaImageVerify,
+        None,
+        Videa
     }
 }

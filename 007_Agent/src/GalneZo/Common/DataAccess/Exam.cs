@@ -139,9 +139,9 @@ namespace GalneZo.Common.DataAccess
                 dbDataAdapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
                 dbDataAdapter.SelectCommand.Parameters.AddWithValue("@MaximumDate", maximumDate);
                 // Page numbers count from 1, so page 1 has offset 0. If either value is null, the
-                // lifted arithmetic yields null.
-                dbDataAdapter.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize);
-                dbDataAdapter.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize);
+                // lifted arithmetic yields null, bound as SQL NULL.
+                dbDataAdapter.SelectCommand.Parameters.AddWithValue("@Offset", (object)((pageNumber - 1) * pageSize) ?? DBNull.Value);
+                dbDataAdapter.SelectCommand.Parameters.AddWithValue("@Fetch", (object)pageSize ?? DBNull.Value);
                 using (DataSet dataSet = new DataSet())
                 {
                     dbDataAdapter.Fill(dataSet);
@@ -409,7 +409,7 @@ namespace GalneZo.Common.DataAccess
                 columnNames.Add("Name = @Name");
                 columns.Add(("@Name", name));
                 columnNames.Add("ProcedureCode = @ProcedureCode");
-                columns.Add(("@ProcedureCode", procedureCode));
+                columns.Add(("@ProcedureCode", procedureCode ?? (object)DBNull.Value));
                 columnNames.Add("Timezone = @Timezone");
                 columns.Add(("@Timezone", timezone));
                 columnNames.Add("ExamDate = @ExamDate");

@@ -574,6 +574,7 @@ namespace GalneZo.Common.DataAccess
         /// </summary>
         public static IEnumerable<long> GetDashboardTeethRelatedImagesForPatient(long patientId, int[] toothNumbers)
         {
+            if (toothNumbers.Length == 0) return new long[0];
             var toothConditionString = "";
             foreach (var toothNumber in toothNumbers)
             {
@@ -1651,7 +1652,7 @@ namespace GalneZo.Common.DataAccess
                     adapter.SelectCommand.Parameters.AddWithValue("@MinimumDate", minimumDate);
                     adapter.SelectCommand.Parameters.AddWithValue("@MaximumDate", maximumDate);
                     // The provider ID is bound as a short to match the AIProviderID column.
-                    adapter.SelectCommand.Parameters.AddWithValue("@PearlProviderId", (short)AIProviderType.Pearl);
+                    adapter.SelectCommand.Parameters.AddWithValue("@PearlProviderId", (short)AIProvider.PearlClinical);
                     if (locationId != null)
                     {
                         adapter.SelectCommand.Parameters.AddWithValue("@LocationId", (long)locationId);

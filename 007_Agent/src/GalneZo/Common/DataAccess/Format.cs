@@ -10,6 +10,8 @@ namespace GalneZo.Common.DataAccess
         Ply,
         Stl,
         Dcm,
-        Zip
+        Zip,
+        Wsq,
+        Fingerprint500
     }
 }

@@ -359,10 +359,10 @@ namespace GalneZo.Common.DataAccess
                                                 " ORDER BY PatientID ASC OFFSET @Offset ROWS FETCH NEXT @Fetch ROWS ONLY", conn))
                 {
                     cmd.SelectCommand.Parameters.AddWithValue("@OrganizationId", organizationId);
-                    // When either argument is null, the lifted arithmetic yields a null int?, so
-                    // the parameter is bound with no value.
-                    cmd.SelectCommand.Parameters.AddWithValue("@Offset", (pageNumber - 1) * pageSize);
-                    cmd.SelectCommand.Parameters.AddWithValue("@Fetch", pageSize);
+                    // When either argument is null, the lifted arithmetic yields a null int?, bound
+                    // as SQL NULL.
+                    cmd.SelectCommand.Parameters.AddWithValue("@Offset", (object)((pageNumber - 1) * pageSize) ?? DBNull.Value);
+                    cmd.SelectCommand.Parameters.AddWithValue("@Fetch", (object)pageSize ?? DBNull.Value);
 
                     using (var ds = new DataSet())
                     {

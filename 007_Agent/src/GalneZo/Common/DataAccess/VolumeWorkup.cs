@@ -113,16 +113,13 @@ namespace GalneZo.Common.DataAccess
             adapter.Fill(ds);
             return (int)ds.Tables[0].Rows[0]["OrganizationID"];
         }
-        /// <summary>
-        /// Unlike AddVolumeWorkup, a null workup is passed as is, not converted to DBNull.
-        /// </summary>
         public static void SetVolumeWorkup(long volumeWorkupId, string name, string workup)
         {
             using var connection = GetConnection();
             using var cmnd = GetCommand("UPDATE VolumeWorkup SET Name = @Name, Workup = @Workup WHERE VolumeWorkupID = @VolumeWorkupId", connection);
             cmnd.Parameters.AddWithValue("@VolumeWorkupId", volumeWorkupId);
             cmnd.Parameters.AddWithValue("@Name", name);
-            cmnd.Parameters.AddWithValue("@Workup", workup);
+            cmnd.Parameters.AddWithValue("@Workup", workup ?? (object)DBNull.Value);
             connection.Open();
             cmnd.ExecuteNonQuery();
             connection.Close();

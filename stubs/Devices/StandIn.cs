@@ -1,0 +1,139 @@
+// Shared by the device stand-ins (not a vendor part): the "how many devices are connected" switch
+// (environment variable <FAMILY>_DEVICES, default 1; 0 = none, 2 = several), synthetic gradient
+// images, packed DIBs and small uncompressed DICOM files and volumes.
+using System;
+using System.IO;
+using System.Text;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace Acquisition_Agent.StandIns
+{
+    internal static class StandIn
+    {
+        public static int Devices(string family) =>
+            int.TryParse(Environment.GetEnvironmentVariable(family + "_DEVICES"), out var n) ? n : 1;
+
+        /// <summary>8-bit diagonal gradient with a darker disc in the middle.</summary>
+        public static byte[] Gradient8(int width, int height)
+        {
+            var data = new byte[width * height];
+            for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var dx = x - width / 2.0; var dy = y - height / 2.0;
+                var value = 40 + 180 * (x + y) / (width + height);
+                data[y * width + x] = (byte)(dx * dx + dy * dy < width * width / 16.0 ? value / 2 : value);
+            }
+            return data;
+        }
+
+        /// <summary>The same picture as 16-bit little-endian samples.</summary>
+        public static byte[] Gradient16(int width, int height)
+        {
+            var eight = Gradient8(width, height);
+            var data = new byte[eight.Length * 2];
+            for (var i = 0; i < eight.Length; i++) { data[i * 2] = eight[i]; data[i * 2 + 1] = eight[i]; }
+            return data;
+        }
+
+        public static Image<L8> Image8(int width, int height) => Image.LoadPixelData<L8>(Gradient8(width, height), width, height);
+
+        public static Image<Rgb24> ColorImage(int width, int height)
+        {
+            var image = new Image<Rgb24>(width, height);
+            for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+                image[x, y] = new Rgb24((byte)(120 + 135 * x / width), (byte)(60 + 100 * y / height), 70);
+            return image;
+        }
+
+        /// <summary>An 8-bit grey packed DIB: header, palette, bottom-up rows.</summary>
+        public static byte[] Dib8(int width, int height)
+        {
+            var stride = (width + 3) & ~3;
+            var dib = new byte[40 + 1024 + stride * height];
+            var header = new BinaryWriter(new MemoryStream(dib));
+            header.Write(40); header.Write(width); header.Write(height); header.Write((short)1); header.Write((short)8);
+            header.Write(0); header.Write(stride * height); header.Write(0); header.Write(0); header.Write(256); header.Write(0);
+            for (var i = 0; i < 256; i++) { dib[40 + i * 4] = dib[41 + i * 4] = dib[42 + i * 4] = (byte)i; }
+            var pixels = Gradient8(width, height);
+            for (var y = 0; y < height; y++) Buffer.BlockCopy(pixels, (height - 1 - y) * width, dib, 1064 + y * stride, width);
+            return dib;
+        }
+
+        public static string NewUid() => "2.25." + BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0);
+
+        /// <summary>
+        /// Writes a DICOM Part 10 file (explicit VR little endian) with 16-bit MONOCHROME2 pixels;
+        /// frames &gt; 1 makes a multi-frame image.
+        /// </summary>
+        public static void WriteDicom(string path, int width, int height, byte[] pixels16, string modality, string model,
+            double spacingMm, string patientId = "", string patientName = "", string seriesUid = null, int instance = 1, int frames = 1)
+        {
+            var sopClass = modality == "CT" ? "1.2.840.10008.5.1.4.1.1.2" : "1.2.840.10008.5.1.4.1.1.1.3";
+            var sopInstance = NewUid();
+            var meta = new MemoryStream();
+            var m = new BinaryWriter(meta);
+            Element(m, 0x0002, 0x0001, "OB", new byte[] { 0, 1 });
+            Element(m, 0x0002, 0x0002, "UI", sopClass);
+            Element(m, 0x0002, 0x0003, "UI", sopInstance);
+            Element(m, 0x0002, 0x0010, "UI", "1.2.840.10008.1.2.1");
+
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(new byte[128]); w.Write(Encoding.ASCII.GetBytes("DICM"));
+                Element(w, 0x0002, 0x0000, "UL", BitConverter.GetBytes((uint)meta.Length));
+                w.Write(meta.ToArray());
+                var spacing = FormattableString.Invariant($"{spacingMm}\\{spacingMm}");
+                Element(w, 0x0008, 0x0016, "UI", sopClass);
+                Element(w, 0x0008, 0x0018, "UI", sopInstance);
+                Element(w, 0x0008, 0x0060, "CS", modality);
+                Element(w, 0x0008, 0x1090, "LO", model);
+                Element(w, 0x0010, 0x0010, "PN", patientName);
+                Element(w, 0x0010, 0x0020, "LO", patientId);
+                Element(w, 0x0018, 0x1164, "DS", spacing);
+                Element(w, 0x0020, 0x000E, "UI", seriesUid ?? NewUid());
+                Element(w, 0x0020, 0x0013, "IS", instance.ToString());
+                Element(w, 0x0020, 0x0032, "DS", FormattableString.Invariant($"0\\0\\{instance * spacingMm}"));
+                Element(w, 0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)1));
+                Element(w, 0x0028, 0x0004, "CS", "MONOCHROME2");
+                if (frames > 1) Element(w, 0x0028, 0x0008, "IS", frames.ToString());
+                Element(w, 0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)height));
+                Element(w, 0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)width));
+                Element(w, 0x0028, 0x0030, "DS", spacing);
+                Element(w, 0x0028, 0x0100, "US", BitConverter.GetBytes((ushort)16));
+                Element(w, 0x0028, 0x0101, "US", BitConverter.GetBytes((ushort)16));
+                Element(w, 0x0028, 0x0102, "US", BitConverter.GetBytes((ushort)15));
+                Element(w, 0x0028, 0x0103, "US", BitConverter.GetBytes((ushort)0));
+                Element(w, 0x7FE0, 0x0010, "OW", pixels16);
+            }
+        }
+
+        /// <summary>A small CT volume: one slice file per plane, named prefix0001.dcm ...</summary>
+        public static string[] WriteVolume(string folder, string prefix, string patientId, string patientName)
+        {
+            Directory.CreateDirectory(folder);
+            const int size = 128, slices = 32;
+            var series = NewUid();
+            var files = new string[slices];
+            for (var i = 0; i < slices; i++)
+            {
+                files[i] = Path.Combine(folder, $"{prefix}{i + 1:0000}.dcm");
+                WriteDicom(files[i], size, size, Gradient16(size, size), "CT", "Stand-in CBCT", 0.25, patientId, patientName, series, i + 1);
+            }
+            return files;
+        }
+
+        private static void Element(BinaryWriter w, ushort group, ushort element, string vr, string value) =>
+            Element(w, group, element, vr, Encoding.ASCII.GetBytes(value.Length % 2 == 0 ? value : value + (vr == "UI" ? "\0" : " ")));
+
+        private static void Element(BinaryWriter w, ushort group, ushort element, string vr, byte[] value)
+        {
+            w.Write(group); w.Write(element); w.Write(Encoding.ASCII.GetBytes(vr));
+            if (vr == "OB" || vr == "OW") { w.Write((ushort)0); w.Write((uint)value.Length); }
+            else w.Write((ushort)value.Length);
+            w.Write(value);
+        }
+    }
+}
