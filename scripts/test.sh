@@ -8,6 +8,7 @@ make -s -C stubs/native
 bash scripts/postgres.sh start
 dotnet build GalneZo.sln -nologo -v q
 log=$(mktemp)
+set +e
 dotnet test GalneZo.sln --no-build -nologo -v q 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 # One closing line for the whole run.

@@ -22,12 +22,13 @@ namespace Acquisition_Agent
 
             // The server runs secure (wss) when its certificate is installed beside the agent.
             var secure = File.Exists(Path.Combine(Application.StartupPath, "AcquisitionAgent.pfx"));
-            MainForm = new MainForm(secure);
+            using (MainForm = new MainForm(secure))
+            {
+                // The server follows the active console session.
+                SystemEvents.SessionSwitch += (sender, e) => MainForm.UpdateWebSocketServer();
 
-            // The server follows the active console session.
-            SystemEvents.SessionSwitch += (sender, e) => MainForm.UpdateWebSocketServer();
-
-            Application.Run(MainForm);
+                Application.Run(MainForm);
+            }
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Agent.Common;
@@ -107,7 +106,7 @@ namespace WebSocketsHost
             {
                 NetworkStream stream = client.GetStream();
                 string[] request = await ReadHeader(stream);
-                string key = request.Select(line => Regex.Match(line, @"^Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase)).FirstOrDefault(m => m.Success)?.Groups[1].Value;
+                string key = request.FirstOrDefault(line => line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))?.Substring(18).Trim();
                 WebSocketBehavior behavior = key == null ? null : Create(request[0].Split(' ').ElementAtOrDefault(1));
                 if (behavior == null)
                 {

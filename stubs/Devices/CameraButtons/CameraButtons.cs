@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Windows.Forms;
 using Acquisition_Agent.StandIns;
 using Agent.Common;
 
@@ -39,7 +38,7 @@ namespace Acquisition_Agent.CameraButtons
 
     public class StillPin : CameraButtonStandIn
     {
-        protected override bool Available => base.Available && File.Exists(Path.Combine(Application.StartupPath, "StillPinFilter.installed"));
+        protected override bool Available => base.Available && File.Exists(Path.Combine(System.Windows.Forms.Application.StartupPath, "StillPinFilter.installed"));
     }
 
     public class Dexcam : CameraButtonStandIn

@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Acquisition_Agent.StandIns;
+using SixLabors.ImageSharp;
 
 namespace Acquisition_Agent.Wrappers.Planmeca
 {
@@ -96,7 +97,7 @@ namespace Acquisition_Agent.Wrappers.Planmeca
         /// </summary>
         public static short DIDAPI_inquire_image(int image, int patient, int source, ref short p1, ref short p2, ref short p3, ref short p4, ref short p5, ref short p6)
         {
-            if (_grab == null) return (short)retvals.DIDAPI_NOT_INITIALIZED;
+            if (_selected < 0) return (short)retvals.DIDAPI_NOT_INITIALIZED;
             if (_selected == 0) { p1 = Width; p2 = Height; p3 = Width; p4 = Height; p5 = 20; p6 = 8; }
             else { p1 = 0; p2 = 0; p3 = 100; p4 = Height; p5 = Width; p6 = 8; }
             return (short)retvals.DIDAPI_OK;
@@ -111,7 +112,7 @@ namespace Acquisition_Agent.Wrappers.Planmeca
         public static short DIDAPI_save_image(string fileName, ref short tiffStatus, int flags)
         {
             using (var image = StandIn.Image8(Width, Height))
-                image.Save(fileName, new SixLabors.ImageSharp.Formats.Tiff.TiffEncoder());
+                image.SaveAsTiff(fileName);
             tiffStatus = 1;
             return (short)retvals.DIDAPI_OK;
         }

@@ -5,7 +5,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 using Acquisition_Agent.StandIns;
 
 namespace XdrSensorNET4
@@ -64,7 +63,7 @@ namespace XdrSensorNET4
 
         public void DeactivateSensors() => _timer?.Dispose();
 
-        public void ShowSettingsDialog() => MessageBox.Show("XDR sensor settings: one sensor connected.", "XDR");
+        public void ShowSettingsDialog() => System.Windows.Forms.MessageBox.Show("XDR sensor settings: one sensor connected.", "XDR");
 
         public void Dispose() => DeactivateSensors();
 
