@@ -18,9 +18,6 @@ using SixLabors.ImageSharp;
 using WebSocketSharp.Server;
 using Xunit;
 
-// The behaviors share statics (cache path, temporary cache), so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Agent.Common.Tests
