@@ -5,11 +5,13 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 make -s -C stubs/native
+# The local S3 replacement (npm s3rver) the web server's S3 tests talk to.
+[ -d stubs/s3/node_modules ] || npm ci --prefix stubs/s3 --no-audit --no-fund >/dev/null
 bash scripts/postgres.sh start
 dotnet build GalneZo.sln -nologo -v q
 log=$(mktemp)
 set +e
-dotnet test GalneZo.sln --no-build -nologo -v q 2>&1 | tee "$log"
+dotnet test GalneZo.sln --no-build -nologo -v q --logger "console;verbosity=minimal" 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 # One closing line for the whole run.
 grep -oE "Failed: +[0-9]+, Passed: +[0-9]+" "$log" |

@@ -272,6 +272,7 @@ namespace Acquisition_Agent
             // while they are saved.
             _webSocketServer.Stop();
             AgentSettings.SaveIni();
+            _notifyIcon.Visible = false;
         }
 
         void ButtonPreferencesClick(object sender, EventArgs e)

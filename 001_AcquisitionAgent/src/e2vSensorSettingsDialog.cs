@@ -47,8 +47,7 @@ namespace Acquisition_Agent
             Controls.Add(panelButtons);
             AcceptButton = buttonOk;
             CancelButton = buttonCancel;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            ClientSize = new System.Drawing.Size(370, 320);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;

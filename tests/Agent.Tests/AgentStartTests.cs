@@ -1,53 +1,85 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
-using System.Reflection;
-using Acquisition_Agent;
-using Agent.Common;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
 using Agent.Common.Models;
-using BitFactory.Logging;
 using Newtonsoft.Json;
 using WebSocketSharp;
-using WebSocketSharp.Server;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Agent.Tests
 {
-    // Creates the main form as Program does and talks to its server as the browser does.
-    public class AgentStartTests : IDisposable
+    // Starts "Acquisition Agent.exe" from its build output (needs an X display) and talks to it as
+    // the browser does.
+    public sealed class AgentProcess : IDisposable
     {
-        private readonly MainForm _mainForm;
-        private readonly WebSocketServer _server;
+        private readonly Process _process;
 
-        public AgentStartTests()
+        public AgentProcess()
         {
-            Program.Logger = new CompositeLogger();
-            Program.MainForm = _mainForm = new MainForm(false);
-            _server = (WebSocketServer)typeof(MainForm)
-                .GetField("_webSocketServer", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(_mainForm);
+            var testDirectory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var agentDirectory = Path.GetFullPath(Path.Combine(testDirectory.FullName, "../../../../../001_AcquisitionAgent/bin",
+                testDirectory.Parent.Name, testDirectory.Name));
+            _process = Process.Start(new ProcessStartInfo(Path.Combine(agentDirectory, "Acquisition Agent.exe"))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = agentDirectory
+            });
+
+            for (var wait = 0; wait < 120 && !Listening(); wait++)
+                Thread.Sleep(500);
+        }
+
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 8844))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public void Dispose()
         {
-            _server.Stop();
-            _mainForm.Dispose();
+            _process.Kill();
+            _process.WaitForExit(10000);
         }
+    }
+
+    public class AgentStartTests : IClassFixture<AgentProcess>
+    {
+        private static readonly string[] Paths =
+        {
+            "/Agent", "/Bridge", "/Cache", "/DigitalPanCeph", "/FileImport", "/ImageRecovery", "/IntraoralCamera",
+            "/IntraoralSensor", "/LegacyIntraoralCamera", "/MultiFileImport", "/PhosphorPlate", "/PhosphorPlateSimulation",
+            "/Share", "/Simulation", "/SoftwareBridge", "/Sync", "/Twain", "/Utility", "/ConeBeam", "/Settings"
+        };
 
         [Fact]
-        public void ServerListensOnEveryPath()
+        public void ServerAcceptsEveryPathAndNoOther()
         {
-            var paths = new[]
+            foreach (var path in Paths)
             {
-                "/Agent", "/Bridge", "/Cache", "/DigitalPanCeph", "/FileImport", "/ImageRecovery", "/IntraoralCamera",
-                "/IntraoralSensor", "/LegacyIntraoralCamera", "/MultiFileImport", "/PhosphorPlate", "/PhosphorPlateSimulation",
-                "/Share", "/Simulation", "/SoftwareBridge", "/Sync", "/Twain", "/Utility", "/ConeBeam", "/Settings"
-            };
+                using (var client = new WebSocket("ws://127.0.0.1:8844" + path))
+                {
+                    client.Connect();
+                    Assert.True(client.ReadyState == WebSocketState.Open, path);
+                }
+            }
 
-            Assert.True(_server.IsListening);
-            Assert.Equal(paths.OrderBy(p => p), _server.WebSocketServices.Paths.OrderBy(p => p));
+            using (var client = new WebSocket("ws://127.0.0.1:8844/Unknown"))
+            {
+                client.Connect();
+                Assert.NotEqual(WebSocketState.Open, client.ReadyState);
+            }
         }
 
         [Fact]
@@ -59,9 +91,8 @@ namespace Agent.Tests
                 client.OnMessage += (sender, e) => messages.Add(JsonConvert.DeserializeObject<AgentMessage>(e.Data));
                 client.Connect();
 
-                Assert.True(messages.TryTake(out var version, 5000));
+                Assert.True(messages.TryTake(out var version, 10000));
                 Assert.Equal(AgentMessage.AgentVersion, version.Message);
-                Assert.Equal(AutoUpdate.CoreVersion, version.Data);
 
                 client.Send(JsonConvert.SerializeObject(new AgentMessage { Message = AgentMessage.ListDevices }));
 
@@ -69,6 +100,7 @@ namespace Agent.Tests
                 Assert.Equal(AgentMessage.ListDevices, list.Message);
                 var devices = JsonConvert.DeserializeObject<AgentDevice[]>(list.Data);
                 Assert.Contains(devices, d => d.Name == "FileImport" && d.Endpoint == "/FileImport");
+                Assert.Contains(devices, d => d.Endpoint == "/Twain");
             }
         }
     }

@@ -10,9 +10,11 @@ public abstract class WebServer : IDisposable
 {
     private readonly Process _process;
     public readonly string BaseUrl;
+    public static readonly string ConnectionString = Environment.GetEnvironmentVariable("GALNEZO_PG")
+        ?? "Host=127.0.0.1;Port=55432;Database=galnezo;Username=galnezo;Timezone=UTC";
     public readonly string StoragePath = Path.Combine(Path.GetTempPath(), "galnezo-web-" + Guid.NewGuid().ToString("N"));
 
-    protected WebServer(string authorizeMode)
+    protected WebServer(string authorizeMode, IDictionary<string, string> environment = null, params string[] settings)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -23,13 +25,13 @@ public abstract class WebServer : IDisposable
         string testBin = AppContext.BaseDirectory.TrimEnd('/');
         string project = Path.GetFullPath(Path.Combine(testBin, "../../../../../004_GalneZoCore"));
         string configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        string connectionString = Environment.GetEnvironmentVariable("GALNEZO_PG")
-            ?? "Host=127.0.0.1;Port=55432;Database=galnezo;Username=galnezo;Timezone=UTC";
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = project, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in new[] { Path.Combine(project, "bin", configuration, "net10.0", "GalneZo.Core.dll"),
                      "--environment", "ImagingPostgres", "--contentRoot", project, "--urls", BaseUrl,
-                     "--AuthorizeMode", authorizeMode, "--ConnectionString", connectionString, "--StoragePath", StoragePath })
+                     "--AuthorizeMode", authorizeMode, "--ConnectionString", ConnectionString, "--StoragePath", StoragePath }.Concat(settings))
             start.ArgumentList.Add(arg);
+        foreach (var variable in environment ?? new Dictionary<string, string>())
+            start.Environment[variable.Key] = variable.Value;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, _) => { };
         _process.ErrorDataReceived += (_, _) => { };

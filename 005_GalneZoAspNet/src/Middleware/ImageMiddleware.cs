@@ -48,7 +48,7 @@ public class ImageMiddleware
 
     var image = new ExamImage(id);
 
-    DateTime modified = image.AcquisitionDate.AddMilliseconds(-image.AcquisitionDate.Millisecond);
+    DateTime modified = image.AcquisitionDate.AddTicks(-(image.AcquisitionDate.Ticks % TimeSpan.TicksPerSecond));
 
     if (context.Request.Headers.TryGetValue("If-Modified-Since", out var strDateTime)
         && DateTime.TryParse(strDateTime, out DateTime dateTime))

@@ -55,8 +55,8 @@ namespace GalneZo.AspNet.Middleware
 
             ExamImage examImage = new(thumbnailId);
 
-            // We strip the milliseconds because this is not sent back in the request headers
-            DateTime lastModified = examImage.AcquisitionDate.AddMilliseconds(-examImage.AcquisitionDate.Millisecond);
+            // We strip the fraction of a second because this is not sent back in the request headers
+            DateTime lastModified = examImage.AcquisitionDate.AddTicks(-(examImage.AcquisitionDate.Ticks % TimeSpan.TicksPerSecond));
 
             // Test to see if the browser already has the image cached
             if (context.Request.Headers.TryGetValue("If-Modified-Since", out var headerValue) &&

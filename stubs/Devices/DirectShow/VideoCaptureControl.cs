@@ -1,10 +1,9 @@
 // Stand-in for the DirectShow video capture graph the agent builds for intraoral cameras: the
-// capture device list and the filter, capture pin and crossbar property pages (shown as a plain
-// message). It behaves like one connected camera named in CAMERA_NAME (default "USB Intraoral
-// Camera"); CAMERA_DEVICES=0 lists no capture device.
+// capture device list and the filter, capture pin and crossbar property pages (the camera has
+// nothing to tune, so each page closes at once). It behaves like one connected camera named in
+// CAMERA_NAME (default "USB Intraoral Camera"); CAMERA_DEVICES=0 lists no capture device.
 using System;
 using System.Linq;
-using System.Windows.Forms;
 using Acquisition_Agent.StandIns;
 
 namespace Acquisition_Agent.DirectShow
@@ -34,7 +33,7 @@ namespace Acquisition_Agent.DirectShow
         private void Show(string caption, string page)
         {
             if (_device == null) throw new InvalidOperationException("The capture filters are not initialized.");
-            MessageBox.Show($"{_device}: {page} properties.", caption);
+            Program.Logger.LogInfo($"{caption}: {_device} {page} properties shown.");
         }
 
         public void FreeCaptureFilters() => _device = null;

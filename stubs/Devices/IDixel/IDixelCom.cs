@@ -4,7 +4,6 @@
 // taken: it joins the patient's image list (FindImageInfo / TransferImageFile) and is exported to
 // %TEMP%\IDixel as <uid>.ini/.bmp/.txt plus a folder of DICOM slices. IDIXEL_DEVICES=0 means
 // i-Dixel is not running (every call reports error 999).
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -36,8 +35,11 @@ namespace JMPATIENTINFOLib
         public string strImageUID { get; set; }
         public string strInformationFrom3DX { get; private set; }
 
-        private void Result(int code, string contents = "") =>
-            strInformationFrom3DX = $"ErrorCode={(StandIn.Devices("IDIXEL") == 0 ? 999 : code)}\nErrorTitle={(code == 0 ? "" : "i-Dixel")}\nErrorContents={contents}";
+        private void Result(int code, string contents = "")
+        {
+            if (StandIn.Devices("IDIXEL") == 0) (code, contents) = (999, "i-Dixel is not running");
+            strInformationFrom3DX = $"ErrorCode={code}\nErrorTitle={(code == 0 ? "" : "i-Dixel")}\nErrorContents={contents}";
+        }
 
         public void CreatePatient()
         {

@@ -92,7 +92,7 @@ namespace Acquisition_Agent.Wrappers.e2v
 
             public static int XRay_GetSensorInfo(IntPtr hDevice, ref XRay_SENSOR_INFO info)
             {
-                info.pcSerialNumber = "E2V00412";
+                info.pcSerialNumber = "00412";
                 info.usWidth = (ushort)Width;
                 info.usHeight = (ushort)Height;
                 return 1;
@@ -149,9 +149,7 @@ namespace Acquisition_Agent.Wrappers.e2v
                 throw new Exception($"{function} failed. Error: {NativeMethods.XRay_GetLastError()}");
         }
 
-        /// <summary>The digits of the sensor's serial string, e.g. "E2V00412" gives 412.</summary>
-        public static uint GetE2VSerial(string serialNumber) =>
-            uint.Parse(new string(Array.FindAll(serialNumber.ToCharArray(), char.IsDigit)), CultureInfo.InvariantCulture);
+        public static uint GetE2VSerial(string serialNumber) => uint.Parse(serialNumber, CultureInfo.InvariantCulture);
 
         /// <summary>The stand-in sensor has no dead area, so the whole mask is active (black).</summary>
         public static Image<L8> CreateSensorMask(tSensorType sensorType, int width, int height, bool binning) => new Image<L8>(width, height);
