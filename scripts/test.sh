@@ -11,7 +11,7 @@ bash scripts/postgres.sh start
 dotnet build GalneZo.sln -nologo -v q
 log=$(mktemp)
 set +e
-dotnet test GalneZo.sln --no-build -nologo -v q --logger "console;verbosity=minimal" 2>&1 | tee "$log"
+xvfb-run -a dotnet test GalneZo.sln --no-build -nologo -v q --logger "console;verbosity=minimal" 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 # One closing line for the whole run.
 grep -oE "Failed: +[0-9]+, Passed: +[0-9]+" "$log" |

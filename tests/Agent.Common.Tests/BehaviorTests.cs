@@ -44,7 +44,7 @@ namespace Agent.Common.Tests
         public void CacheSendsBlocksAndThumbnailAndServesATemporaryEntryOnce()
         {
             var bytes = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
-            File.WriteAllBytes(Path.Combine(CacheBehavior.CachePath, "volume.zip"), bytes);
+            File.WriteAllBytes(Path.Combine(AgentServer.Root, "Cache", "volume.zip"), bytes);
             CacheBehavior.IsTemporaryCache = true;
             try
             {
