@@ -3,7 +3,6 @@
 # Needs what .ci/run installs (dotnet SDK, mono, gcc, postgresql, xvfb, dcmtk, redis-server).
 set -euo pipefail
 cd "$(dirname "$0")/.."
-export MONO_IOMAP=all
 make -s -C stubs/native
 # The local S3 replacement (npm s3rver) the web server's S3 tests talk to.
 [ -d stubs/s3/node_modules ] || npm ci --prefix stubs/s3 --no-audit --no-fund >/dev/null

@@ -592,7 +592,7 @@ namespace Acquisition_Agent
             // ignores Ctrl+C for that time, so the event does not close the agent too. The handler
             // is turned back on after a wait of up to 2 seconds.
             if (!_offlineServerProcess.HasExited)
-                if (Win32.Kernel32.AttachConsole((uint)_offlineServerProcess.Id))
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Win32.Kernel32.AttachConsole((uint)_offlineServerProcess.Id))
                 {
                     Win32.Kernel32.SetConsoleCtrlHandler(null, true);
                     Win32.Kernel32.GenerateConsoleCtrlEvent(Win32.Kernel32.CtrlTypes.CTRL_C_EVENT, 0);

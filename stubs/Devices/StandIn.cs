@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
 
 namespace Acquisition_Agent.StandIns
 {
@@ -38,6 +39,13 @@ namespace Acquisition_Agent.StandIns
         }
 
         public static Image<L8> Image8(int width, int height) => Image.LoadPixelData<L8>(Gradient8(width, height), width, height);
+
+        /// <summary>A sensor's named image filter: "No Filter" keeps the image as taken; the others and the device default (null) sharpen it.</summary>
+        public static Image<L8> Filtered(Image<L8> image, string filter)
+        {
+            if (filter != "No Filter") image.Mutate(x => x.GaussianSharpen(2f));
+            return image;
+        }
 
         public static Image<Rgb24> ColorImage(int width, int height)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Acquisition_Agent.Wrappers.Acteon;
 using Acquisition_Agent.Wrappers.Carestream;
@@ -60,7 +61,11 @@ namespace Acquisition_Agent.Behaviors
                 case "RomexisSoftware":
                     PmBridge.DxStart();
                     var imageCount = new PmBridge.ImageCount();
-                    PmBridge.CheckPmBridgeReturn("DxSelectPatient_Ext", PmBridge.DxSelectPatient_Ext(patientId, ref imageCount));
+                    var returnCode = PmBridge.DxSelectPatient_Ext(patientId, ref imageCount);
+                    if (returnCode == PmBridge.PMB_PATIENT_NOT_FOUND)
+                        returnCode = PmBridge.DxInsertPatientW(Encoding.ASCII.GetBytes(patientId), patient.LastName, patient.FirstName,
+                            Encoding.ASCII.GetBytes(patient.DateOfBirth == null ? string.Empty : ((long)patient.DateOfBirth).ToDateTimeFromEpochMilliseconds().ToString("yyyyMMdd")), string.Empty);
+                    PmBridge.CheckPmBridgeReturn("DxSelectPatient_Ext", returnCode);
                     return true;
                 case "DtxStudioSoftware":
                     using (var dtx = new OPPWebAPIClient())

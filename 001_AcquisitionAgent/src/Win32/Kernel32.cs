@@ -6,8 +6,8 @@ using System.Text;
 namespace Acquisition_Agent.Win32
 {
     /// <summary>
-    /// kernel32 imports. Where Windows is absent each call throws DllNotFoundException, which the
-    /// callers catch.
+    /// kernel32 imports. Off Windows the library calls and GlobalLock/GlobalUnlock reach the stand-in
+    /// libkernel32 (App.config dllmap); the others throw EntryPointNotFoundException, which the callers catch.
     /// </summary>
     [SuppressMessage("ReSharper", "IdentifierTypo")]
     public static class Kernel32

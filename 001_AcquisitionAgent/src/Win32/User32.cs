@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace Acquisition_Agent.Win32
 {
     /// <summary>
-    /// user32 imports. Where Windows is absent each call throws DllNotFoundException, which the
-    /// callers catch.
+    /// user32 imports. Off Windows IsWindowVisible reaches the stand-in libuser32; the others throw
+    /// EntryPointNotFoundException, which the callers catch.
     /// </summary>
     public static class User32
     {

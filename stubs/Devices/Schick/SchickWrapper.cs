@@ -1,7 +1,8 @@
 // Stand-in for the Schick CDR acquisition ActiveX control and its wrapper. It behaves like one
 // working sensor in auto-acquire mode: armed (status 7) for a second, triggered (10), then the
-// image is ready (5); the image is an 8-bit 1000 x 1400 gradient. ShowPropertiesDialog shows a
-// plain message. SCHICK_DEVICES=0 reports status 1 (no sensor connected).
+// image is ready (5); the image is an 8-bit 1000 x 1400 gradient with the chosen filter (see
+// StandIn.Filtered). ShowPropertiesDialog shows a plain message. SCHICK_DEVICES=0 reports status 1
+// (no sensor connected).
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -42,6 +43,6 @@ namespace Acquisition_Agent.Wrappers.Schick
 
         public DeviceAttributes GetDeviceAttributes() => new DeviceAttributes { SerialNumber = "CDR33-70912", PixelSpacing = 19.5 };
 
-        public Image GetImage(string filter) => StandIn.Image8(1000, 1400);
+        public Image GetImage(string filter) => StandIn.Filtered(StandIn.Image8(1000, 1400), filter);
     }
 }

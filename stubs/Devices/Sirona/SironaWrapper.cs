@@ -1,7 +1,8 @@
 // Stand-in for the Sirona DSIO acquisition service (its SDK status types) and the wrapper around
 // it. It behaves like a running service with one connected sensor of the family in SIRONA_FAMILY
 // (Select, Supreme or Velocity; default Supreme): a session is disarmed (ready) for a second, then
-// exposing, processing and done with one new 8-bit gradient image every time it is armed again.
+// exposing, processing and done with one new 8-bit gradient image (with the chosen filter, see
+// StandIn.Filtered) every time it is armed again.
 // SIRONA_DEVICES=0 connects no sensor, 2 several; SIRONA_DEVICES=-1 means the service is down.
 using System;
 using System.Collections.Generic;
@@ -111,7 +112,7 @@ namespace Acquisition_Agent.Wrappers.Sirona
             lock (Sessions) return Sessions[sessionId].ToArray();
         }
 
-        public Image GetImage(string sessionId, string imageId, string family, string filter) => StandIn.Image8(1000, 1400);
+        public Image GetImage(string sessionId, string imageId, string family, string filter) => StandIn.Filtered(StandIn.Image8(1000, 1400), filter);
 
         public void DeleteSession(string sessionId)
         {

@@ -8,8 +8,8 @@
 //     an image (.bmp, 16-bit .png, .nfo) two seconds after start (plates: every five seconds), until
 //     started again with /close.
 //   FilterInstaller.exe -i | -r: registers or removes the still-pin filter (StillPinFilter.installed).
-//   VistaScanConfig.exe /vistascaneasy: VistaEasy with one scanner; writes running.dat, runs the job
-//     file the agent writes: one image, then the job ends.
+//   VistaScanConfig.exe /vistascaneasy: VistaEasy with one scanner (none with VISTASCAN_DEVICES=0);
+//     writes running.dat, runs the job file the agent writes: one image, then the job ends.
 //   CarestreamRvg.exe acquire <IO|CS7600> <dir> <patient id> | process <dcm> <png>: writes one DICOM
 //     image after two seconds, or the processed PNG.
 using System;
@@ -137,11 +137,17 @@ namespace DeviceTools
             var jobs = Directory.CreateDirectory(Path.Combine(root, "Jobs")).FullName;
             var modes = Path.Combine(root, "ModeList.ini");
             File.WriteAllText(modes, "[Intraoral]\r\nModeFlags=1\r\n");
-            WriteAtomically(Path.Combine(jobs, "running.dat"), Encoding.ASCII.GetBytes(
-                $"[GeneralInfo]\r\nAvailableDevices=VSCAN\r\nRegisteredDevices=VS0001\r\n[VS0001]\r\nDeviceType=VSCAN\r\nModeListFileName={modes}\r\n"));
+            var scanner = StandIn.Devices("VISTASCAN") > 0;
+            var running = Path.Combine(jobs, "running.dat");
+            WriteAtomically(running, Encoding.ASCII.GetBytes(
+                $"[GeneralInfo]\r\nAvailableDevices={(scanner ? "VSCAN" : "")}\r\nRegisteredDevices={(scanner ? "VS0001" : "")}\r\n[VS0001]\r\nDeviceType=VSCAN\r\nModeListFileName={modes}\r\n"));
 
             var job = Path.Combine(jobs, "VSJob00001.ini");
-            if (!WaitFor(() => File.Exists(job))) return 0;
+            if (!WaitFor(() => File.Exists(job)))
+            {
+                File.Delete(running);
+                return 0;
+            }
             Thread.Sleep(250);
             var statusFile = File.ReadAllLines(job).Select(line => line.Split(new[] { '=' }, 2))
                 .Where(pair => pair.Length == 2 && pair[0].Trim() == "StatusFile").Select(pair => pair[1].Trim()).FirstOrDefault() ?? "Status.dat";
@@ -152,6 +158,8 @@ namespace DeviceTools
             using (var png = StandIn.Image8(776, 1024)) png.SaveAsPng(image);
             File.WriteAllText(Path.ChangeExtension(image, "dat"), "[imageinfo]\r\nDeviceType=VSCAN\r\nPixelsize=40\r\nScannerSerial=VS-0041723\r\n");
             WriteAtomically(Path.Combine(jobs, statusFile), Encoding.ASCII.GetBytes($"[0]\r\nEventID=2\r\nImageFilePath={image}\r\n[1]\r\nEventID=5\r\n"));
+            // VistaEasy ends with the job, so its running.dat goes.
+            File.Delete(running);
             return 0;
         }
 

@@ -156,8 +156,8 @@ namespace Acquisition_Agent.Wrappers.Medit
         }
 
         /// <summary>
-        /// Opens Medit Link through its registered URL scheme with the patient, so new cases carry
-        /// the patient id as their code.
+        /// Opens Medit Link through its registered URL scheme (xdg-open on Unix) with the patient, so
+        /// new cases carry the patient id as their code.
         /// </summary>
         public static void LaunchMeditLink(string patientId, string firstName, string lastName, long? dateOfBirth, string gender)
         {
@@ -167,7 +167,7 @@ namespace Acquisition_Agent.Wrappers.Medit
                 + "&birthDate=" + (dateOfBirth.HasValue ? dateOfBirth.Value.ToDateTimeFromEpochMilliseconds().ToString("yyyy-MM-dd") : string.Empty)
                 + "&gender=" + Uri.EscapeDataString(gender);
             Program.Logger.LogDebug("Launching Medit Link: " + url);
-            Process.Start(url);
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url));
         }
     }
 }

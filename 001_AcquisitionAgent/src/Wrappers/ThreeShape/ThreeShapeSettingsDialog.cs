@@ -66,6 +66,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                 $"&redirect_uri={AgentSettings.ThreeShapeOAuthRedirectUri}" +
                 $"&code_challenge={code}" +
                 "&code_challenge_method=S256" +
+                $"&state={code}" +
                 "&response_mode=query";
         }
 

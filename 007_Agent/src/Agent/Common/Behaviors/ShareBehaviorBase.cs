@@ -149,7 +149,7 @@ namespace Agent.Common.Behaviors
             {
                 foreach (var volumePath in shareImage.VolumePaths)
                 {
-                    var dicomFile = DicomFile.Open(volumePath, FileReadOption.SkipLargeTags, 0);
+                    var dicomFile = DicomFile.Open(volumePath, FileReadOption.ReadAll, 0);
                     
                     dicomFile.Dataset.AddOrUpdate(DicomTag.PatientID, shareImage.PreferredPatientId);
                     dicomFile.Dataset.AddOrUpdate(DicomTag.PatientName, shareImage.LastName + "^" + shareImage.FirstName);
