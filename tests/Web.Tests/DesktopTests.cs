@@ -49,11 +49,7 @@ public sealed class DesktopServer : IDisposable
             VideaLocationSecret=vsecret
             """);
 
-        if (!File.Exists(Path.Combine(Bin, "AcquisitionAgent.pfx")))
-        {
-            Run("openssl", _temp, "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", "key.pem", "-out", "cert.pem", "-days", "825", "-subj", "/CN=localhost");
-            Run("openssl", _temp, "pkcs12", "-export", "-inkey", "key.pem", "-in", "cert.pem", "-passout", "pass:AcquisitionAgent", "-out", Path.Combine(Bin, "AcquisitionAgent.pfx"));
-        }
+        OfflineServer.EnsureCertificate();
 
         _clientPipe = new NamedPipeServerStream("DTXIC Client Pipe", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         Started = Task.Run(async () =>
@@ -112,13 +108,6 @@ public sealed class DesktopServer : IDisposable
         using var connection = new NpgsqlConnection(WebServer.ConnectionString);
         connection.Open();
         new NpgsqlCommand(sql, connection).ExecuteNonQuery();
-    }
-
-    static void Run(string file, string folder, params string[] args)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = folder })!;
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 
     public void Dispose()

@@ -59,7 +59,7 @@ public sealed class OfflineServer : IDisposable
     }
 
     // The pfx the code loads beside its dll, with the password it names; generated once, never shipped.
-    private static void EnsureCertificate()
+    internal static void EnsureCertificate()
     {
         string pfx = Path.Combine(Bin, "AcquisitionAgent.pfx");
         if (File.Exists(pfx)) return;
