@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Agent.Common;
 using Agent.Common.Models;
+using Agent.Common.Tests;
 using Agent.Common.WebSockets;
 using GalneZo.Common;
 using GalneZo.Common.DataAccess;
@@ -20,7 +21,7 @@ namespace WebSocketsHost.Tests
         public void UtilityReturnsTheFrameGzipped()
         {
             var data = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("radiograph ", 500)));
-            using (var client = new HostClient("/Utility"))
+            using (var client = new AgentClient("/Utility"))
             {
                 client.Send(data);
                 client.Send("CompressImage");
@@ -33,7 +34,7 @@ namespace WebSocketsHost.Tests
         {
             var bytes = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
             File.WriteAllBytes(Path.Combine(Host.Root, "Cache", "volume.zip"), bytes);
-            using (var client = new HostClient("/Cache"))
+            using (var client = new AgentClient("/Cache"))
             {
                 client.Send("RequestCachedImage", "Images/volume.zip");
                 Assert.Equal("1", client.ReceiveMessage("BlockTransfer"));
@@ -48,7 +49,7 @@ namespace WebSocketsHost.Tests
         public void ImageRecoveryStoresRecoversAndRemovesAnImage()
         {
             var attributes = new ImageRecoveryDeviceAttributes { AcquiredTime = "1700000000000", ContentType = "image/png", Category = "DigitalSensor", ExternalPatientId = "E1", PatientId = 7 };
-            using (var client = new HostClient("/ImageRecovery"))
+            using (var client = new AgentClient("/ImageRecovery"))
             {
                 client.Send(File.ReadAllBytes(Path.Combine(SimulationImages, "FMX_01.png")));
                 client.Send("StoreImage", attributes);
@@ -67,7 +68,7 @@ namespace WebSocketsHost.Tests
         [Fact]
         public void SimulationAcquiresASensorImage()
         {
-            using (var client = new HostClient("/Simulation"))
+            using (var client = new AgentClient("/Simulation"))
             {
                 client.Send("SetParameters", new { Name = "Simulation", Category = "DigitalSensor", ToothNumbers = new[] { 16 }, IsSingleAcquisition = true });
                 client.Send("BeginAcquisition");
@@ -85,7 +86,7 @@ namespace WebSocketsHost.Tests
         [Fact]
         public void SimulationAcquisitionIsCancelledWhileWaitingForTheTrigger()
         {
-            using (var client = new HostClient("/Simulation"))
+            using (var client = new AgentClient("/Simulation"))
             {
                 client.Send("SetParameters", new { Name = "Simulation", Category = "DigitalSensor", ToothNumbers = new int[0], IsSingleAcquisition = true });
                 client.Send("BeginAcquisition");
@@ -99,7 +100,7 @@ namespace WebSocketsHost.Tests
         [Fact]
         public void PhosphorPlateSimulationScansOnePlate()
         {
-            using (var client = new HostClient("/PhosphorPlateSimulation"))
+            using (var client = new AgentClient("/PhosphorPlateSimulation"))
             {
                 client.Send("SetParameters", new { Name = "PhosphorPlateSimulation", Category = "PhosphorPlate", ToothNumbers = new[] { 36 }, IsSingleAcquisition = true });
                 client.Send("BeginAcquisition");
@@ -126,7 +127,7 @@ namespace WebSocketsHost.Tests
             Exam.AddExam(0, 0, 0, 0, patientId, ExamCategory.IntraoralXray, "D0210", null, Template.FmxEighteen, "FMX", null, "UTC");
             DataStore.ClearConnectionPools();
 
-            using (var client = new HostClient("/Sync"))
+            using (var client = new AgentClient("/Sync"))
             {
                 client.Send("CheckForOfflineExams");
                 client.ReceiveMessage("OfflineExamsAreAvailable");
@@ -139,7 +140,7 @@ namespace WebSocketsHost.Tests
         [Fact]
         public void ShareListsItsDevices()
         {
-            using (var client = new HostClient("/Share"))
+            using (var client = new AgentClient("/Share"))
             {
                 client.Send("ListDevices");
                 Assert.Equal("[]", client.ReceiveMessage("ListDevices"));

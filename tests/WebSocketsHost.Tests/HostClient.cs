@@ -2,11 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
-using Agent.Common.Models;
-using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,66 +26,14 @@ namespace WebSocketsHost.Tests
         }
     }
 
-    // A websocket client speaking the browser's JSON messages.
-    public sealed class HostClient : IDisposable
+}
+
+namespace Agent.Common.Tests
+{
+    public sealed partial class AgentClient
     {
-        private readonly ClientWebSocket _socket = new ClientWebSocket();
-
-        public HostClient(string path)
+        public AgentClient(string path) : this(WebSocketsHost.Tests.Host.Port, path, 20000)
         {
-            _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Host.Port}{path}"), CancellationToken.None).Wait(10000);
-            Assert.Equal(WebSocketState.Open, _socket.State);
-        }
-
-        public void Send(string message, object data = null)
-        {
-            var json = JsonConvert.SerializeObject(new AgentMessage { Message = message, Data = data as string ?? (data == null ? null : JsonConvert.SerializeObject(data)) });
-            _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-        }
-
-        public void Send(byte[] data)
-        {
-            _socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
-        }
-
-        public byte[] ReceiveBinary()
-        {
-            var frame = Receive(out var type);
-            Assert.True(type == WebSocketMessageType.Binary, "Expected binary, got " + Encoding.UTF8.GetString(frame));
-            return frame;
-        }
-
-        public string ReceiveMessage(string expected)
-        {
-            var frame = Receive(out var type);
-            Assert.Equal(WebSocketMessageType.Text, type);
-            var message = JsonConvert.DeserializeObject<AgentMessage>(Encoding.UTF8.GetString(frame));
-            Assert.Equal(expected, message.Message);
-            return message.Data;
-        }
-
-        private byte[] Receive(out WebSocketMessageType type)
-        {
-            var buffer = new byte[1 << 16];
-            using (var stream = new MemoryStream())
-            {
-                WebSocketReceiveResult result;
-                do
-                {
-                    var task = _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(task.Wait(20000), "No frame received");
-                    result = task.Result;
-                    stream.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                type = result.MessageType;
-                return stream.ToArray();
-            }
-        }
-
-        public void Dispose()
-        {
-            _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait(5000);
-            _socket.Dispose();
         }
     }
 }
