@@ -247,7 +247,7 @@ namespace Acquisition_Agent
         public static string AutoUpdateUrl { get { return (string)ReadPropertyValue(); } set { WritePropertyValue(value); } }
         [SettingSection("Auto Update"), SettingDefault("Agent Auto Update")]
         public static string AutoUpdateTitle { get { return (string)ReadPropertyValue(); } set { WritePropertyValue(value); } }
-        [SettingSection("Auto Update"), SettingDefault("There is an update ready for the Acquisition Agent.\n\nDo you want to download and install the update now?\n\nAfter the update finishes downloading it will be automatically installed. Please select Yes on any prompts to allow software to be installed during this process.")]
+        [SettingSection("Auto Update"), SettingDefault("There is an update ready for the Acquisition Agent.\\n\\nDo you want to download and install the update now?\\n\\nAfter the update finishes downloading it will be automatically installed. Please select Yes on any prompts to allow software to be installed during this process.")]
         public static string AutoUpdateBody { get { return (string)ReadPropertyValue(); } set { WritePropertyValue(value); } }
         [SettingSection("Auto Update"), SettingDefault("Remind Me Later")]
         public static string AutoUpdateButtonLater { get { return (string)ReadPropertyValue(); } set { WritePropertyValue(value); } }

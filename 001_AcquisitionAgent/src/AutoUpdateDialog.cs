@@ -72,7 +72,8 @@ namespace Acquisition_Agent
             this.labelBody.Location = new System.Drawing.Point(12, 12);
             this.labelBody.Name = "labelBody";
             this.labelBody.Size = new System.Drawing.Size(400, 130);
-            this.labelBody.Text = AgentSettings.AutoUpdateBody;
+            // An INI value is one line, so the body writes its line breaks as \n.
+            this.labelBody.Text = AgentSettings.AutoUpdateBody.Replace("\\n", "\n");
             // 
             // buttonAccept
             // 

@@ -121,11 +121,14 @@ namespace PolarisWorker
             try
             {
                 // Polls, because under Mono WaitForExit returns at once for a process that is not
-                // this one's child; GetProcessById throws once the parent is gone.
-                while (!System.Diagnostics.Process.GetProcessById(parentPid).HasExited)
+                // this one's child; GetProcessById throws once the parent is gone. The first look
+                // comes after a second, once Main is reading: under Mono an exit while Main is
+                // still starting stalls.
+                do
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
+                while (!System.Diagnostics.Process.GetProcessById(parentPid).HasExited);
             }
             catch (Exception)
             {

@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Agent.Common;
+using Agent.Common.Models;
 using Agent.Common.WebSockets;
 using BitFactory.Logging;
 using ImageUtility;
@@ -20,12 +21,16 @@ namespace WebSocketsHost
 {
     public static class Program
     {
-        // Usage: WebSocketsHost.exe [port=8845] [base folder=<temp>/WebSocketsHost]
+        // Usage: WebSocketsHost.exe [port=8845] [base folder=<temp>/WebSocketsHost] [share target folder=<base folder>/Shared]
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8845;
             string baseDirectory = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "WebSocketsHost");
             Configure(baseDirectory);
+            if (args.Length > 2)
+            {
+                ShareBehavior.TargetPath = args[2];
+            }
 
             var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Cancel(); };
@@ -51,12 +56,13 @@ namespace WebSocketsHost
             {
                 using (Image loaded = Image.Load(image))
                 {
-                    return BitmapHelper.SanitizeBitmap(loaded, new SanitizeSettings());
+                    return BitmapHelper.SanitizeBitmap(loaded, new SanitizeSettings { CreateGrayscale = AgentCategory.IsGrayscale(category) });
                 }
             };
             CacheBehavior.CachePath = Path.Combine(baseDirectory, "Cache");
             ImageRecoveryBehavior.RecoveryPath = Path.Combine(baseDirectory, "Recovery");
             ShareBehaviorBase.SharePath = Path.Combine(baseDirectory, "Share");
+            ShareBehavior.TargetPath = Path.Combine(baseDirectory, "Shared");
             SyncBehavior.SyncPath = Path.Combine(baseDirectory, "Sync");
             PatientBase.UseInternalPatientId = false;
             SimulationImage.InitializeSimulationImages(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SimulationImages"));
@@ -160,17 +166,30 @@ namespace WebSocketsHost
         }
     }
 
-    // The plainest share target: it offers no devices, so a ShareImage names an unknown one.
+    // The plainest share target: "Folder" hands the re-tagged volume files to the share target folder.
     public class ShareBehavior : ShareBehaviorBase
     {
+        public static string TargetPath { get; set; }
+
         protected override Task SendDeviceList()
         {
-            return SendAgentMessage("ListDevices", new Agent.Common.Models.ShareDevice[0]);
+            return SendAgentMessage("ListDevices", new[] { new ShareDevice { Name = "Folder", Endpoint = "/Share", Categories = new[] { AgentCategory.ThreeDeeVolume } } });
         }
 
-        protected override Task ShareImage(Agent.Common.WebSockets.ShareImage shareImage)
+        protected override async Task ShareImage(Agent.Common.WebSockets.ShareImage shareImage)
         {
-            return SendError("Unknown device name: " + shareImage.Name + " in " + BehaviorName + " ShareImage.");
+            if (shareImage.Name != "Folder")
+            {
+                await SendError("Unknown device name: " + shareImage.Name + " in " + BehaviorName + " ShareImage.");
+                return;
+            }
+
+            Directory.CreateDirectory(TargetPath);
+            foreach (string volumePath in shareImage.VolumePaths)
+            {
+                File.Copy(volumePath, Path.Combine(TargetPath, Path.GetFileName(volumePath)), true);
+            }
+            await SendAgentMessage("ImageShared");
         }
     }
 }

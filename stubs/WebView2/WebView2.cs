@@ -1,6 +1,6 @@
 // Stand-in for the WebView2 control (Microsoft.Web.WebView2.WinForms/Core): it renders nothing; Navigate fetches the
 // page with HttpClient, follows redirects itself and raises SourceChanged for each address, so a sign-in form sees
-// the redirect that carries its code. The control shows the current address and status as text.
+// the redirect that carries its code.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -51,24 +51,21 @@ namespace Microsoft.Web.WebView2.Core
                     for (var hop = 0; hop <= MaxRedirects && uri != null && !_host.IsDisposed; hop++)
                     {
                         Source = uri;
-                        _host.Text = uri;
                         SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
                         if (_host.IsDisposed)
                             return;
 
                         using (var response = await client.GetAsync(uri))
                         {
-                            _host.Text = $"{uri}\n{(int)response.StatusCode} {response.ReasonPhrase}";
                             var location = response.Headers.Location;
                             uri = (int)response.StatusCode / 100 == 3 && location != null ? new Uri(new Uri(uri), location).ToString() : null;
                         }
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                if (!_host.IsDisposed)
-                    _host.Text = $"{uri}\n{e.Message}";
+                // A page that cannot be fetched ends the navigation, as a browser's error page would.
             }
         }
     }
@@ -107,18 +104,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public void EndInit()
         {
-        }
-
-        protected override void OnTextChanged(EventArgs e)
-        {
-            base.OnTextChanged(e);
-            Invalidate();
-        }
-
-        protected override void OnPaint(PaintEventArgs e)
-        {
-            base.OnPaint(e);
-            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak);
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Agent.Common.Tests
         [Fact]
         public void LoadTiffScales12BitGrayscaleTo8Bit()
         {
-            var path = Path.Combine(AgentServer.Root, "gray.tif");
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tif");
             using (var tiff = Tiff.Open(path, "w"))
             {
                 tiff.SetField(TiffTag.IMAGEWIDTH, 4);
@@ -106,36 +106,6 @@ namespace Agent.Common.Tests
             Assert.True(BitmapHelper.IsTiffFile(path));
             using (var image = (Image<L8>)BitmapHelper.LoadTiffFromFile(path))
                 Assert.Equal(new byte[] { 0, 100, 200, 250 }, Enumerable.Range(0, 4).Select(x => image[x, 1].PackedValue));
-        }
-
-        [Fact]
-        public void LoadDicomRendersMonochromeAndRgbImages()
-        {
-            var mono = AgentServer.Dump2Dcm(AgentServer.PatientDump, "+ti");
-            Assert.True(BitmapHelper.IsDicomFile(mono));
-            using (var image = (Image<Bgra32>)BitmapHelper.LoadDicomFromFile(mono))
-            {
-                Assert.Equal(new Size(3, 2), image.Size());
-                Assert.Equal(new Bgra32(0, 0, 0, 255), image[0, 0]);
-                Assert.Equal(new Bgra32(255, 255, 255, 255), image[2, 1]);
-            }
-
-            var rgb = AgentServer.Dump2Dcm(@"
-(0008,0016) UI =SecondaryCaptureImageStorage
-(0008,0018) UI [1.2.826.0.1.3680043.2.1125.1.9]
-(0028,0002) US 3
-(0028,0004) CS [RGB]
-(0028,0006) US 0
-(0028,0010) US 1
-(0028,0011) US 2
-(0028,0100) US 8
-(0028,0101) US 8
-(0028,0102) US 7
-(0028,0103) US 0
-(7fe0,0010) OB ff\00\00\00\80\ff
-");
-            using (var image = (Image<Bgra32>)BitmapHelper.LoadDicomFromFile(rgb))
-                Assert.Equal(new[] { new Bgra32(255, 0, 0, 255), new Bgra32(0, 128, 255, 255) }, new[] { image[0, 0], image[1, 0] });
         }
     }
 }

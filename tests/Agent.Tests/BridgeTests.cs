@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -47,6 +48,7 @@ namespace Agent.Tests
             Environment.SetEnvironmentVariable("PATH", Bridges + Path.PathSeparator + _environment[1]);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             var images = Directory.CreateDirectory(Path.Combine(Bridges, "data", "Dexis", "Images")).FullName;
+            var mailbox = Directory.CreateDirectory(Path.Combine(Bridges, "data", "SIDEXIS4")).FullName;
 
             string refreshToken = null;
             using (var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
@@ -65,6 +67,7 @@ namespace Agent.Tests
             return new[]
             {
                 ("Software Bridge", "DexisApplicationPath", Bridges), ("Software Bridge", "DexisImagesPath", images),
+                ("Software Bridge", "SidexisPath", Bridges), ("Software Bridge", "SlidaMailboxPath", mailbox),
                 ("Software Bridge", "MeditOAuthBaseUrl", url + "/medit"), ("Software Bridge", "MeditApiBaseUrl", url + "/medit"),
                 ("Software Bridge", "MeditRefreshToken", AgentSettings.ProtectString(refreshToken, DataProtectionScope.LocalMachine)),
                 ("Software Bridge", "MeditRefreshTokenTimeout", DateTime.Now.AddDays(1).ToString(CultureInfo.InvariantCulture))
@@ -136,6 +139,25 @@ namespace Agent.Tests
                 client.Expect("PatientBridged");
             }
             Assert.Contains("PN=1001", File.ReadAllLines(Path.Combine(Path.GetTempPath(), "AcquisitionAgentDexisPatient.txt")));
+        }
+
+        [Fact]
+        public void BridgePatientSelectsThePatientInSidexisAndNeedsABirthDate()
+        {
+            var calls = Path.Combine(BridgeAgent.Bridges, "data", "SIDEXIS4", "calls.txt");
+            File.Delete(calls);
+            using (var client = new Client("/Bridge"))
+            {
+                client.Send("BridgePatient", new { Bridge = "SidexisSoftware", PatientId = 1001, FirstName = "Ann", LastName = "Lee" });
+                Assert.Equal("SIDEXIS requires a patient date of birth!", (string)client.Expect("Errored")[0]["ErrorDetail"]);
+
+                client.Send("BridgePatient", new { Bridge = "SidexisSoftware", PatientId = 1001, FirstName = "Ann", LastName = "Lee", DateOfBirth = 315532800000 });
+                client.Expect("PatientBridged");
+            }
+            for (var wait = 0; wait < 50 && !(File.Exists(calls) && File.ReadAllText(calls).Contains(" A ")); wait++)
+                Thread.Sleep(200);
+            Assert.Equal(new[] { "N Lee Ann 01.01.1980 1001", "A Lee Ann 01.01.1980 1001" },
+                File.ReadAllLines(calls).Select(line => line.Substring(20)).Where(record => record.Length > 1 && record[1] == ' '));
         }
 
         [Fact]

@@ -21,6 +21,7 @@ using SixLabors.ImageSharp;
 using WebSocketSharp;
 using Xunit;
 using AcquisitionBehavior = Acquisition_Agent.Behaviors.AcquisitionBehavior;
+using Label = System.Windows.Forms.Label;
 using Format = GalneZo.Common.DataAccess.Format;
 
 namespace Agent.Tests
@@ -43,6 +44,8 @@ namespace Agent.Tests
         protected CoreAgent(params (string Section, string Key, string Value)[] settings)
         {
             Directory.CreateDirectory(Files);
+            // The agent takes the offline content root only when the folder is there at its start.
+            Directory.CreateDirectory(Path.Combine(Root, "offline"));
             var images = Path.Combine(AgentDirectory, "SimulationImages");
             File.Copy(Path.Combine(images, "FMX_01.png"), Path.Combine(Files, "a.png"), true);
             File.Copy(Path.Combine(images, "MODEL_01.ply"), Path.Combine(Files, "m.ply"), true);
@@ -337,6 +340,9 @@ namespace Agent.Tests
                     client.Send("RemoveImage", new { AcquiredTime = time, ContentType = "image/png" });
                 client.Send("BeginAcquisition");
                 Assert.False(client.Frames.TryTake(out _, 2000));
+
+                client.Acquire(new { Name = "Sensor", Category = "DigitalSensor", ToothNumbers = new int[0] });
+                Assert.Equal("Unknown device name: Sensor in ImageRecoveryBehavior BeginAcquisition.", (string)client.Expect("Errored")[0]["ErrorMessage"]);
             }
         }
 
@@ -471,15 +477,15 @@ namespace Agent.Tests
         {
             var content = Path.Combine(CoreAgent.Root, "offline");
             var sync = Path.Combine(content, "App_Data");
-            if (Directory.Exists(content))
-                Directory.Delete(content, true);
+            if (Directory.Exists(sync))
+                Directory.Delete(sync, true);
             Directory.CreateDirectory(Path.Combine(sync, "1"));
             var scripts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../004_GalneZoCore/App_Data");
             DataStore.SetConnectionString("Data Source=" + Path.Combine(sync, "GalneZo.vdb6") + ";Pooling=true;Open Mode=SingleProcessReadWrite", DataProvider.VistaDB);
             DataStore.CreateVistaDbDatabase(DataStore.GetVistaDbDatabasePath());
             foreach (var script in new[] { "CreateTables.sql", "CreateTables.VistaDB.sql", "CreateIdentities.VistaDB.sql", "InsertData.sql", "InsertOfflineData.VistaDB.sql" })
                 Assert.Empty(DataStore.RunSqlScript(Path.Combine(scripts, script)));
-            long patientId = Patient.AddPatient(0, "Ada", null, "Lovelace", null, null, null, "F", new DateTime(1980, 5, 17, 0, 0, 0, DateTimeKind.Utc));
+            long patientId = Patient.AddPatient(0, "Ada", null, "Lovelace", null, null, null, "F", null);
             var exams = new[] { "FMX", "BWX" }.Select(name => Exam.AddExam(0, 0, 0, 0, patientId, ExamCategory.IntraoralXray, "D0210", null, Template.FmxEighteen, name, null, "UTC")).ToArray();
             var acquired = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
             foreach (var (exam, file, seconds) in new[] { (exams[0], "a", 0), (exams[0], "b", 1), (exams[1], "c", 2) })
@@ -503,7 +509,7 @@ namespace Agent.Tests
 
                 client.Send("ListOfflinePatients");
                 var patient = client.Data<OfflinePatient[]>("ListOfflinePatients").Single();
-                Assert.Equal((patientId, "Lovelace", 3), (patient.PatientId, patient.LastName, patient.OfflineImageCount));
+                Assert.Equal((patientId, "Lovelace", 0L, 3), (patient.PatientId, patient.LastName, patient.DateOfBirth, patient.OfflineImageCount));
                 client.Send("ListOfflineExams", patient);
                 Assert.Equal(new[] { ("FMX", 2), ("BWX", 1) }, client.Data<OfflineExam[]>("ListOfflineExams").Select(exam => (exam.Name, exam.OfflineImageCount)));
 
@@ -579,6 +585,29 @@ namespace Agent.Tests
             }
         }
 
+    }
+
+    // The update dialog reads its text through the settings, which the agent writes back at exit and reads at its next start.
+    public class AutoUpdateSettingsTests
+    {
+        [Fact]
+        public void UpdateDialogShowsItsTextAndTheSettingsSurviveARestart()
+        {
+            AgentSettings.IniData = new IniParser.Model.IniData();
+            AgentSettings.AutoUpdateUrl = "http://127.0.0.1:8871";
+            using (var dialog = new AutoUpdateDialog())
+                Assert.Contains("Acquisition Agent.\n\nDo you want", dialog.Controls.OfType<Label>().Single().Text);
+            try
+            {
+                AgentSettings.SaveIni();
+                AgentSettings.LoadIni();
+                Assert.Equal("http://127.0.0.1:8871", AgentSettings.AutoUpdateUrl);
+            }
+            finally
+            {
+                File.Delete(AgentSettings.GlobalSettingsPath);
+            }
+        }
     }
 
     // /Simulation as RandomizedSimulationBehavior (RandomizeSimulationImages) and volumes decompressed (CompressVolumes off).

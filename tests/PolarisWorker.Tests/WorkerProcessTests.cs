@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using PolarisWorker;
 using Xunit;
@@ -68,6 +69,16 @@ namespace PolarisWorker.Tests
             Assert.True(Send(worker, new WorkerRequest { Command = "Initialize" }).Ok);
             parent.Kill();
             Assert.True(worker.WaitForExit(10000), "the worker outlived its parent");
+        }
+
+        [Fact]
+        public void AWorkerWhoseParentIsAlreadyGoneEnds()
+        {
+            Process parent = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
+            parent.WaitForExit();
+            // The exit raced the worker's start, so several are started.
+            Process[] workers = new[] { 1, 2, 3, 4, 5 }.Select(i => StartWorker(parent.Id)).ToArray();
+            Assert.All(workers, worker => Assert.True(worker.WaitForExit(10000), "the worker outlived its gone parent"));
         }
     }
 }

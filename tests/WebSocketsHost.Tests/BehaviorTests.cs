@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Agent.Common;
 using Agent.Common.Models;
-using Agent.Common.Tests;
 using Agent.Common.WebSockets;
 using GalneZo.Common;
 using GalneZo.Common.DataAccess;
@@ -80,6 +79,26 @@ namespace WebSocketsHost.Tests
                 Assert.Equal("PNG", Encoding.ASCII.GetString(client.ReceiveBinary(), 1, 3));
                 client.ReceiveBinary();
                 client.ReceiveMessage("AcquisitionComplete");
+
+                // A colour category (a volume's picture, off Windows) is sanitized in colour, always as JPEG.
+                client.Send("SetParameters", new { Name = "Simulation", Category = "ThreeDeeVolume", ToothNumbers = new int[0], IsSingleAcquisition = true });
+                client.Send("BeginAcquisition");
+                client.ReceiveMessage("Initialized");
+                client.ReceiveMessage("Armed");
+                client.Send("TriggerSimulation");
+                client.ReceiveMessage("Triggered");
+                client.ReceiveMessage("ImageReady");
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, client.ReceiveBinary().Take(2));
+            }
+        }
+
+        [Fact]
+        public void SetParametersWithoutDataIsAnsweredWithAnError()
+        {
+            using (var client = new AgentClient("/Simulation"))
+            {
+                client.Send("SetParameters");
+                Assert.Equal("SetParameters was sent without parameters data!", client.ReceiveMessage<AgentErrorMessage>("Errored").ErrorMessage);
             }
         }
 
@@ -123,7 +142,7 @@ namespace WebSocketsHost.Tests
             DataStore.CreateVistaDbDatabase(path);
             foreach (string name in new[] { "CreateTables.sql", "CreateTables.VistaDB.sql", "CreateIdentities.VistaDB.sql", "InsertData.sql", "InsertOfflineData.VistaDB.sql" })
                 Assert.Empty(DataStore.RunSqlScript(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", name)));
-            long patientId = Patient.AddPatient(0, "Ada", null, "Lovelace", null, null, null, "F", new DateTime(1980, 5, 17, 0, 0, 0, DateTimeKind.Utc));
+            long patientId = Patient.AddPatient(0, "Ada", null, "Lovelace", null, null, null, "F", null);
             Exam.AddExam(0, 0, 0, 0, patientId, ExamCategory.IntraoralXray, "D0210", null, Template.FmxEighteen, "FMX", null, "UTC");
             DataStore.ClearConnectionPools();
 
@@ -133,18 +152,23 @@ namespace WebSocketsHost.Tests
                 client.ReceiveMessage("OfflineExamsAreAvailable");
                 client.Send("ListOfflinePatients");
                 var patient = JsonConvert.DeserializeObject<OfflinePatient[]>(client.ReceiveMessage("ListOfflinePatients")).Single();
-                Assert.Equal((patientId, "Lovelace"), (patient.PatientId, patient.LastName));
+                Assert.Equal((patientId, "Lovelace", 0L), (patient.PatientId, patient.LastName, patient.DateOfBirth));
             }
         }
 
         [Fact]
-        public void ShareListsItsDevices()
+        public void ShareHandsTheRetaggedVolumeToTheTargetFolder()
         {
+            File.Copy(Path.Combine(SimulationImages, "VOLUME_01.dcm"), Path.Combine(CacheBehavior.CachePath, "shared.dcm"), true);
             using (var client = new AgentClient("/Share"))
             {
                 client.Send("ListDevices");
-                Assert.Equal("[]", client.ReceiveMessage("ListDevices"));
+                Assert.Equal("Folder", JsonConvert.DeserializeObject<ShareDevice[]>(client.ReceiveMessage("ListDevices")).Single().Name);
+                client.Send("ShareImage", new { Name = "Folder", ImagePath = "1/2/shared.dcm", ExternalPatientId = "X9", FirstName = "Ann", LastName = "Lee", Gender = "Female" });
+                client.ReceiveMessage("ImageShared");
             }
+            var dataset = FellowOakDicom.DicomFile.Open(Path.Combine(ShareBehavior.TargetPath, "shared.dcm")).Dataset;
+            Assert.Equal(("X9", "Lee^Ann"), (dataset.GetString(FellowOakDicom.DicomTag.PatientID), dataset.GetString(FellowOakDicom.DicomTag.PatientName)));
         }
     }
 }

@@ -54,8 +54,12 @@ namespace Acquisition_Agent.Behaviors
                     DexisSoftwareWrapper.OpenDexis(patientId, patient.LastName, patient.FirstName, patient.DateOfBirth, patient.Gender, CancellationToken.None);
                     return true;
                 case "SidexisSoftware":
+                    if (patient.DateOfBirth == null)
+                        throw new Exception("SIDEXIS requires a patient date of birth!");
                     var cardId = Slida.PatientIdToCardId(patientId);
-                    Slida.WriteN(patient.LastName, patient.FirstName, ((long)patient.DateOfBirth).ToDateTimeFromEpochMilliseconds(), cardId);
+                    var dateOfBirth = ((long)patient.DateOfBirth).ToDateTimeFromEpochMilliseconds();
+                    Slida.WriteN(patient.LastName, patient.FirstName, dateOfBirth, cardId);
+                    Slida.WriteA(patient.LastName, patient.FirstName, dateOfBirth, cardId, "0");
                     Slida.ActivateSidexis();
                     return true;
                 case "RomexisSoftware":

@@ -32,6 +32,7 @@ using IniParser;
 using JazzClientSDK_NET;
 using JazzSDKTypes;
 using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;

@@ -7,7 +7,8 @@ namespace Acquisition_Agent.Win32
 {
     /// <summary>
     /// kernel32 imports. Off Windows the library calls and GlobalLock/GlobalUnlock reach the stand-in
-    /// libkernel32 (App.config dllmap); the others throw EntryPointNotFoundException, which the callers catch.
+    /// libkernel32 (App.config dllmap); the others throw EntryPointNotFoundException, which the session and
+    /// process-path callers catch; MainForm calls the console ones on Windows only.
     /// </summary>
     [SuppressMessage("ReSharper", "IdentifierTypo")]
     public static class Kernel32

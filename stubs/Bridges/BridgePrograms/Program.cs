@@ -3,8 +3,9 @@
 // and, two seconds after it is opened on a patient, takes one synthetic image, volume or model where the agent looks:
 //   Dexis.exe @<patient file>: a TIFF (tag 1797 = PN=<id>, 1810 = tooth mask) in data/Dexis/Images/<id> and a CT volume
 //     folder in data/Dexis/Volumes/<id>, then exits.
-//   SIDEXIS4.exe: one running copy serves the SLIDA mailbox data/SIDEXIS4/siomin.sdx; each X record gets an image (a
-//     folder of CT slices for ThreeDeeVolume) and an I record in AcquisitionAgent.sdx there; exits after 20 s idle.
+//   SIDEXIS4.exe: one running copy serves the SLIDA mailbox data/SIDEXIS4/siomin.sdx, noting each record; each X record
+//     gets an image (a folder of CT slices for ThreeDeeVolume) and an I record in AcquisitionAgent.sdx there; exits after
+//     20 s idle.
 //   CSImaging.exe -P<folder> -I<id> ...: runs (20 s at most) until a later start with -A<category> asks for an image (an
 //     RAImage file with teeth 11,12, or a VOL_ folder of CT slices), writes it in the patient folder and exits; a later
 //     -O<file> opens a file.
@@ -16,8 +17,9 @@
 //   VTEzBridge32.exe /in:<request> /out:<response>: EzBridge requests on its image store data/VTEzBridge32/<chart>;
 //     /run:<chart> opens the patient (an image two seconds later).
 //   DentalLauncher.exe --order <xml> ...: upper and lower jaw STL files and <order>.hasscan beside the order; --exit.
-//   DentalViewer.exe <file>; chrome.exe <url> fetches the page; MeditLink.exe meditlink://patient?code=<id>&... scans:
-//     posts a case to the Medit cloud stand-in at BRIDGE_CLOUD_URL (default http://127.0.0.1:18500).
+//   DentalViewer.exe <file>; chrome.exe <url> loads the page and stays open while it answers (ending it closes the
+//     browser); MeditLink.exe meditlink://patient?code=<id>&... scans: posts a case to the Medit cloud stand-in at
+//     BRIDGE_CLOUD_URL (default http://127.0.0.1:18500).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -148,9 +150,13 @@ namespace BridgePrograms
             var image = 0;
             for (var idle = DateTime.Now; DateTime.Now - idle < TimeSpan.FromSeconds(20); Thread.Sleep(100))
             {
+                // Each record (N a patient, A selects the patient, X an exposure) is noted in calls.txt.
                 // X: last name, first name, birth date, card id, category, teeth.
-                foreach (var x in ReadRecords(Path.Combine(Data, "siomin.sdx")).Where(r => r[0] == "X"))
+                foreach (var x in ReadRecords(Path.Combine(Data, "siomin.sdx")))
                 {
+                    Log(string.Join(" ", x.Take(5)));
+                    if (x[0] != "X")
+                        continue;
                     Exposure();
                     var name = $"{++image}_{Stamp}";
                     if (x[5] == "ThreeDeeVolume")
@@ -329,11 +335,22 @@ namespace BridgePrograms
                 string.Concat(f.Select(i => $"   vertex {v[i]}\n")) + "  endloop\n endfacet\n")) + $"endsolid {name}\n";
         }
 
+        /// <summary>The browser on the agent's Offline server (its certificate is self-signed): open while the page answers.</summary>
         private static int Chrome(string[] args)
         {
-            using (var client = new HttpClient())
+            using (var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => true }))
+            {
                 Log($"{(int)client.GetAsync(args[0]).Result.StatusCode} {args[0]}");
-            return 0;
+                try
+                {
+                    for (; ; Thread.Sleep(5000))
+                        client.GetAsync(args[0]).Result.Dispose();
+                }
+                catch (AggregateException)
+                {
+                    return 0;
+                }
+            }
         }
 
         private static int MeditLink(string[] args)

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.Processing;
 
 namespace Acquisition_Agent.Wrappers.Vatech {

@@ -163,13 +163,15 @@ namespace Agent.Common.Behaviors
                     LastName = (string)dataRows[i]["LastName"]
                 };
 
-                // A null birth date reaches .Value below and throws, so every patient row needs
-                // one.
+                // A patient without a birth date keeps 0.
                 var dateOfBirth = dataRows[i].GetColumnData<DateTime?>("DateOfBirth", null);
                 // The stored value is treated as UTC without conversion before turning it into
                 // epoch milliseconds.
-                offlinePatients[i].DateOfBirth =
-                    DateTime.SpecifyKind(dateOfBirth.Value, DateTimeKind.Utc).ToEpochMilliseconds();
+                if (dateOfBirth.HasValue)
+                {
+                    offlinePatients[i].DateOfBirth =
+                        DateTime.SpecifyKind(dateOfBirth.Value, DateTimeKind.Utc).ToEpochMilliseconds();
+                }
             }
 
             // Image counts are filled in after all patients are built, costing one query per

@@ -147,7 +147,7 @@ namespace Agent.Common.WebSockets
                     FirstName = (string)patientRows[i]["FirstName"],
                     LastName = (string)patientRows[i]["LastName"],
                 };
-                var dob = patientRows[i].GetColumnData<DateTime?>("DateOfBirth");
+                var dob = patientRows[i].GetColumnData<DateTime?>("DateOfBirth", null);
                 if (dob.HasValue)
                     patients[i].DateOfBirth = DateTime.SpecifyKind(dob.Value, DateTimeKind.Utc).ToEpochMilliseconds();
             }

@@ -409,6 +409,11 @@ namespace Agent.Common.WebSockets
                     // The payload is parsed again from Data, so the message passed to the handler
                     // keeps the real values.
                     AcquisitionParameters parameters = MessageBroker.Deserialize<AcquisitionParameters>(agentMessage.Data);
+                    // Without data there is nothing to redact; the handler answers the message.
+                    if (parameters == null)
+                    {
+                        break;
+                    }
 
                     parameters.FirstName = "REDACTED";
                     parameters.LastName = "REDACTED";
@@ -419,6 +424,10 @@ namespace Agent.Common.WebSockets
                     break;
                 case AgentMessage.OpenImage:
                     OpenImage openImage = MessageBroker.Deserialize<OpenImage>(agentMessage.Data);
+                    if (openImage == null)
+                    {
+                        break;
+                    }
 
                     openImage.FirstName = "REDACTED";
                     openImage.LastName = "REDACTED";
@@ -429,6 +438,10 @@ namespace Agent.Common.WebSockets
                     break;
                 case AgentMessage.ShareImage:
                     ShareImage shareImage = MessageBroker.Deserialize<ShareImage>(agentMessage.Data);
+                    if (shareImage == null)
+                    {
+                        break;
+                    }
 
                     shareImage.FirstName = "REDACTED";
                     shareImage.LastName = "REDACTED";

@@ -1,10 +1,11 @@
+// Stand-in for SixLabors.ImageSharp.Drawing (served but paid): the two solid fills the agent makes for its sensor masks.
 using System;
 using System.Collections.Generic;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 
-namespace Acquisition_Agent
+namespace SixLabors.ImageSharp.Drawing.Processing
 {
     /// <summary>
     /// Solid fills of a rectangle or polygon, for the sensor masks.

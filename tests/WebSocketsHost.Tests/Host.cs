@@ -25,15 +25,4 @@ namespace WebSocketsHost.Tests
             _ = Program.Run(Port, CancellationToken.None);
         }
     }
-
-}
-
-namespace Agent.Common.Tests
-{
-    public sealed partial class AgentClient
-    {
-        public AgentClient(string path) : this(WebSocketsHost.Tests.Host.Port, path, 20000)
-        {
-        }
-    }
 }

@@ -7,19 +7,17 @@ using Agent.Common.Models;
 using Newtonsoft.Json;
 using Xunit;
 
-namespace Agent.Common.Tests
+namespace WebSocketsHost.Tests
 {
-    // A real websocket client (System.Net.WebSockets) speaking the browser's JSON messages; the
-    // WebSocketsHost tests link this file too.
-    public sealed partial class AgentClient : IDisposable
+    // A real websocket client (System.Net.WebSockets) speaking the browser's JSON messages.
+    public sealed class AgentClient : IDisposable
     {
         private readonly ClientWebSocket _socket = new ClientWebSocket();
-        private readonly int _timeout;
+        private const int Timeout = 20000;
 
-        public AgentClient(int port, string path, int timeout)
+        public AgentClient(string path)
         {
-            _timeout = timeout;
-            _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}{path}"), CancellationToken.None).Wait(10000);
+            _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Host.Port}{path}"), CancellationToken.None).Wait(10000);
             Assert.Equal(WebSocketState.Open, _socket.State);
         }
 
@@ -61,7 +59,7 @@ namespace Agent.Common.Tests
                 do
                 {
                     var task = _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(task.Wait(_timeout), "No frame received");
+                    Assert.True(task.Wait(Timeout), "No frame received");
                     result = task.Result;
                     stream.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
