@@ -314,7 +314,7 @@ public partial class BasePageModel
                     methodParams.IsInverted.Value);
 
                 Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId,
-                    AuditAction.ExamImageModified,
+                    AuditAction.ExamImageToolsModified,
                     SessionVariables.Timezone, $"ExamImage modified to flip: {methodParams.IsFlipped}, mirror: {methodParams.IsMirrored}, additional rotation: {methodParams.AdditionalRotation}, inverted: {methodParams.IsInverted}. ExamImageID: {imageId}");
             }
         }
@@ -326,7 +326,7 @@ public partial class BasePageModel
                 ExamImage.SetGammaContrastForExamImage(imageId, methodParams.Gamma.Value, methodParams.Contrast.Value);
 
                 Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId,
-                    AuditAction.ExamImageModified,
+                    AuditAction.ExamImageToolsModified,
                     SessionVariables.Timezone, $"ExamImage modified to gamma: {methodParams.Gamma} and contrast: {methodParams.Contrast}. ExamImageID: {imageId}");
             }
         }
@@ -335,7 +335,7 @@ public partial class BasePageModel
         {
             ExamImage.SetAnnotationsForExamImage(imageId, methodParams.Annotations);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage annotations modified to {methodParams.Annotations}. ExamImageID: {imageId}");
         }
 
@@ -343,7 +343,7 @@ public partial class BasePageModel
         {
             ExamImage.SetMeasurementsForExamImage(imageId, methodParams.Measurements);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage measurements modified to {methodParams.Measurements}. ExamImageID: {imageId}");
         }
 
@@ -351,7 +351,7 @@ public partial class BasePageModel
         {
             ExamImage.SetCalibrationForExamImage(imageId, methodParams.CalibrationLine, methodParams.CalibrationValue.Value, methodParams.CalibratedPixelSize.Value);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage calibration modified to calibration line: {methodParams.CalibrationLine} calibration value: {methodParams.CalibrationValue} calibrated pixel size: {methodParams.CalibratedPixelSize}. ExamImageID: {imageId}");
         }
         
@@ -423,7 +423,7 @@ public partial class BasePageModel
             {
                 ExamImage.SetFlipMirrorAdditionalRotationInvertForExamImage(imageId, methodParams.IsFlipped, methodParams.IsMirrored, methodParams.AdditionalRotation.Value, methodParams.IsInverted.Value);
 
-                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                     SessionVariables.Timezone, $"ExamImage modified to additional rotation: {methodParams.AdditionalRotation}, inverted: {methodParams.IsInverted}. ExamImageID: {imageId}");
             }
         }
@@ -435,7 +435,7 @@ public partial class BasePageModel
                 ExamImage.SetGammaContrastForExamImage(imageId, methodParams.Gamma.Value, methodParams.Contrast.Value);
 
                 Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId,
-                    AuditAction.ExamImageModified,
+                    AuditAction.ExamImageToolsModified,
                     SessionVariables.Timezone, $"ExamImage modified to gamma: {methodParams.Gamma} and contrast: {methodParams.Contrast}. ExamImageID: {imageId}");
             }
         }
@@ -444,7 +444,7 @@ public partial class BasePageModel
         {
             ExamImage.SetAnnotationsForExamImage(imageId, methodParams.Annotations);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage annotations modified to {methodParams.Annotations}. ExamImageID: {imageId}");
         }
 
@@ -452,7 +452,7 @@ public partial class BasePageModel
         {
             ExamImage.SetMeasurementsForExamImage(imageId, methodParams.Measurements);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage measurements modified to {methodParams.Measurements}. ExamImageID: {imageId}");
         }
 
@@ -460,7 +460,7 @@ public partial class BasePageModel
         {
             ExamImage.SetCalibrationForExamImage(imageId, methodParams.CalibrationLine, methodParams.CalibrationValue.Value, methodParams.CalibratedPixelSize.Value);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage calibration modified to calibration line: {methodParams.CalibrationLine} calibration value: {methodParams.CalibrationValue} calibrated pixel size: {methodParams.CalibratedPixelSize}. ExamImageID: {imageId}");
         }
 
@@ -1653,7 +1653,7 @@ public partial class BasePageModel
         foreach (long examImageId in examImageIds)
         {
             ExamImage.SetAcquisitionDate(examImageId, examDate);
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage acquisition date is modified. ExamImageID: {examImageId} New AcquisitionDate {methodParams.ExamDate}");
         }
 
@@ -1704,7 +1704,7 @@ public partial class BasePageModel
             ExamImageCustomFilterLevel.AddExamImageCustomFilterLevel(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, methodParams.ExamImageId, methodParams.FilterLevel);
         }
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"Exam image modified to custom filter level: {methodParams.FilterLevel}. ExamImageID: {methodParams.ExamImageId}");
 
         return new OkResult();
@@ -1795,7 +1795,7 @@ public partial class BasePageModel
             }
             else
             {
-                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, patientId, AuditAction.ExamImageGradeAdded,
+                Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, patientId, AuditAction.ExamImageGraded,
                     SessionVariables.Timezone, $"ExamImage grade added. Grade: {grade} Comment: {methodParams.Comment}. ExamImageID: {methodParams.ExamImageId}");
 
                 ExamImageGrade.AddExamImageGrade(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, methodParams.ExamImageId, grade, methodParams.Comment);
@@ -2030,7 +2030,7 @@ public partial class BasePageModel
             ExamImage.SetFlipMirrorAdditionalRotationInvertForExamImage(methodParams.ImageId, methodParams.IsFlipped, methodParams.IsMirrored, methodParams.AdditionalRotation, methodParams.IsInverted);
 
             Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId,
-                AuditAction.ExamImageModified,
+                AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage modified to flip: {methodParams.IsFlipped}, mirror: {methodParams.IsMirrored}, additional rotation: {methodParams.AdditionalRotation}, inverted: {methodParams.IsInverted}. ExamImageID: {methodParams.ImageId}");
         }
 
@@ -2038,7 +2038,7 @@ public partial class BasePageModel
         {
             ExamImage.SetGammaContrastForExamImage(methodParams.ImageId, methodParams.Gamma, methodParams.Contrast);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage modified to gamma: {methodParams.Gamma} and contrast: {methodParams.Contrast}. ExamImageID: {methodParams.ImageId}");
         }
 
@@ -2046,7 +2046,7 @@ public partial class BasePageModel
         {
             ExamImage.SetAnnotationsForExamImage(methodParams.ImageId, methodParams.Annotations);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage annotations modified to {methodParams.Annotations}. ExamImageID: {methodParams.ImageId}");
         }
 
@@ -2054,7 +2054,7 @@ public partial class BasePageModel
         {
             ExamImage.SetMeasurementsForExamImage(methodParams.ImageId, methodParams.Measurements);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage measurements modified to {methodParams.Measurements}. ExamImageID: {methodParams.ImageId}");
         }
 
@@ -2062,7 +2062,7 @@ public partial class BasePageModel
         {
             ExamImage.SetCalibrationForExamImage(methodParams.ImageId, methodParams.CalibrationLine, methodParams.CalibrationValue.Value, methodParams.CalibratedPixelSize.Value);
 
-            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+            Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
                 SessionVariables.Timezone, $"ExamImage calibration modified to calibration line: {methodParams.CalibrationLine} calibration value: {methodParams.CalibrationValue} calibrated pixel size: {methodParams.CalibratedPixelSize}. ExamImageID: {methodParams.ImageId}");
         }
 
@@ -2087,7 +2087,7 @@ public partial class BasePageModel
 
         ExamImage.SetAnnotationsForExamImage(methodParams.ImageId, methodParams.Annotations);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage annotations modified. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2111,7 +2111,7 @@ public partial class BasePageModel
 
         ExamImage.SetCalibrationForExamImage(methodParams.ImageId, methodParams.CalibrationLine, methodParams.CalibrationValue, methodParams.CalibratedPixelSize);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage calibration modified to calibration line: {methodParams.CalibrationLine} calibration value: {methodParams.CalibrationValue} calibrated pixel size: {methodParams.CalibratedPixelSize}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2135,7 +2135,7 @@ public partial class BasePageModel
 
         ExamImage.SetGammaContrastForExamImage(methodParams.ImageId, methodParams.Gamma, methodParams.Contrast);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage modified to gamma: {methodParams.Gamma} and contrast: {methodParams.Contrast}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2159,7 +2159,7 @@ public partial class BasePageModel
 
         ExamImage.SetBlackWhiteLevels(methodParams.ImageId, methodParams.BlackLevel, methodParams.WhiteLevel); 
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage modified to black: {methodParams.BlackLevel} and white: {methodParams.WhiteLevel} levels. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2228,7 +2228,7 @@ public partial class BasePageModel
 
         ExamImage.SetMeasurementsForExamImage(methodParams.ImageId, methodParams.Measurements);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage measurements modified to {methodParams.Measurements}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2256,7 +2256,7 @@ public partial class BasePageModel
         ExamImage.SetOneClickForExamImage(methodParams.ImageId, rotation, filter, methodParams.IsFlipped, methodParams.IsMirrored, methodParams.AdditionalRotation, methodParams.IsInverted,
             methodParams.Annotations, methodParams.Measurements, methodParams.CalibrationLine);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage one click tools modified to Rotation: {rotation} Filter: {filter} isFlipped: {methodParams.IsFlipped} isMirrored: {methodParams.IsMirrored} additionalRotation: {methodParams.AdditionalRotation} isInverted: {methodParams.IsInverted} annotations: {methodParams.Annotations} measurements: {methodParams.Measurements} calibrationLine: {methodParams.CalibrationLine}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2280,7 +2280,7 @@ public partial class BasePageModel
 
         ExamImage.SetTeethForExamImage(methodParams.ImageId, methodParams.Toothnumbers);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage tooth numbers modified to {string.Join(",", methodParams.Toothnumbers)}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2304,7 +2304,7 @@ public partial class BasePageModel
 
         ExamImage.SetTemplateIndexForExamImage(methodParams.ImageId, methodParams.TemplateIndex);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage template index modified to {methodParams.TemplateIndex}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2331,7 +2331,7 @@ public partial class BasePageModel
         ExamImage.SetTemplateIndexTransformation(methodParams.ImageId, methodParams.TemplateIndex, rotation, methodParams.IsMirrored, methodParams.IsFlipped, methodParams.Annotations, 
             methodParams.Measurements, methodParams.CalibrationLine);
 
-        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageModified,
+        Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, methodParams.PatientId, AuditAction.ExamImageToolsModified,
             SessionVariables.Timezone, $"ExamImage modified to templateIndex: {methodParams.TemplateIndex}, rotation: {methodParams.Rotation}, isMirrored: {methodParams.IsMirrored} or isFlipped: {methodParams.IsFlipped}. ExamImageID: {methodParams.ImageId}");
 
         return new OkResult();
@@ -2459,7 +2459,7 @@ public partial class BasePageModel
                     SessionVariables.VerifySession();
 
                     string description = PageContext.ActionDescriptor.DisplayName.TrimStart('/') + " page loaded.";
-                    Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, appData.PatientId!.Value, AuditAction.PatientImagesViewed,
+                    Audit.AddAudit(SessionVariables.OrganizationId!.Value, SessionVariables.LocationId!.Value, SessionVariables.OnlineUserId!.Value, appData.PatientId!.Value, AuditAction.AccessPatient,
                         SessionVariables.Timezone, description);
                 }
             }

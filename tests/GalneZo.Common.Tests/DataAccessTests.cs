@@ -217,12 +217,12 @@ public class DataAccessTests
     public void AuditsAddCountListAndDelete()
     {
         var p = NewPractice();
-        long first = Audit.AddAudit(p.Org, p.Loc, p.User, p.Patient, AuditAction.PatientImagesViewed, "UTC", "Chart page loaded.");
-        long second = Audit.AddAudit(p.Org, p.Loc, p.User, p.Patient, AuditAction.ExamImageModified, "UTC", null);
+        long first = Audit.AddAudit(p.Org, p.Loc, p.User, p.Patient, AuditAction.AccessPatient, "UTC", "Chart page loaded.");
+        long second = Audit.AddAudit(p.Org, p.Loc, p.User, p.Patient, AuditAction.ExamImageToolsModified, "UTC", null);
         DateTime from = DateTime.UtcNow.AddMinutes(-5), to = DateTime.UtcNow.AddMinutes(5);
 
         Assert.Equal(2, Audit.GetAuditsByPatientIdCount(p.Patient, from, to));
-        Assert.Equal(1, Audit.GetAuditsByPatientIdCount(p.Patient, from, to, null, null, AuditAction.ExamImageModified));
+        Assert.Equal(1, Audit.GetAuditsByPatientIdCount(p.Patient, from, to, null, null, AuditAction.ExamImageToolsModified));
         Assert.Equal(new[] { first, second }, Audit.GetAuditsByPatientId(p.Patient, from, to, 1, 10, p.User, p.Loc, null).OrderBy(id => id));
         Assert.Equal("Chart page loaded.", new Audit(first).AdditionalInfo);
         Assert.Equal(2, Audit.DeleteAuditsForPatient(p.Patient));

@@ -5,20 +5,20 @@ namespace GalneZo.Common.DataAccess
     /// </summary>
     public enum AuditAction : short
     {
-        PatientImagesViewed = 1,
+        AccessPatient = 1,
         ExamAdded,
         ExamModified,
         ExamArchived,
         ExamDeleted,
         ExamImageAdded,
-        ExamImageModified,
+        ExamImageToolsModified,
         ExamImageArchived,
         ExamImageDeleted,
         ExamReassigned,
         ExamImageReassigned,
         PatientAdded,
         PatientModified,
-        ExamImageGradeAdded,
+        ExamImageGraded,
         ExamImageGradeModified,
         ExamImageGradeDeleted,
         ExamImageCustomFilterLevelAdded,
