@@ -74,7 +74,7 @@ public class IndexModel : PageModel
         _logger.LogDebug("DatabaseRevision: " + revision);
 
         var dbRevision = int.Parse(revision);
-        if (dbRevision < DataStore.DatabaseRevision)
+        if (dbRevision < DataStore.HighestDataStoreRevision)
         {
             _logger.LogInformation("Database requires update. Creating backup.");
             var filename = Path.Combine(databaseFolder, $"GalneZo_{DateTime.UtcNow.Ticks}.bak");
@@ -82,7 +82,7 @@ public class IndexModel : PageModel
             _logger.LogInformation("Backup created at: " + filename);
         }
 
-        while (dbRevision < DataStore.DatabaseRevision)
+        while (dbRevision < DataStore.HighestDataStoreRevision)
         {
             var upgradeTo = dbRevision + 1;
             _logger.LogInformation($"Upgrading revision {dbRevision} to {upgradeTo}.");
@@ -128,16 +128,16 @@ public class IndexModel : PageModel
         _logger.LogDebug("Initialize called.");
 
         var revision = DataStore.GetShardConfigurationValue(ShardConfigurationValueType.DatabaseRevision);
-        _logger.LogDebug("Database revision/DataStore revision: " + $"{revision}/{DataStore.DatabaseRevision}");
+        _logger.LogDebug("Database revision/DataStore revision: " + $"{revision}/{DataStore.HighestDataStoreRevision}");
 
         var dbRevProp = int.Parse(revision);
-        var same = dbRevProp == DataStore.DatabaseRevision;
+        var same = dbRevProp == DataStore.HighestDataStoreRevision;
 
         if (!same)
-            _logger.LogError($"This version of the application: {DataStore.DatabaseRevision} does not match the version of the configured database {dbRevProp}.");
+            _logger.LogError($"This version of the application: {DataStore.HighestDataStoreRevision} does not match the version of the configured database {dbRevProp}.");
         
         _logger.LogDebug("Initialization complete.");
-        return new JsonResult(DataStore.DatabaseRevision-dbRevProp);
+        return new JsonResult(DataStore.HighestDataStoreRevision-dbRevProp);
     }
 
     private void RunSqlScript(string scriptPath)

@@ -96,7 +96,7 @@ namespace GalneZo.Common.DataAccess
 			}
 		}
 
-		public const int DatabaseRevision = 37;
+		public const int HighestDataStoreRevision = 37;
 
 		private static string _connectionString;
 
