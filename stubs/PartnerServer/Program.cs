@@ -34,7 +34,7 @@ app.MapGet("{**callback}", (HttpRequest request, string callback) =>
     };
 });
 
-// Client-credentials token endpoint (Auth0's /oauth/token; PracticeAuth's TokenUrl points here too).
+// Client-credentials token endpoint (Auth0's /oauth/token; PracticeAuth's Domain points here too).
 app.MapPost("/oauth/token", (HttpRequest request) =>
 {
     IFormCollection form = request.Form;

@@ -10,7 +10,7 @@ using Xunit;
 namespace Web.Tests;
 
 // Starts the built GalneZo.Core in Desktop mode on PostgreSQL: the common Imaging.ini under CommonApplicationData (/usr/share),
-// ApplicationData under a temp XDG_CONFIG_HOME, an openssl-made AcquisitionAgent.pfx, PracticeAuth on the PartnerServer stand-in,
+// ApplicationData under a temp XDG_CONFIG_HOME, an openssl-made AcquisitionAgent.pfx, PracticeAuth on the HTTPS PartnerServer stand-in,
 // and a listening "DTXIC Client Pipe" that takes the Started message.
 public sealed class DesktopServer : IDisposable
 {
@@ -23,7 +23,8 @@ public sealed class DesktopServer : IDisposable
     readonly string _temp = Directory.CreateTempSubdirectory("galnezo-desktop-").FullName;
     readonly bool _hadIniFolder = Directory.Exists(IniFolder), _hadLogAggregation = Directory.Exists(LogAggregationFolder);
     readonly string _oldIni = File.Exists(Path.Combine(IniFolder, "Imaging.ini")) ? File.ReadAllText(Path.Combine(IniFolder, "Imaging.ini")) : null;
-    readonly StandIn _partner = StandIn.Partner();
+    readonly TestCertificate _certificate = new();
+    readonly StandIn _partner;
     readonly NamedPipeServerStream _clientPipe;
     public readonly Process Process;
     public readonly Task<string> Started;
@@ -58,7 +59,8 @@ public sealed class DesktopServer : IDisposable
             return await new StreamReader(_clientPipe).ReadToEndAsync();
         });
 
-        Process = Start("--PracticeAuth:TokenUrl", _partner.Url + "/oauth/token", "--ImageVerify:BaseUrl", _partner.Url);
+        _partner = StandIn.Partner(_certificate);
+        Process = Start("--PracticeAuth:Domain", "127.0.0.1:" + _partner.Port, "--ImageVerify:BaseUrl", _partner.Url);
         using HttpClient client = NewClient();
         for (int i = 0; i < 120; i++)
         {
@@ -83,6 +85,7 @@ public sealed class DesktopServer : IDisposable
         start.Environment["XDG_CONFIG_HOME"] = _temp;
         start.Environment["PGUSER"] = Db.Username;
         start.Environment["PGTZ"] = "UTC";
+        start.Environment["SSL_CERT_FILE"] = _certificate.CertFile;
         var process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => Output.Enqueue(e.Data);
         process.ErrorDataReceived += (_, e) => Output.Enqueue(e.Data);
@@ -115,6 +118,7 @@ public sealed class DesktopServer : IDisposable
         if (!Process.HasExited) Process.Kill(true);
         Process.WaitForExit();
         _partner.Dispose();
+        _certificate.Dispose();
         _clientPipe.Dispose();
         if (_oldIni != null) File.WriteAllText(Path.Combine(IniFolder, "Imaging.ini"), _oldIni);
         else if (_hadIniFolder) File.Delete(Path.Combine(IniFolder, "Imaging.ini"));
