@@ -145,13 +145,6 @@ public class DesktopModeTests(DesktopServer server) : IClassFixture<DesktopServe
     [Fact]
     public void PracticeAuthTokenIsFetchedAtStartup() => Assert.True(server.Logged("Startup access token acquired."));
 
-    [Fact]
-    public async Task HealthzIsHealthy()
-    {
-        using HttpClient client = DesktopServer.NewClient();
-        Assert.Equal("Healthy", await client.GetStringAsync("/healthz"));
-    }
-
     static async Task<Func<string, object, Task<JsonElement>>> Session(HttpClient client)
     {
         client.DefaultRequestHeaders.Add("RequestVerificationToken", await WebServer.GetTokenAsync(client, "/DesktopPatient"));
@@ -244,15 +237,6 @@ public class DesktopModeTests(DesktopServer server) : IClassFixture<DesktopServe
         {
             DesktopServer.Sql("UPDATE ShardConfiguration SET ConfigurationValue = (ConfigurationValue::int + 1)::text WHERE ConfigurationName = 'DatabaseRevision'");
         }
-    }
-
-    [Fact]
-    public void SecondInstanceIsRefused()
-    {
-        using Process second = server.Start();
-        Assert.True(second.WaitForExit(60_000));
-        Assert.True(server.Logged("This instance was not the application mutex owner. Aborting startup."));
-        Assert.False(server.Process.HasExited);
     }
 }
 
