@@ -574,7 +574,10 @@ namespace GalneZo.Common.DataAccess
         /// </summary>
         public static IEnumerable<long> GetDashboardTeethRelatedImagesForPatient(long patientId, int[] toothNumbers)
         {
-            if (toothNumbers.Length == 0) return new long[0];
+            if (toothNumbers.Length == 0)
+            {
+                return new long[0];
+            }
             var toothConditionString = "";
             foreach (var toothNumber in toothNumbers)
             {
