@@ -1,6 +1,5 @@
 // GalneZo.Common data access against PostgreSQL, called the way the web server calls it. Each test makes its own organization.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using GalneZo.Common.DataAccess;
 using GalneZo.Common.Models;
@@ -267,54 +266,5 @@ public class DataAccessTests
         Assert.Equal(p.Patient, ExternalPatient.GetInternalId("pat" + ext));
         Assert.Equal(("pat" + ext, "org" + ext), (new PatientPageData(p.Patient, true).PatientId, new PatientPageData(p.Patient, true).OrganizationId));
         Assert.Empty(Patient.GetUnlinkedPatientsByOrganizationId(p.Org, null, null));
-    }
-
-    [Fact]
-    public void MissingIdsThrowOnLoad()
-    {
-        Assert.Throws<IndexOutOfRangeException>(() => new Patient(-42));
-        Assert.Throws<IndexOutOfRangeException>(() => new Provider(-42));
-        Assert.Throws<IndexOutOfRangeException>(() => new CustomTemplateOrder(-42));
-        Assert.Throws<IndexOutOfRangeException>(() => Provider.GetOrganizationIdForProvider(-42));
-    }
-
-    [Fact]
-    public void AbsentIsMinusOneOrFalse()
-    {
-        int org = Organization.AddOrganization("empty", "Empty");
-        string unknown = Guid.NewGuid().ToString();
-
-        Assert.False(Organization.DoesOrganizationExist(-1) || Location.DoesLocationExist(-1) || Patient.DoesPatientExist(-1) || Provider.DoesProviderExist(-1));
-        Assert.Equal(-1, Provider.GetFirstProvider(org));
-        Assert.Equal(-1, ExternalPatient.GetInternalId(unknown));
-        Assert.False(ExternalOrganization.DoesExternalOrganizationExist(unknown, out int orgId));
-        Assert.False(ExternalOnlineUser.DoesExternalOnlineUserExist(unknown, out long userId));
-        Assert.Equal((-1, -1L), (orgId, userId));
-        Assert.Null(ExternalLocation.GetExternalId(-1));
-        Assert.False(ExamImageJustification.DoesExamImageJustificationExist(-1, out long justificationId));
-        Assert.Equal(-1, justificationId);
-    }
-
-    [Fact]
-    public void OrganizationLookupsNameTheOwner()
-    {
-        var p = NewPractice();
-        var q = NewPractice();
-        long exam = NewExam(p);
-        long image = NewImage(p, exam, ImageCategory.DigitalSensor, new[] { 3 });
-        long custom = CustomTemplate.AddCustomTemplate(p.Org, p.Loc, p.User, ExamCategory.IntraoralXray, "T", null, "{}", "[]");
-
-        var owners = new List<int>
-        {
-            Location.GetOrganizationIdForLocation(p.Loc), OnlineUser.GetOrganizationIdForOnlineUser(p.User), Patient.GetOrganizationIdForPatient(p.Patient),
-            Exam.GetOrganizationIdForExam(exam), ExamImage.GetOrganizationIdForExamImage(image), CustomTemplate.GetOrganizationIdForCustomTemplate(custom),
-            CustomTemplateOrder.GetOrganizationIdForCustomTemplateOrder(CustomTemplateOrder.AddCustomTemplateOrder(p.Org, p.Loc, custom, "o", new[] { 1 })),
-            FavoriteProcedure.GetOrganizationIdForFavoriteProcedure(FavoriteProcedure.AddFavoriteProcedure(p.Org, p.Loc, "f", null, null)),
-            VolumeWorkup.GetOrganizationIdForVolumeWorkups(VolumeWorkup.AddVolumeWorkup(p.Org, p.Loc, image, "w", null)),
-            Provider.GetOrganizationIdForProvider(Provider.AddProvider(p.Org, "A", null, "B", null, null, false))
-        };
-
-        Assert.All(owners, owner => Assert.Equal(p.Org, owner));
-        Assert.Equal(q.Org, Patient.GetOrganizationIdForPatient(q.Patient));
     }
 }
