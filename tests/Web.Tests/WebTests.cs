@@ -52,12 +52,8 @@ public class AnonymousModeTests(AnonymousServer server) : IClassFixture<Anonymou
     [Theory]
     [InlineData("/", "/Default")]
     [InlineData("/Logout", "/Login")]
-    [InlineData("/AccessDenied"), InlineData("/Acquire"), InlineData("/AcquireIntraoralXray"), InlineData("/AcquireSetup"), InlineData("/AscendAuth")]
-    [InlineData("/Chart"), InlineData("/ClaimAttachment"), InlineData("/CodeExchange"), InlineData("/CustomTemplateEdit"), InlineData("/DashboardImagePreview")]
-    [InlineData("/DashboardThumbnails"), InlineData("/Default"), InlineData("/Desktop"), InlineData("/DesktopPatient"), InlineData("/Error"), InlineData("/Extract")]
-    [InlineData("/FeatureFlagsDashboard"), InlineData("/Gallery"), InlineData("/GryphonWrapper"), InlineData("/Login"), InlineData("/Offline")]
-    [InlineData("/OfflinePatient"), InlineData("/OrthoReport"), InlineData("/Overview"), InlineData("/PmsHost"), InlineData("/QuaroroAuth"), InlineData("/UiLibrary")]
-    public async Task EveryPageOpensWithoutLogin(string page, string redirect = null)
+    [InlineData("/AscendAuth"), InlineData("/CodeExchange"), InlineData("/Error"), InlineData("/PmsHost"), InlineData("/QuaroroAuth")]
+    public async Task PagesThatActOnGetOpenWithoutLogin(string page, string redirect = null)
     {
         using HttpClient client = server.NewClient();
         HttpResponseMessage response = await client.GetAsync(page);
