@@ -1,9 +1,9 @@
 // Shared by the device stand-ins (not a vendor part): the "how many devices are connected" switch
 // (environment variable <FAMILY>_DEVICES, default 1; 0 = none, 2 = several), synthetic gradient
-// images, packed DIBs and small uncompressed DICOM files and volumes.
+// images, packed DIBs and small uncompressed DICOM files and volumes (written through the fo-dicom stand-in).
 using System;
 using System.IO;
-using System.Text;
+using FellowOakDicom;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
@@ -72,50 +72,31 @@ namespace Acquisition_Agent.StandIns
 
         public static string NewUid() => "2.25." + BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0);
 
-        /// <summary>
-        /// Writes a DICOM Part 10 file (explicit VR little endian) with 16-bit MONOCHROME2 pixels;
-        /// frames &gt; 1 makes a multi-frame image.
-        /// </summary>
+        /// <summary>Writes a DICOM Part 10 file (explicit VR little endian) with 16-bit MONOCHROME2 pixels, through fo-dicom.</summary>
         public static void WriteDicom(string path, int width, int height, byte[] pixels16, string modality, string model,
-            double spacingMm, string patientId = "", string patientName = "", string seriesUid = null, int instance = 1, int frames = 1)
+            double spacingMm, string patientId = "", string patientName = "", string seriesUid = null, int instance = 1)
         {
-            var sopClass = modality == "CT" ? "1.2.840.10008.5.1.4.1.1.2" : "1.2.840.10008.5.1.4.1.1.1.3";
-            var sopInstance = NewUid();
-            var meta = new MemoryStream();
-            var m = new BinaryWriter(meta);
-            Element(m, 0x0002, 0x0001, "OB", new byte[] { 0, 1 });
-            Element(m, 0x0002, 0x0002, "UI", sopClass);
-            Element(m, 0x0002, 0x0003, "UI", sopInstance);
-            Element(m, 0x0002, 0x0010, "UI", "1.2.840.10008.1.2.1");
-
-            using (var w = new BinaryWriter(File.Create(path)))
-            {
-                w.Write(new byte[128]); w.Write(Encoding.ASCII.GetBytes("DICM"));
-                Element(w, 0x0002, 0x0000, "UL", BitConverter.GetBytes((uint)meta.Length));
-                w.Write(meta.ToArray());
-                var spacing = FormattableString.Invariant($"{spacingMm}\\{spacingMm}");
-                Element(w, 0x0008, 0x0016, "UI", sopClass);
-                Element(w, 0x0008, 0x0018, "UI", sopInstance);
-                Element(w, 0x0008, 0x0060, "CS", modality);
-                Element(w, 0x0008, 0x1090, "LO", model);
-                Element(w, 0x0010, 0x0010, "PN", patientName);
-                Element(w, 0x0010, 0x0020, "LO", patientId);
-                Element(w, 0x0018, 0x1164, "DS", spacing);
-                Element(w, 0x0020, 0x000E, "UI", seriesUid ?? NewUid());
-                Element(w, 0x0020, 0x0013, "IS", instance.ToString());
-                Element(w, 0x0020, 0x0032, "DS", FormattableString.Invariant($"0\\0\\{instance * spacingMm}"));
-                Element(w, 0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)1));
-                Element(w, 0x0028, 0x0004, "CS", "MONOCHROME2");
-                if (frames > 1) Element(w, 0x0028, 0x0008, "IS", frames.ToString());
-                Element(w, 0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)height));
-                Element(w, 0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)width));
-                Element(w, 0x0028, 0x0030, "DS", spacing);
-                Element(w, 0x0028, 0x0100, "US", BitConverter.GetBytes((ushort)16));
-                Element(w, 0x0028, 0x0101, "US", BitConverter.GetBytes((ushort)16));
-                Element(w, 0x0028, 0x0102, "US", BitConverter.GetBytes((ushort)15));
-                Element(w, 0x0028, 0x0103, "US", BitConverter.GetBytes((ushort)0));
-                Element(w, 0x7FE0, 0x0010, "OW", pixels16);
-            }
+            new DicomFile(new DicomDataset()
+                .AddOrUpdate(DicomTag.SOPClassUID, modality == "CT" ? "1.2.840.10008.5.1.4.1.1.2" : "1.2.840.10008.5.1.4.1.1.1.3")
+                .AddOrUpdate(DicomTag.SOPInstanceUID, NewUid())
+                .AddOrUpdate(DicomTag.Modality, modality)
+                .AddOrUpdate(DicomTag.ManufacturerModelName, model)
+                .AddOrUpdate(DicomTag.PatientName, patientName)
+                .AddOrUpdate(DicomTag.PatientID, patientId)
+                .AddOrUpdate(DicomTag.ImagerPixelSpacing, spacingMm, spacingMm)
+                .AddOrUpdate(DicomTag.SeriesInstanceUID, seriesUid ?? NewUid())
+                .AddOrUpdate(DicomTag.InstanceNumber, instance)
+                .AddOrUpdate(DicomTag.ImagePositionPatient, 0, 0, instance * spacingMm)
+                .AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1)
+                .AddOrUpdate(DicomTag.PhotometricInterpretation, "MONOCHROME2")
+                .AddOrUpdate(DicomTag.Rows, (ushort)height)
+                .AddOrUpdate(DicomTag.Columns, (ushort)width)
+                .AddOrUpdate(DicomTag.PixelSpacing, spacingMm, spacingMm)
+                .AddOrUpdate(DicomTag.BitsAllocated, (ushort)16)
+                .AddOrUpdate(DicomTag.BitsStored, (ushort)16)
+                .AddOrUpdate(DicomTag.HighBit, (ushort)15)
+                .AddOrUpdate(DicomTag.PixelRepresentation, (ushort)0)
+                .AddOrUpdate(DicomTag.PixelData, pixels16)).Save(path);
         }
 
         /// <summary>A small CT volume: one slice file per plane, named prefix0001.dcm ...</summary>
@@ -131,17 +112,6 @@ namespace Acquisition_Agent.StandIns
                 WriteDicom(files[i], size, size, Gradient16(size, size), "CT", "Stand-in CBCT", 0.25, patientId, patientName, series, i + 1);
             }
             return files;
-        }
-
-        private static void Element(BinaryWriter w, ushort group, ushort element, string vr, string value) =>
-            Element(w, group, element, vr, Encoding.ASCII.GetBytes(value.Length % 2 == 0 ? value : value + (vr == "UI" ? "\0" : " ")));
-
-        private static void Element(BinaryWriter w, ushort group, ushort element, string vr, byte[] value)
-        {
-            w.Write(group); w.Write(element); w.Write(Encoding.ASCII.GetBytes(vr));
-            if (vr == "OB" || vr == "OW") { w.Write((ushort)0); w.Write((uint)value.Length); }
-            else w.Write((ushort)value.Length);
-            w.Write(value);
         }
     }
 }

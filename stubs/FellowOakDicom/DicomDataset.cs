@@ -28,6 +28,11 @@ namespace FellowOakDicom
         public DicomDataset AddOrUpdate<T>(DicomTag tag, params T[] values)
         {
             var vr = DicomTag.VrOf(tag.Key);
+            if (vr == "US" || (object)values is byte[])
+            {
+                Items[tag.Key] = new DicomElement { VR = vr, Data = (object)values as byte[] ?? values.SelectMany(value => BitConverter.GetBytes(Convert.ToUInt16(value))).ToArray() };
+                return this;
+            }
             var text = string.Join("\\", (values ?? new T[0]).Select(value => value is DateTime date
                 ? date.ToString(vr == "DA" ? "yyyyMMdd" : vr == "TM" ? "HHmmss" : "yyyyMMddHHmmss", CultureInfo.InvariantCulture)
                 : Convert.ToString(value, CultureInfo.InvariantCulture)));

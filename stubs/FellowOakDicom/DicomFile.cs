@@ -20,6 +20,17 @@ namespace FellowOakDicom
 
         public DicomDataset Dataset { get; } = new DicomDataset();
 
+        public DicomFile()
+        {
+        }
+
+        /// <summary>A new file for the dataset, in explicit VR little endian.</summary>
+        public DicomFile(DicomDataset dataset)
+        {
+            Dataset = dataset;
+            FileMetaInfo.AddOrUpdate(DicomTag.TransferSyntaxUID, "1.2.840.10008.1.2.1");
+        }
+
         internal bool IsImplicitVR => FileMetaInfo.GetSingleValueOrDefault(DicomTag.TransferSyntaxUID, "") == "1.2.840.10008.1.2";
 
         public static DicomFile Open(string fileName, FileReadOption readOption = FileReadOption.Default, int largeObjectSize = 0)

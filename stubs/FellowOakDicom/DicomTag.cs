@@ -33,11 +33,13 @@ namespace FellowOakDicom
         internal static readonly DicomTag MediaStorageSOPClassUID = new DicomTag(0x0002, 0x0002, "UI");
         internal static readonly DicomTag MediaStorageSOPInstanceUID = new DicomTag(0x0002, 0x0003, "UI");
         internal static readonly DicomTag TransferSyntaxUID = new DicomTag(0x0002, 0x0010, "UI");
-        internal static readonly DicomTag SOPClassUID = new DicomTag(0x0008, 0x0016, "UI");
-        internal static readonly DicomTag SOPInstanceUID = new DicomTag(0x0008, 0x0018, "UI");
+        public static readonly DicomTag SOPClassUID = new DicomTag(0x0008, 0x0016, "UI");
+        public static readonly DicomTag SOPInstanceUID = new DicomTag(0x0008, 0x0018, "UI");
         internal static readonly DicomTag ReferencedSOPInstanceUID = new DicomTag(0x0008, 0x1155, "UI");
         internal static readonly DicomTag StudyInstanceUID = new DicomTag(0x0020, 0x000D, "UI");
-        internal static readonly DicomTag SeriesInstanceUID = new DicomTag(0x0020, 0x000E, "UI");
+        public static readonly DicomTag SeriesInstanceUID = new DicomTag(0x0020, 0x000E, "UI");
+        public static readonly DicomTag InstanceNumber = new DicomTag(0x0020, 0x0013, "IS");
+        public static readonly DicomTag ImagePositionPatient = new DicomTag(0x0020, 0x0032, "DS");
         internal static readonly DicomTag FrameOfReferenceUID = new DicomTag(0x0020, 0x0052, "UI");
         internal static readonly DicomTag StudyDate = new DicomTag(0x0008, 0x0020, "DA");
         internal static readonly DicomTag StudyTime = new DicomTag(0x0008, 0x0030, "TM");
@@ -55,18 +57,20 @@ namespace FellowOakDicom
         internal static readonly DicomTag PatientAddress = new DicomTag(0x0010, 0x1040, "LO");
         internal static readonly DicomTag PatientComments = new DicomTag(0x0010, 0x4000, "LT");
         internal static readonly DicomTag DeviceSerialNumber = new DicomTag(0x0018, 0x1000, "LO");
-        internal static readonly DicomTag SamplesPerPixel = new DicomTag(0x0028, 0x0002, "US");
-        internal static readonly DicomTag PhotometricInterpretation = new DicomTag(0x0028, 0x0004, "CS");
+        public static readonly DicomTag SamplesPerPixel = new DicomTag(0x0028, 0x0002, "US");
+        public static readonly DicomTag PhotometricInterpretation = new DicomTag(0x0028, 0x0004, "CS");
         internal static readonly DicomTag PlanarConfiguration = new DicomTag(0x0028, 0x0006, "US");
-        internal static readonly DicomTag Rows = new DicomTag(0x0028, 0x0010, "US");
-        internal static readonly DicomTag Columns = new DicomTag(0x0028, 0x0011, "US");
-        internal static readonly DicomTag BitsAllocated = new DicomTag(0x0028, 0x0100, "US");
-        internal static readonly DicomTag BitsStored = new DicomTag(0x0028, 0x0101, "US");
-        internal static readonly DicomTag PixelRepresentation = new DicomTag(0x0028, 0x0103, "US");
+        public static readonly DicomTag Rows = new DicomTag(0x0028, 0x0010, "US");
+        public static readonly DicomTag Columns = new DicomTag(0x0028, 0x0011, "US");
+        public static readonly DicomTag PixelSpacing = new DicomTag(0x0028, 0x0030, "DS");
+        public static readonly DicomTag BitsAllocated = new DicomTag(0x0028, 0x0100, "US");
+        public static readonly DicomTag BitsStored = new DicomTag(0x0028, 0x0101, "US");
+        public static readonly DicomTag HighBit = new DicomTag(0x0028, 0x0102, "US");
+        public static readonly DicomTag PixelRepresentation = new DicomTag(0x0028, 0x0103, "US");
         internal static readonly DicomTag WindowCenter = new DicomTag(0x0028, 0x1050, "DS");
         internal static readonly DicomTag WindowWidth = new DicomTag(0x0028, 0x1051, "DS");
         internal static readonly DicomTag RescaleIntercept = new DicomTag(0x0028, 0x1052, "DS");
         internal static readonly DicomTag RescaleSlope = new DicomTag(0x0028, 0x1053, "DS");
-        internal static readonly DicomTag PixelData = new DicomTag(0x7FE0, 0x0010, "OW");
+        public static readonly DicomTag PixelData = new DicomTag(0x7FE0, 0x0010, "OW");
     }
 }
