@@ -9,7 +9,8 @@ namespace Agent.Tests
 {
     // The device behaviors with their stand-ins (stubs/Devices, stubs/native). Installed here: DEXIS Polaris (a
     // PolarisRemote.dll where the code looks, which under Mono is the folder "C:\DEXIS\" in the agent's working
-    // directory) and the KaVo IAM driver (registry version, NciLibraryPath). No Fusion sensor is connected.
+    // directory), the KaVo IAM driver (registry version, NciLibraryPath) and the e2v sensor's correction file. No Fusion
+    // sensor is connected.
     public class DeviceAgent : CoreAgent, IDisposable
     {
         private static readonly string Polaris = Path.Combine(AgentDirectory, @"C:\DEXIS\");
@@ -31,7 +32,10 @@ namespace Agent.Tests
             _environment = Array.ConvertAll(Variables, Environment.GetEnvironmentVariable);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
             Environment.SetEnvironmentVariable("FUSION_DEVICES", "0");
-            return new[] { ("Cone Beam", "NciLibraryPath", Path.Combine(AgentDirectory, "IAM")), ("DICOM", "CompressVolumes", "True") };
+            var e2v = Directory.CreateDirectory(Path.Combine(Root, "e2v")).FullName;
+            File.WriteAllBytes(Path.Combine(e2v, "412.raw"), new byte[0]);
+            return new[] { ("Cone Beam", "NciLibraryPath", Path.Combine(AgentDirectory, "IAM")), ("Digital Sensor", "e2vCorrectionPath", e2v),
+                ("DICOM", "CompressVolumes", "True") };
         }
 
         public new void Dispose()
@@ -59,6 +63,13 @@ namespace Agent.Tests
         {
             using (var client = new Client("/IntraoralSensor"))
                 Assert.Equal("AN-000001", Acquire<DeviceAttributes>(client, "DexisSensors", "DigitalSensor").SerialNumber);
+        }
+
+        [Fact]
+        public void E2vSensorLoadsItsCorrectionFileAndAcquires()
+        {
+            using (var client = new Client("/IntraoralSensor"))
+                Assert.Equal("412", Acquire<DeviceAttributes>(client, "E2VIntraoral", "DigitalSensor").SerialNumber);
         }
 
         [Fact]

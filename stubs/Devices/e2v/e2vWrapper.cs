@@ -2,10 +2,13 @@
 // working size-2 sensor: the search finds it, it opens, arms, and WaitForImage reports the image
 // a couple of seconds after arming; the image file is raw 16-bit gradient samples. The calls
 // return 1 for success and 0 for failure, the reason then being in XRay_GetLastError (-3 several
-// sensors, -13 no image yet). E2V_DEVICES=0 finds no sensor, E2V_DEVICES=2 several.
+// sensors, -7 correction file unreadable, -13 no image yet). E2V_DEVICES=0 finds no sensor,
+// E2V_DEVICES=2 several. The agent wants the sensor's correction file <e2vCorrectionPath>/412.raw
+// (serial 00412; any readable file) unless [Digital Sensor] e2vDoNotUseCalibration=True.
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Runtime.InteropServices;
 using Acquisition_Agent.StandIns;
 using SixLabors.ImageSharp;
@@ -98,7 +101,18 @@ namespace Acquisition_Agent.Wrappers.e2v
                 return 1;
             }
 
-            public static int XRay_LoadCorrectionImageFile(IntPtr hDevice, string fileName) => 1;
+            public static int XRay_LoadCorrectionImageFile(IntPtr hDevice, string fileName)
+            {
+                try
+                {
+                    File.ReadAllBytes(fileName);
+                    return 1;
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    return Fail(-7);
+                }
+            }
 
             public static int XRay_ArmDevice(IntPtr hDevice, int mode)
             {
