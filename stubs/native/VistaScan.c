@@ -2,7 +2,8 @@
  * Stand-in for VistaScan.dll, the Duerr / Air Techniques ScanX plate scanner driver. It behaves
  * like one working scanner: once opened and activated, a scanned plate is stored two seconds
  * later (and again two seconds after each stored image is deleted), a 776 x 1024 16-bit gradient
- * named IMG00001, IMG00002, ... Calls return 0 for success and a negative code for failure.
+ * named IMG00001, IMG00002, ... It offers scan modes 0-9 (the agent opens 2, 5 and 8 by default).
+ * Calls return 0 for success and a negative code for failure.
  * VISTASCAN_DEVICES=0 means no scanner: Open_Scanner returns -1.
  */
 #include <stdint.h>
@@ -57,21 +58,11 @@ static int known(const char *name)
     return stored && name && strcmp(name, current) == 0;
 }
 
-int Get_Paramcount(void) { return 3; }
-
-int Get_Paramname(char *name, int paramNumber)
-{
-    static const char *names[] = { "Intraoral", "Panoramic", "Cephalometric" };
-    if (paramNumber < 0 || paramNumber > 2) return -2;
-    strcpy(name, names[paramNumber]);
-    return 0;
-}
-
 int Open_Scanner(int paramNumber)
 {
     const char *devices = getenv("VISTASCAN_DEVICES");
     if (devices && atoi(devices) == 0) return -1;
-    if (paramNumber < 0 || paramNumber > 2) return -2;
+    if (paramNumber < 0 || paramNumber > 9) return -2;
     opened = paramNumber;
     return 0;
 }
