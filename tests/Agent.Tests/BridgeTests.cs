@@ -117,6 +117,17 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void DtxStudioSendsThePreviewOfTheNewVolumeOrSurface()
+        {
+            foreach (var category in new[] { "ThreeDeeVolume", "ThreeDeeModel" })
+                using (var client = new Client("/SoftwareBridge"))
+                {
+                    Assert.Equal(string.Empty, Acquire(client, "DtxStudioSoftware", category).BridgeKey);
+                    Assert.True(Client.IsJpeg(client.Binary()) && Client.IsJpeg(client.Binary()));
+                }
+        }
+
+        [Fact]
         public void MeditSendsTheModelsOfTheCaseMeditLinkScansForTheSignedInUser()
         {
             using (var client = new Client("/SoftwareBridge"))

@@ -1,7 +1,8 @@
 // Stand-in for the cloud services and local web services the agent's software bridges call. Sign-in pages redirect at
 // once to redirect_uri?code=..&state=..; token endpoints keep the tokens they issue and the APIs take only those. A scan
 // arrives two seconds after it is started: a Medit Link case post, an iTero scan request, a 3Shape workflow, opening the
-// DS Core page or a Shadewave capture page, a DTX Studio acquire.
+// DS Core page or a Shadewave capture page, a DTX Studio acquire (an image, or a volume or surface with its preview when
+// the list last asked for that patient was ctdata or 3dsurfaces).
 //   /medit   Medit Link: oauth/authorize, oauth/token, v1 users/me, cases, files; download/<file>; POST _scan?code=&name=.
 //   /itero   iTero: oauth2/authorize, oauth2/token, API discovery, v2 accounts, pairing, doctors, scan requests, orders.
 //   /3shape  3Shape Unite sign-in (PKCE; a JWT with companyId); /v3 its API, announced over mDNS as _https._tcp (TXT type,
@@ -9,7 +10,7 @@
 //   /dscore  DS Core (x-api-key): v1beta FHIR patients, digital impressions and their content; app = the DS Core page,
 //            which scans the patient last looked up.
 //   /api/session, /capture/<token>, /case/<key>: Shadewave.
-//   DTX port: the DTX Studio OPP web API (connect challenge, message URL, patient, acquire, images).
+//   DTX port: the DTX Studio OPP web API (connect challenge, message URL, patient, acquire, images, CT data, 3D surfaces).
 // Usage: CloudServer <port> [<DTX port> [<HTTPS port> <cert.pem> <key.pem>]]
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -34,6 +35,7 @@ var scans = new ConcurrentDictionary<string, Scan>();
 var files = new ConcurrentDictionary<string, byte[]>();
 var patients = new ConcurrentDictionary<string, JsonObject>();
 var sessions = new ConcurrentDictionary<string, string>();
+var dtxLists = new ConcurrentDictionary<string, string>();
 string lastPatient = null, challenge = "", dtxToken = null;
 int pairedAccount = -1, numbers = 0;
 
@@ -245,9 +247,10 @@ app.MapPut("/message", (HttpRequest request, JsonObject body) =>
     var patient = (string)message["patientId"] ?? (string)message["patient"]?["id"];
     return Results.Json((string)message["operation"] switch
     {
-        "acquire.request" => Reply(message, Take("dtx", patient, Encode(false)) == null ? 1 : 0),
-        "images.request" => Reply(message, 0, new { images = Ready("dtx", patient).Select(s => new { id = s.Id, modality = "IO", toothNumbers = new[] { 11 }, URL = $"{Base(request)}/images/{s.Id}" }) }),
-        "ctdata.request" or "3dsurfaces.request" => Reply(message, 0, new { scans = Array.Empty<object>() }),
+        "acquire.request" => Reply(message, Take("dtx " + dtxLists.GetValueOrDefault(patient, "images.request"), patient, Encode(false)) == null ? 1 : 0),
+        "images.request" => Reply(message, 0, new { images = Ready("dtx " + (dtxLists[patient] = "images.request"), patient).Select(s => new { id = s.Id, modality = "IO", toothNumbers = new[] { 11 }, URL = $"{Base(request)}/images/{s.Id}" }) }),
+        "ctdata.request" or "3dsurfaces.request" => Reply(message, 0, new { scans = Ready("dtx " + (dtxLists[patient] = (string)message["operation"]), patient)
+            .Select(s => new { id = s.Id, toothNumbers = new[] { 11 }, previewURL = $"{Base(request)}/images/{s.Id}" }) }),
         "viewData.request" => Reply(message, scans.ContainsKey((string)message["dataId"]) ? 0 : 1),
         _ => Reply(message, 0)
     });
