@@ -9,22 +9,54 @@ namespace Acquisition_Agent
     /// </summary>
     public class e2vSensorSettingsDialog : Form
     {
-        private readonly TableLayoutPanel tableLayoutPanel = new TableLayoutPanel { AutoSize = true, ColumnCount = 3, Dock = DockStyle.Top, Padding = new Padding(8) };
-        private readonly CheckBox checkBoxSizeOneBinning = new CheckBox();
-        private readonly CheckBox checkBoxSizeTwoBinning = new CheckBox();
-        private readonly NumericUpDown numericUpDownSizeOneGain = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeTwoGain = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeOneIntegrationTime = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeTwoIntegrationTime = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeOneTriggeringLevel = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeTwoTriggeringLevel = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeOneGamma = new NumericUpDown();
-        private readonly NumericUpDown numericUpDownSizeTwoGamma = new NumericUpDown();
-        private readonly CheckBox checkBoxSizeTwoRotate180 = new CheckBox { AutoSize = true, Text = "Rotate Size 2 images 180°" };
-        private readonly CheckBox checkBoxDoNotUseCalibration = new CheckBox { AutoSize = true, Text = "Do not use calibration" };
+        private TableLayoutPanel tableLayoutPanel;
+        private CheckBox checkBoxSizeOneBinning;
+        private CheckBox checkBoxSizeTwoBinning;
+        private NumericUpDown numericUpDownSizeOneGain;
+        private NumericUpDown numericUpDownSizeTwoGain;
+        private NumericUpDown numericUpDownSizeOneIntegrationTime;
+        private NumericUpDown numericUpDownSizeTwoIntegrationTime;
+        private NumericUpDown numericUpDownSizeOneTriggeringLevel;
+        private NumericUpDown numericUpDownSizeTwoTriggeringLevel;
+        private NumericUpDown numericUpDownSizeOneGamma;
+        private NumericUpDown numericUpDownSizeTwoGamma;
+        private CheckBox checkBoxSizeTwoRotate180;
+        private CheckBox checkBoxDoNotUseCalibration;
 
         public e2vSensorSettingsDialog()
         {
+            InitializeComponent();
+
+            checkBoxSizeOneBinning.Checked = AgentSettings.e2vSizeOneSensorBinning;
+            checkBoxSizeTwoBinning.Checked = AgentSettings.e2vSizeTwoSensorBinning;
+            numericUpDownSizeOneGain.Value = AgentSettings.e2vSizeOneSensorGain;
+            numericUpDownSizeTwoGain.Value = AgentSettings.e2vSizeTwoSensorGain;
+            numericUpDownSizeOneIntegrationTime.Value = AgentSettings.e2vSizeOneSensorIntegrationTime;
+            numericUpDownSizeTwoIntegrationTime.Value = AgentSettings.e2vSizeTwoSensorIntegrationTime;
+            numericUpDownSizeOneTriggeringLevel.Value = AgentSettings.e2vSizeOneTriggeringLevel;
+            numericUpDownSizeTwoTriggeringLevel.Value = AgentSettings.e2vSizeTwoTriggeringLevel;
+            numericUpDownSizeOneGamma.Value = AgentSettings.e2vSizeOneSensorGamma;
+            numericUpDownSizeTwoGamma.Value = AgentSettings.e2vSizeTwoSensorGamma;
+            checkBoxSizeTwoRotate180.Checked = AgentSettings.e2vSizeTwoRotate180;
+            checkBoxDoNotUseCalibration.Checked = AgentSettings.e2vDoNotUseCalibration;
+        }
+
+        private void InitializeComponent()
+        {
+            tableLayoutPanel = new TableLayoutPanel { AutoSize = true, ColumnCount = 3, Dock = DockStyle.Top, Padding = new Padding(8) };
+            checkBoxSizeOneBinning = new CheckBox();
+            checkBoxSizeTwoBinning = new CheckBox();
+            numericUpDownSizeOneGain = new NumericUpDown();
+            numericUpDownSizeTwoGain = new NumericUpDown();
+            numericUpDownSizeOneIntegrationTime = new NumericUpDown();
+            numericUpDownSizeTwoIntegrationTime = new NumericUpDown();
+            numericUpDownSizeOneTriggeringLevel = new NumericUpDown();
+            numericUpDownSizeTwoTriggeringLevel = new NumericUpDown();
+            numericUpDownSizeOneGamma = new NumericUpDown();
+            numericUpDownSizeTwoGamma = new NumericUpDown();
+            checkBoxSizeTwoRotate180 = new CheckBox { AutoSize = true, Text = "Rotate Size 2 images 180°" };
+            checkBoxDoNotUseCalibration = new CheckBox { AutoSize = true, Text = "Do not use calibration" };
+
             AddRow(new Label(), new Label { Text = "Size 1" }, new Label { Text = "Size 2" });
             AddRow(new Label { Text = "Binning" }, checkBoxSizeOneBinning, checkBoxSizeTwoBinning);
             AddRow(new Label { Text = "Gain" }, numericUpDownSizeOneGain, numericUpDownSizeTwoGain);
@@ -54,19 +86,6 @@ namespace Acquisition_Agent
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             Text = "e2v Sensor Settings";
-
-            checkBoxSizeOneBinning.Checked = AgentSettings.e2vSizeOneSensorBinning;
-            checkBoxSizeTwoBinning.Checked = AgentSettings.e2vSizeTwoSensorBinning;
-            numericUpDownSizeOneGain.Value = AgentSettings.e2vSizeOneSensorGain;
-            numericUpDownSizeTwoGain.Value = AgentSettings.e2vSizeTwoSensorGain;
-            numericUpDownSizeOneIntegrationTime.Value = AgentSettings.e2vSizeOneSensorIntegrationTime;
-            numericUpDownSizeTwoIntegrationTime.Value = AgentSettings.e2vSizeTwoSensorIntegrationTime;
-            numericUpDownSizeOneTriggeringLevel.Value = AgentSettings.e2vSizeOneTriggeringLevel;
-            numericUpDownSizeTwoTriggeringLevel.Value = AgentSettings.e2vSizeTwoTriggeringLevel;
-            numericUpDownSizeOneGamma.Value = AgentSettings.e2vSizeOneSensorGamma;
-            numericUpDownSizeTwoGamma.Value = AgentSettings.e2vSizeTwoSensorGamma;
-            checkBoxSizeTwoRotate180.Checked = AgentSettings.e2vSizeTwoRotate180;
-            checkBoxDoNotUseCalibration.Checked = AgentSettings.e2vDoNotUseCalibration;
         }
 
         private void AddRow(Control label, Control sizeOne, Control sizeTwo)
