@@ -343,8 +343,13 @@ namespace BridgePrograms
                 Log($"{(int)client.GetAsync(args[0]).Result.StatusCode} {args[0]}");
                 try
                 {
-                    for (; ; Thread.Sleep(5000))
-                        client.GetAsync(args[0]).Result.Dispose();
+                    // HEAD asks whether the page still answers without loading it again: a DS Core or Shadewave page
+                    // takes a scan each time it is loaded.
+                    for (; ; )
+                    {
+                        Thread.Sleep(5000);
+                        client.SendAsync(new HttpRequestMessage(HttpMethod.Head, args[0])).Result.Dispose();
+                    }
                 }
                 catch (AggregateException)
                 {
