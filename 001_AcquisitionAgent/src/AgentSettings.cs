@@ -25,7 +25,7 @@ namespace Acquisition_Agent
         private const string AppDataFolderName = "App_Data";
         private const string WwwRootFolderName = "wwwroot";
         private const string OfflineAppSettingsFileName = "appsettings.Offline.json";
-        private const string RelativeCoreProjectPath = @"..\..\..\GalneZo.Core";
+        private const string RelativeCoreProjectPath = @"..\..\..\..\GalneZo.Core";
         private const string BinFolderName = "bin";
         private const string X86PlatformFolderName = "x86";
         private const string DebugConfigurationFolderName = "Debug";
@@ -123,7 +123,7 @@ namespace Acquisition_Agent
         public static string OfflineServerPath { get { return (string)ReadPropertyValue(); } set { WritePropertyValue(value); } }
         /// <summary>
         /// Resolves the offline content root in three steps. First comes the OfflineContentRootPath
-        /// override, if that directory exists. Next comes a source tree three levels above
+        /// override, if that directory exists. Next comes a source tree four levels above
         /// StartupPath, but only if it has both wwwroot and appsettings.Offline.json. Last comes
         /// StartupPath\Offline, which is used even if it is missing. The server path is then worked
         /// out from whichever root was chosen.
@@ -142,7 +142,7 @@ namespace Acquisition_Agent
 
             if (contentRoot == null)
             {
-                // Three parent steps from StartupPath. For example, ...\Agent\bin\x86\Debug\ leads
+                // Four parent steps from StartupPath. For example, ...\Agent\bin\x86\Debug\ leads
                 // to ...\GalneZo.Core beside the agent project.
                 string sourceTreeContentRoot = Path.GetFullPath(Path.Combine(Application.StartupPath, RelativeCoreProjectPath));
                 if (LooksLikeOfflineContentRoot(sourceTreeContentRoot))
