@@ -776,7 +776,7 @@ namespace Acquisition_Agent.Behaviors
             if (carestreamRvg != null)
             {
                 devices.Remove(carestreamRvg);
-                devices.Insert(position, carestreamRvg);
+                devices.Insert(Math.Min(position, devices.Count), carestreamRvg);
             }
         }
 
