@@ -40,6 +40,10 @@ namespace Acquisition_Agent.Behaviors
             // Blocks until the Owandy acquisition returns, so cancellation is checked again
             // straight after it.
             var success = OwandyWrapper.AcquireImageOrVolume();
+            if (success && cancellationToken.IsCancellationRequested)
+            {
+                OwandyWrapper.FinishLastAcquisition();
+            }
 
             // Handle cancellation
             cancellationToken.ThrowIfCancellationRequested();
