@@ -48,6 +48,7 @@ public class IntraoralCameraBehavior : AcquisitionBehavior
                 CloseButtonInterface();
                 break;
             case "TuneCamera":
+                DetermineCaptureDevice(agentMessage.Data);
                 DoCameraTuning();
                 break;
         }
