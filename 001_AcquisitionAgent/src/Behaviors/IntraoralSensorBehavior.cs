@@ -1381,7 +1381,7 @@ namespace Acquisition_Agent.Behaviors
                         Size = data["SENSOR"]["Size"],
                         Type = data["SENSOR"]["Type"],
                         Resolution = data["ACQUISITION"]["Resolution"],
-                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"])
+                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"], CultureInfo.InvariantCulture)
                     };
 
                     var image = Image.Load(data["ACQUISITION"]["File8"]);
@@ -1499,7 +1499,7 @@ namespace Acquisition_Agent.Behaviors
                         Size = data["SENSOR"]["Size"],
                         Type = data["SENSOR"]["Type"],
                         Resolution = data["ACQUISITION"]["Resolution"],
-                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"])
+                        PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"], CultureInfo.InvariantCulture)
                     };
 
                     var image = Image.Load(data["ACQUISITION"]["File8"]);
@@ -2362,7 +2362,9 @@ namespace Acquisition_Agent.Behaviors
                     ? (double) AgentSettings.e2vSizeOneSensorGamma / 100
                     : (double) AgentSettings.e2vSizeTwoSensorGamma / 100);
 
-            bBinningMode = AgentSettings.e2vSizeOneSensorBinning || AgentSettings.e2vSizeTwoSensorBinning;
+            bBinningMode = devInfo.eSensorType == e2vWrapper.tSensorType.eDemoniac600
+                ? AgentSettings.e2vSizeOneSensorBinning
+                : AgentSettings.e2vSizeTwoSensorBinning;
 
             var deviceAttributes = new DeviceAttributes
             {
