@@ -191,8 +191,8 @@ namespace Acquisition_Agent.Behaviors
             else
             {
                 // If no visible window appears, the tool is treated as stuck. It is closed, killed
-                // if it is still running after five seconds, and launched once more. The second
-                // launch is not checked for null.
+                // if it is still running after five seconds, and launched once more. If the second
+                // launch finds no sensor, acquisition stops with the same error.
                 if (!User32.IsWindowVisible(process.MainWindowHandle))
                 {
                     if (!process.HasExited)
@@ -206,6 +206,10 @@ namespace Acquisition_Agent.Behaviors
                     }
                     RvgWrapper.Initialize();
                     process = RvgWrapper.AcquireCS7600(parameters);
+                    if (process == null)
+                    {
+                        throw new Exception("No sensors are connected.");
+                    }
                 }
             }
 
@@ -452,7 +456,7 @@ namespace Acquisition_Agent.Behaviors
                             SerialNumber = data["SENSOR"]["Serial"],
                             Size = data["SENSOR"]["Size"],
                             Resolution = data["ACQUISITION"]["Resolution"],
-                            PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"])
+                            PixelSpacing = double.Parse(data["ACQUISITION"]["PixelWidth"], CultureInfo.InvariantCulture)
                         };
 
                         
@@ -750,11 +754,11 @@ namespace Acquisition_Agent.Behaviors
                     {
                         // Pixelsize is divided by 1000 and multiplied by the projection factor
                         // when one is given. For example, 40 with factor 1.25 gives 0.05.
-                        deviceInfo.PixelSpacing = (double.Parse(metaData["imageinfo"]["Pixelsize"]) / 1000);
+                        deviceInfo.PixelSpacing = (double.Parse(metaData["imageinfo"]["Pixelsize"], CultureInfo.InvariantCulture) / 1000);
 
                         if (metaData["imageinfo"].ContainsKey("Used_projection_factor"))
                         {
-                            deviceInfo.PixelSpacing *= double.Parse(metaData["imageinfo"]["Used_projection_factor"]);
+                            deviceInfo.PixelSpacing *= double.Parse(metaData["imageinfo"]["Used_projection_factor"], CultureInfo.InvariantCulture);
                         }
                     }
 
