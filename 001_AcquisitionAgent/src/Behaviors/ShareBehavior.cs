@@ -496,18 +496,15 @@ namespace Acquisition_Agent.Behaviors
             var appPath = !string.IsNullOrEmpty(AgentSettings.RealGUIDEPath) ? AgentSettings.RealGUIDEPath : "C:\\Program Files\\RealGUIDE5\\bin\\RealGUIDE.exe";
             var fileListFile = Path.Combine(Path.GetTempPath(), "realGuideInput.txt");
 
-            // Write the image paths to a text file
-            foreach (var volumePath in shareImage.VolumePaths)
-            {
-                File.WriteAllText(fileListFile, volumePath.Replace(@"\", @"/"));
-            }
+            // Write the image paths to a text file, one per line
+            File.WriteAllText(fileListFile, string.Join(Environment.NewLine, shareImage.VolumePaths).Replace(@"\", @"/"));
 
             var tempPath = Path.GetTempPath();
 
             Process process = null;
             try
             {
-                process = Process.Start(appPath, $"{fileListFile} {tempPath} -orderfiles");
+                process = Process.Start(appPath, $"{QuoteArgument(fileListFile)} {QuoteArgument(tempPath)} -orderfiles");
                 if (process == null)
                 {
                     const string message = "3DIEMME process could not be started.";
