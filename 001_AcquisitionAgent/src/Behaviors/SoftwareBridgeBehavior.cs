@@ -2093,7 +2093,7 @@ namespace Acquisition_Agent.Behaviors
                     continue;
                 }
 
-                if (!volumeFolder.Contains(parameters.PreferredPatientId)
+                if (!volumeFolder.Substring(AgentSettings.VixWinVolumesPath.Length).Split(Path.DirectorySeparatorChar).Contains(parameters.PreferredPatientId)
                     && !IsVolumeOwnedByPatient(files[0], parameters.PreferredPatientId))
                 {
                     Program.Logger.LogWarning($"DCM {volumeFolder} is not owned by patient with id ${parameters.PatientId}");
