@@ -482,9 +482,10 @@ namespace Acquisition_Agent.Behaviors
                 !AgentSettings.IniData[section].ContainsKey(name))
                 return false;
 
-            // Parses with the current culture, so a value such as "0.1" may fail under a locale
-            // that uses a comma as its decimal separator.
-            return double.TryParse(AgentSettings.IniData[section][name], out pixelSpacing);
+            // Parses with the invariant culture, so a value such as "0.1" reads the same under a
+            // locale that uses a comma as its decimal separator.
+            return double.TryParse(AgentSettings.IniData[section][name],
+                NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pixelSpacing);
         }
     }
 }
