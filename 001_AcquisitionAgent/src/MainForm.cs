@@ -394,6 +394,7 @@ namespace Acquisition_Agent
                 Program.Logger.LogError("An error occurred while checking for updates.");
                 Program.Logger.LogError(ex);
                 MessageBox.Show(Resources.StringAgentCheckError, Resources.StringError);
+                return;
             }
 
             if (updateFound)
