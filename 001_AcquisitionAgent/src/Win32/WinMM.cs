@@ -14,13 +14,13 @@ namespace Acquisition_Agent.Win32
         public const UInt32 JOYERR_UNPLUGGED = (UInt32)167;
         
         /// <summary>
-        /// Button masks for the wButtons field. Button 3 is 0x0003, which overlaps the bits of
-        /// buttons 1 and 2.
+        /// Button masks for the wButtons field. Each button has its own bit, separate from the
+        /// bits of the other buttons.
         /// </summary>
         public const Int32 JOY_BUTTON1 = 0x0001;
         public const Int32 JOY_BUTTON2 = 0x0002;
-        public const Int32 JOY_BUTTON3 = 0x0003;
-        public const Int32 JOY_BUTTON4 = 0x0004;
+        public const Int32 JOY_BUTTON3 = 0x0004;
+        public const Int32 JOY_BUTTON4 = 0x0008;
         
         [DllImport("winmm.dll")]
         public static extern UInt32 joyGetNumDevs();
