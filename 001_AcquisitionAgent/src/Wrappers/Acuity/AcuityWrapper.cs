@@ -234,7 +234,7 @@ namespace Acquisition_Agent.Wrappers.Acuity
 
         /// <summary>
         /// Link up, link down and busy events fall through and change no state. Timeout and
-        /// acquisition errors throw.
+        /// acquisition errors are logged.
         /// </summary>
         private void RegisterEventCallback(AcuityEventType eventId, nint callbackData)
         {
@@ -252,13 +252,15 @@ namespace Acquisition_Agent.Wrappers.Acuity
                 case AcuityEventType.EVENT_IMAGE_RECV_COMPLETED:
                     break;
                 case AcuityEventType.EVENT_WAIT_EXPOSURE_TIMEOUT:
-                    throw new Exception("Detected timed out while waiting for exposure.");
+                    Program.Logger.LogError("Detected timed out while waiting for exposure.");
+                    break;
                 case AcuityEventType.EVENT_WAIT_EXPOSURE_UNKNOWN_ERROR:
                 case AcuityEventType.EVENT_CORRECT_ERROR:
                 case AcuityEventType.EVENT_PROCDATA_ERROR:
                 case AcuityEventType.EVENT_ERROR_RECEIVING_IMAGE:
                 case AcuityEventType.EVENT_ERROR_RESIZE_IMAGE:
-                    throw new Exception($"Error during acquisition. Event ID: {eventId}");
+                    Program.Logger.LogError($"Error during acquisition. Event ID: {eventId}");
+                    break;
             }
         }
 
