@@ -24,7 +24,7 @@ namespace Acquisition_Agent.Wrappers.DSCore
         {
             // cardId is concatenated without URL encoding, so reserved characters in it change the
             // query.
-            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, AgentSettings.DSCoreApiURL + "/v1beta/fhir/Patient?cardIDs=" + cardId))
+            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, AgentSettings.DSCoreApiURL + "/v1beta/fhir/Patient?cardIDs=" + Uri.EscapeDataString(cardId)))
             {
                 requestMessage.Headers.Add("x-api-key", AgentSettings.DSCoreAPIKey);
 
@@ -109,7 +109,7 @@ namespace Acquisition_Agent.Wrappers.DSCore
         {
             // Only the first page of at most 100 is requested; nextPageToken in the result is not
             // followed here.
-            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, AgentSettings.DSCoreApiURL + "/v1beta/digitalImpressions?filter=patient.id=" + cardId + "&pageSize=100"))
+            using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, AgentSettings.DSCoreApiURL + "/v1beta/digitalImpressions?filter=patient.id=" + Uri.EscapeDataString(cardId) + "&pageSize=100"))
             {
                 requestMessage.Headers.Add("x-api-key", AgentSettings.DSCoreAPIKey);
 
