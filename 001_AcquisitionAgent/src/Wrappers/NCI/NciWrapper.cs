@@ -187,9 +187,10 @@ namespace Acquisition_Agent.Wrappers.NCI
             var xmlData = args.ToXmlString();
             var reserved = string.Empty;
 
-            // The XML is passed as ANSI bytes although the interpretation flag says UTF-8, so only
-            // ASCII characters are sure to arrive unchanged.
-            IntPtr pXmlData = Marshal.StringToHGlobalAnsi(xmlData);
+            // The XML is passed as null-terminated UTF-8 bytes, matching the interpretation flag.
+            var xmlBytes = Encoding.UTF8.GetBytes(xmlData + "\0");
+            IntPtr pXmlData = Marshal.AllocHGlobal(xmlBytes.Length);
+            Marshal.Copy(xmlBytes, 0, pXmlData, xmlBytes.Length);
             IntPtr pReserved = Marshal.StringToHGlobalAnsi(reserved);
             try
             {
