@@ -22,6 +22,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2InitializationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess => true;
+        public Exception InitializationException => null;
     }
 
     public class CoreWebView2SourceChangedEventArgs : EventArgs

@@ -36,6 +36,12 @@ namespace Acquisition_Agent.Wrappers.OAuth
 
 		private void webView2_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
 		{
+			if (!e.IsSuccess)
+			{
+				Program.Logger.LogDebug("LoginForm WebView2 initialization failed: " + e.InitializationException);
+				this.Close();
+				return;
+			}
 			Program.Logger.LogDebug("LoginForm WebView2 initialized.");
 			webView2.CoreWebView2.SourceChanged += CoreWebView2_SourceChanged;
 			webView2.CoreWebView2.Navigate(this.AuthorizeUrl);
