@@ -66,6 +66,8 @@ namespace Acquisition_Agent.Wrappers.Owandy
 					break;
 			}
 
+			string uidStamp = DateTime.Now.ToString("yyyyMMddHHmmssff", System.Globalization.CultureInfo.InvariantCulture);
+
 			var volumeDicomInfo = new OwandyLib.VolumeDicomInfo()
 			{
 				Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(OwandyLib.VolumeDicomInfo)),
@@ -76,9 +78,9 @@ namespace Acquisition_Agent.Wrappers.Owandy
 				BirthDate = birthDate,
 				Sex = sex,
 				//Optional for Pan3D, but required for IMAX 3D
-				MediaStorageSOPInstanceUID = "1.0.000.0.0.0000000.0.0000.2017010112300000.1",
-				StudyInstanceUID = "1.0.000.0.0.0000000.0.0000.2017010112300000.2",
-				SeriesInstanceUID = "1.0.000.0.0.0000000.0.0000.2017010112300000.3",
+				MediaStorageSOPInstanceUID = "1.0.000.0.0.0000000.0.0000." + uidStamp + ".1",
+				StudyInstanceUID = "1.0.000.0.0.0000000.0.0000." + uidStamp + ".2",
+				SeriesInstanceUID = "1.0.000.0.0.0000000.0.0000." + uidStamp + ".3",
 				StudyID = "",
 				AccessionNumber = String.Empty,
 				AcquisitionDate = String.Empty,
