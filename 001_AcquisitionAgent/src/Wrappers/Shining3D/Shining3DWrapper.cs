@@ -92,11 +92,11 @@ namespace Acquisition_Agent.Wrappers.Shining3D
             // Fall back to the classic "App Paths" registry lookup.
             var dir = (string)Registry.GetValue(
                 @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\DentalLauncher.exe",
-                "Default", "");
-            // The registry value is treated as the launcher's folder, not the full exe path.
+                "", "");
+            // The registry value is treated as the launcher's full exe path.
             if (!string.IsNullOrWhiteSpace(dir))
             {
-                var launcher = Path.Combine(dir, "DentalLauncher.exe");
+                var launcher = dir;
                 if (File.Exists(launcher))
                 {
                     // A path found in the registry is saved to settings, so later calls use the
