@@ -72,14 +72,14 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
         }
 
         /// <summary>
-        /// Written with the invariant culture but read with the current culture; a missing or
+        /// Written and read with the invariant culture; a missing or
         /// unparsable value reads as MinValue, which makes the refresh token count as expired.
         /// </summary>
         private static DateTime RefreshTokenExpiration
         {
             get
             {
-                if (!DateTime.TryParse(AgentSettings.ThreeShapeRefreshTokenTimeout, out DateTime result))
+                if (!DateTime.TryParse(AgentSettings.ThreeShapeRefreshTokenTimeout, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
                 {
                     return DateTime.MinValue;
                 }
