@@ -321,7 +321,7 @@ namespace Acquisition_Agent.Wrappers.Vatech {
             }
 
             tVDACQ_CallBackRec recordStruct = (tVDACQ_CallBackRec) Marshal.PtrToStructure(_acqRecordPtr, typeof(tVDACQ_CallBackRec));
-            if (!string.IsNullOrEmpty(recordStruct.rMsg) && recordStruct.rMsg.Contains("SerialID")) {
+            if (!string.IsNullOrEmpty(recordStruct.rMsg) && recordStruct.rMsg.Contains("SerialID ")) {
                 // Everything after the first "SerialID " in the connect message becomes the serial
                 // number. It overrides the serial ID taken from enumeration.
                 SerialNumber = recordStruct.rMsg.Split(new string[] { "SerialID " }, StringSplitOptions.None)[1];
@@ -467,11 +467,6 @@ namespace Acquisition_Agent.Wrappers.Vatech {
                 return;
             }
 
-            if (_frameBufferPtr != IntPtr.Zero) {
-                Marshal.FreeHGlobal(_frameBufferPtr);
-                _frameBufferPtr = IntPtr.Zero;
-            }
-
             if (_imageBufferPtr != IntPtr.Zero) {
                 Marshal.FreeHGlobal(_imageBufferPtr);
                 _imageBufferPtr = IntPtr.Zero;
@@ -494,6 +489,11 @@ namespace Acquisition_Agent.Wrappers.Vatech {
             } else {
                 _acqRecordPtr = IntPtr.Zero;
                 _calRecordPtr = IntPtr.Zero;
+            }
+
+            if (_frameBufferPtr != IntPtr.Zero) {
+                Marshal.FreeHGlobal(_frameBufferPtr);
+                _frameBufferPtr = IntPtr.Zero;
             }
 
             // The module is unloaded only after every record has been closed through it. The ini
