@@ -442,6 +442,10 @@ namespace Acquisition_Agent.Wrappers.Vatech
         /// </summary>
         public static int[] EzAcqModeToToothNumbers(string acqMode, long? dateOfBirth)
         {
+            if (acqMode == null || acqMode.Length < 2)
+            {
+                return new int[0];
+            }
             //this acquisition mode is a single tooth (ie. it starts with the tooth number)
             if (Int32.TryParse(acqMode.Substring(0, 2), out int toothNumber))
             {
