@@ -186,7 +186,10 @@ namespace ImageUtility
             var maxPoint = new Point(MaxPixelIntensity, MaxPixelIntensity);
 
             PlotLookupLine(eqLookupTable, eqLowPoint, eqHighPoint);
-            PlotLookupLine(eqLookupTable, eqHighPoint, maxPoint);
+            if (eqValue < MaxPixelIntensity)
+            {
+                PlotLookupLine(eqLookupTable, eqHighPoint, maxPoint);
+            }
 
             return eqLookupTable;
         }
