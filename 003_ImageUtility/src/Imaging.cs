@@ -453,8 +453,8 @@ namespace ImageUtility
         /// <summary>
         /// Levels 0 and 1 have amount 0, so only the median runs, with the larger windows 7 and 5.
         /// These two levels also ignore the size threshold, so they filter even large images. For
-        /// thumbnails the radius and amount are halved with integer division, for example level 3
-        /// gives radius 5 and amount 5.
+        /// thumbnails the radius and amount are halved with integer division, the radius no lower
+        /// than MinMedianRadius; for example level 3 gives radius 5 and amount 5.
         /// </summary>
         public static void EnhanceCustom(Image<L8> image, int customLevel, bool isThumbnail)
         {
@@ -468,7 +468,7 @@ namespace ImageUtility
 
             if (isThumbnail)
             {
-                radius /= 2;
+                radius = Math.Max(radius / 2, MinMedianRadius);
                 amount /= 2;
             }
 
