@@ -149,5 +149,7 @@ public class IndexModel : PageModel
         _logger.LogError("Error(s) running SQL script: " + scriptPath);
         foreach (var error in results)
             _logger.LogError(error);
+
+        throw new InvalidOperationException("Error(s) running SQL script: " + scriptPath);
     }
 }
