@@ -841,7 +841,7 @@ namespace TorriZa
 			{
 				string userId = UnprotectString(SqlUserId);
 				string password = UnprotectString(SqlPassword);
-				connectionString += $"User Id={userId};Password={password};";
+				connectionString += $"User Id={QuoteConnectionValue(userId)};Password={QuoteConnectionValue(password)};";
 			}
 
 			if (UsePooling)
@@ -862,7 +862,12 @@ namespace TorriZa
 			string userId = UnprotectString(SqlUserId);
 			string password = UnprotectString(SqlPassword);
 
-			return $"Host='{DataSource}';Port={Port};Database='{Catalog}';Username={userId};Password={password}";
+			return $"Host='{DataSource}';Port={Port};Database='{Catalog}';Username={QuoteConnectionValue(userId)};Password={QuoteConnectionValue(password)}";
+		}
+
+		private static string QuoteConnectionValue(string value)
+		{
+			return "\"" + value.Replace("\"", "\"\"") + "\"";
 		}
 
 		/// <summary>
