@@ -78,15 +78,20 @@ public class SessionVariables
         _session = httpContextAccessor.HttpContext.Session;
     }
 
+    private void SetStringOrRemove(string key, string? value)
+    {
+        if (value == null) _session.Remove(key);
+        else _session.SetString(key, value);
+    }
+
     /// <summary>
     ///     ID of the user sent from the parent.
     /// </summary>
     public string? AuthUserId
     {
         get => _session.GetString(nameof(AuthUserId));
-        // The "!" only silences nullability. Assigning null passes null to SetString instead of
-        // removing the key, unlike the numeric setters.
-        set => _session.SetString(nameof(AuthUserId), value!);
+        // Assigning null removes the key, like the numeric setters.
+        set => SetStringOrRemove(nameof(AuthUserId), value);
     }
 
     /// <summary>
@@ -95,7 +100,7 @@ public class SessionVariables
     public string? AuthToken
     {
         get => _session.GetString(nameof(AuthToken));
-        set => _session.SetString(nameof(AuthToken), value!);
+        set => SetStringOrRemove(nameof(AuthToken), value);
     }
 
     /// <summary>
@@ -104,7 +109,7 @@ public class SessionVariables
     public string? ExternalOrganizationId
     {
         get => _session.GetString(nameof(ExternalOrganizationId));
-        set => _session.SetString(nameof(ExternalOrganizationId), value!);
+        set => SetStringOrRemove(nameof(ExternalOrganizationId), value);
     }
 
     /// <summary>
@@ -113,7 +118,7 @@ public class SessionVariables
     public string? ParentOrigin
     {
         get => _session.GetString(nameof(ParentOrigin));
-        set => _session.SetString(nameof(ParentOrigin), value!);
+        set => SetStringOrRemove(nameof(ParentOrigin), value);
     }
 
     /// <summary>
@@ -150,7 +155,7 @@ public class SessionVariables
     public string? Timezone
     {
         get => _session.GetString(nameof(Timezone));
-        set => _session.SetString(nameof(Timezone), value!);
+        set => SetStringOrRemove(nameof(Timezone), value);
     }
 
     /// <summary>
@@ -159,7 +164,7 @@ public class SessionVariables
     public string? AIProvider
     {
         get => _session.GetString(nameof(AIProvider));
-        set => _session.SetString(nameof(AIProvider), value!);
+        set => SetStringOrRemove(nameof(AIProvider), value);
     }
 
     /// <summary>
@@ -168,7 +173,7 @@ public class SessionVariables
     public string? AICredentials
     {
         get => _session.GetString(nameof(AICredentials));
-        set => _session.SetString(nameof(AICredentials), value!);
+        set => SetStringOrRemove(nameof(AICredentials), value);
     }
 
     /// <summary>
