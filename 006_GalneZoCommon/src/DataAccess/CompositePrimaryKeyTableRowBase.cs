@@ -74,9 +74,9 @@ namespace GalneZo.Common.DataAccess
                 var convertedDateTime = (DateTime)data;
                 // Dates are clamped into SQL Server's datetime range, 1753-01-01 to 9999-12-31. An
                 // earlier value is stored as 1753-01-01 instead of failing.
-                if (convertedDateTime < System.Data.SqlTypes.SqlDateTime.MinValue)
+                if (convertedDateTime < System.Data.SqlTypes.SqlDateTime.MinValue.Value)
                     convertedDateTime = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
-                if (convertedDateTime > System.Data.SqlTypes.SqlDateTime.MaxValue)
+                if (convertedDateTime > System.Data.SqlTypes.SqlDateTime.MaxValue.Value)
                     convertedDateTime = System.Data.SqlTypes.SqlDateTime.MaxValue.Value;
                 data = convertedDateTime;
             }
