@@ -269,6 +269,8 @@ namespace Agent.Common.Behaviors
                         process.CancelOutputRead();
                         if (!process.HasExited)
                         {
+                            process.Kill();
+                            process.WaitForExit(ProcessCloseWait);
                             throw new Exception("DCMCJPEG process timed out!");
                         }
                         if (process.ExitCode != 0)
