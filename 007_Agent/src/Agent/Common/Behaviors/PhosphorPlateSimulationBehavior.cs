@@ -47,9 +47,15 @@ namespace Agent.Common.Behaviors
             SendAgentMessage("Armed");
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (_simulationIndex == matches.Length)
+            if (_simulationIndex >= matches.Length)
             {
                 _simulationIndex = 0;
+            }
+
+            if (matches.Length == 0)
+            {
+                Error($"No simulation images match the parameters in {BehaviorName} AcquireSimulation.", null);
+                return;
             }
 
             do
