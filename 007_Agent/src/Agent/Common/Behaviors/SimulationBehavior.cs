@@ -181,7 +181,7 @@ namespace Agent.Common.Behaviors
             SendAgentMessage("Armed");
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (_simulationIndex == matches.Length)
+            if (_simulationIndex >= matches.Length)
             {
                 _simulationIndex = 0;
             }

@@ -171,7 +171,7 @@ namespace Agent.Common.WebSockets
             await SendAgentMessage("Armed");
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (_simulationIndex == initialCategoryNarrowedCandidatesArray.Length)
+            if (_simulationIndex >= initialCategoryNarrowedCandidatesArray.Length)
                 _simulationIndex = 0;
 
             do
