@@ -32,7 +32,8 @@ namespace Agent.Common
             // second part as replacing storagePath.
             var relative = imagePath.Replace('/', Path.DirectorySeparatorChar);
             string candidate;
-            if (Path.IsPathRooted(relative))
+            if (Path.IsPathRooted(relative)
+                && (relative[0] != Path.DirectorySeparatorChar || relative.StartsWith(new string(Path.DirectorySeparatorChar, 2))))
             {
                 candidate = Path.GetFullPath(relative);
             }
