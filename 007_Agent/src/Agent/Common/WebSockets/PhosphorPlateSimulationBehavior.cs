@@ -69,10 +69,16 @@ namespace Agent.Common.WebSockets
 			cancellationToken.ThrowIfCancellationRequested();
 
 			// The index persists across acquisitions so repeated runs step through the images; it
-			// wraps only when exactly at the end.
-			if (_simulationIndex == simulationImages.Length)
+			// wraps when at or past the end.
+			if (_simulationIndex >= simulationImages.Length)
 			{
 				_simulationIndex = 0;
+			}
+
+			if (simulationImages.Length == 0)
+			{
+				await SendError("No simulation images match the requested parameters in " + BehaviorName + " AcquireSimulation.");
+				return;
 			}
 
 			do
