@@ -63,7 +63,7 @@ namespace Agent.Common.Behaviors
 
                 if (Directory.Exists(shareImage.VolumeDirectory))
                 {
-                    Directory.Delete(shareImage.VolumeDirectory);
+                    Directory.Delete(shareImage.VolumeDirectory, true);
                 }
             }
         }
@@ -123,6 +123,8 @@ namespace Agent.Common.Behaviors
                 var extractionPath = Path.Combine(SharePath,
                     Path.GetFileNameWithoutExtension(shareImage.ImagePath) ??
                     throw new InvalidOperationException("Shared ImagePath Invalid!"));
+                shareImage.VolumeDirectory = extractionPath;
+                shareImage.VolumePaths = new[] { volumePath };
 
                 try
                 {

@@ -75,7 +75,7 @@ namespace Agent.Common.WebSockets
                 }
 
                 if (Directory.Exists(shareImage.VolumeDirectory))
-                    Directory.Delete(shareImage.VolumeDirectory);
+                    Directory.Delete(shareImage.VolumeDirectory, true);
             }
         }
 
@@ -125,6 +125,8 @@ namespace Agent.Common.WebSockets
             else
             {
                 var volumeDirectoryPath = Path.Combine(SharePath, Path.GetFileNameWithoutExtension(shareImage.ImagePath) ?? throw new InvalidOperationException("Shared ImagePath Invalid!")); //CBCT.zip -> CBCT
+                shareImage.VolumeDirectory = volumeDirectoryPath;
+                shareImage.VolumePaths = new string[] { volumePath };
                 try
                 {
                     using (var archive = ZipFile.OpenRead(volumePath))
