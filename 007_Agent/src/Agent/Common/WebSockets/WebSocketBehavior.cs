@@ -70,11 +70,17 @@ namespace Agent.Common.WebSockets
             await Schedule(OnOpen);
             // One whole message is read per pass; the loop ends when a close frame or abort takes
             // the socket out of the Open state.
-            while (WebSocket.State == WebSocketState.Open)
+            try
             {
-                await ReceiveMessage();
+                while (WebSocket.State == WebSocketState.Open)
+                {
+                    await ReceiveMessage();
+                }
             }
-            await Schedule(OnClose);
+            finally
+            {
+                await Schedule(OnClose);
+            }
         }
 
         /// <summary>
