@@ -211,8 +211,8 @@ namespace GalneZo.Common.DataAccess
 					{
 						// don't run stored procedures,functions,triggers in VistaDB as they are not supported
 
-						if (DataProvider != DataProvider.VistaDB
-							|| vistadbSpecific || (!batch.Contains("EXEC") && !batch.Contains("DECLARE") && !batch.Contains("CREATE TRIGGER") && !batch.Contains("CREATE INDEX") && !batch.Contains("DROP INDEX")))
+						if (!string.IsNullOrEmpty(batch) && (DataProvider != DataProvider.VistaDB
+							|| vistadbSpecific || (!batch.Contains("EXEC") && !batch.Contains("DECLARE") && !batch.Contains("CREATE TRIGGER") && !batch.Contains("CREATE INDEX") && !batch.Contains("DROP INDEX"))))
 						{
 							try
 							{
