@@ -313,6 +313,10 @@ namespace GalneZo.Common.DataAccess
                 }
                 toothConditionString += "ToothNumbers LIKE '%" + toothNumber + "%'";
             }
+            if (string.IsNullOrEmpty(toothConditionString))
+            {
+                toothConditionString = "1 = 0";
+            }
             var query = DataStore.DataProvider == DataProvider.MSSQL ?
                 "SELECT ExamImageID FROM ExamImage INNER JOIN Exam ON ExamImage.ExamID = Exam.ExamID WHERE ExamImage.PatientID = @PatientID AND ExamImage.IsDeleted = 0 AND ((ImageCategoryID IN (3,4,5,6,8) AND ToothNumbers = '') OR " + toothConditionString + ") AND Exam.IsDeleted = 0 ORDER BY AcquisitionDate DESC" :
                 "SELECT ExamImageID FROM ExamImage INNER JOIN Exam ON ExamImage.ExamID = Exam.ExamID WHERE ExamImage.PatientID = @PatientID AND ExamImage.IsDeleted = 'false' AND ((ImageCategoryID IN (3,4,5,6,8) AND ToothNumbers = '') OR " + toothConditionString + ") AND Exam.IsDeleted = 'false' ORDER BY AcquisitionDate DESC";
@@ -622,12 +626,7 @@ namespace GalneZo.Common.DataAccess
         public static IEnumerable<long> GetImageIdsByLocationId(int organizationId, long? locationId, long? onlineUserId, long? providerId, bool? isDeleted, string justification, DateTime minimumDate, DateTime maximumDate)
         {
             var allTypesQuery = "SELECT ExamImage.ExamImageID FROM ExamImage INNER JOIN Exam ON ExamImage.ExamID = Exam.ExamID ";
-            // The provider join is added only when filtering by provider. Exam.ProviderID is
-            // filtered directly further down.
-            if (providerId != null)
-            {
-                allTypesQuery += "INNER JOIN ExternalProvider ON Exam.ProviderID = ExternalProvider.ProviderID ";
-            }
+            // No provider join is needed: Exam.ProviderID is filtered directly further down.
             if (justification != null)
             {
                 allTypesQuery += "INNER JOIN ExamImageJustification on ExamImage.ExamImageID = ExamImageJustification.ExamImageID ";
