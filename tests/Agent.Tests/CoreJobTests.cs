@@ -441,7 +441,8 @@ namespace Agent.Tests
             BitConverter.GetBytes(40 * 32 * 32 * 2).CopyTo(volume, 780);
             File.WriteAllBytes(Path.Combine(cache, name + ".dcm"), volume.Concat(new byte[39 * 32 * 32 * 2]).ToArray());
             using (var zip = ZipFile.Open(Path.Combine(cache, name + ".zip"), ZipArchiveMode.Create))
-                zip.CreateEntryFromFile(Path.Combine(Files, "v.dcm"), "v.dcm");
+                foreach (var entry in new[] { "v.dcm", "w.dcm", "notes.txt" })
+                    zip.CreateEntryFromFile(Path.Combine(Files, "v.dcm"), entry);
 
             using (var client = new Client("/Share"))
             {
@@ -467,6 +468,13 @@ namespace Agent.Tests
                 client.Send("ShareImage", new { patient.ExternalPatientId, Name = "3DIEMME", ImagePath = "1/2/" + name + ".dcm" });
                 client.Expect("ImageShared");
                 Assert.Equal(Path.Combine(CoreAgent.AgentDirectory, "Share", name + ".dcm"), File.ReadAllText(Path.Combine(Path.GetTempPath(), "realGuideInput.txt")));
+                // The archive's other files are cleaned up with its folder, so it shares again.
+                for (var pass = 0; pass < 2; pass++)
+                {
+                    client.Send("ShareImage", new { patient.ExternalPatientId, Name = "3DIEMME", ImagePath = "1/2/" + name + ".zip" });
+                    client.Expect("ImageShared");
+                }
+                Assert.Equal(new[] { "v.dcm", "w.dcm" }, File.ReadAllLines(Path.Combine(Path.GetTempPath(), "realGuideInput.txt")).Select(Path.GetFileName).OrderBy(file => file));
             }
             File.Delete(Path.Combine(cache, name + ".dcm"));
             File.Delete(Path.Combine(cache, name + ".zip"));
