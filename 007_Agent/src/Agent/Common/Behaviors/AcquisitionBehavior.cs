@@ -112,7 +112,7 @@ namespace Agent.Common.Behaviors
                     else if (e is VolumeDeliveryReportedException)
                     {
                         // the specified user has already been notified that the volume retrieval was unsuccessful
-                        // and should not be notified again. PMA-18139.
+                        // and should not be notified again.
                     }
                     else
                     {
@@ -214,7 +214,7 @@ namespace Agent.Common.Behaviors
             }
             if (Directory.Exists(retainPath))
             {
-                // PMA-18170 don't keep volumes for too long without notifying the user
+                // Don't keep volumes for too long without notifying the user
                 Directory.Delete(retainPath, true);
             }
 

@@ -144,7 +144,7 @@ namespace Agent.Common.Behaviors
                     string cachePath = CacheBehavior.CachePath;
                     if (!Directory.Exists(cachePath))
                     {
-                        // PMA-14606 create the cache directory if we're using a temporary one
+                        // Create the cache directory if we're using a temporary one
                         if (CacheBehavior.IsTemporaryCache)
                         {
                             MessageBroker.Logger.LogWarning("Temporary cache path does not exist! Attempting to create.");
@@ -181,7 +181,7 @@ namespace Agent.Common.Behaviors
             }
             finally
             {
-                // PMA-13818 don't let one failure prevent us from trying the other
+                // Don't let one failure prevent us from trying the other
                 try
                 {
                     File.Delete(imagePath);
