@@ -156,7 +156,7 @@ namespace Acquisition_Agent.Behaviors
             {
                 // Polls every 250 ms. The loop exits on an NCI cancel, on token cancellation, or
                 // once any reported image has a .dcm extension.
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 // New images => NCI jobs are done
                 if (NciWrapper.Images.Any(i => Path.GetExtension(i).ToLower() == ".dcm"))

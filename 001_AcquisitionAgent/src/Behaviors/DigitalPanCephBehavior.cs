@@ -156,7 +156,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
                 retVal = Didapi.DIDAPI_get_device_status(ref eDevice_sts);
                 switch (retVal)
                 {
@@ -258,7 +258,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
             SendAgentMessage("Triggered");
 
@@ -315,7 +315,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
             SendAgentMessage("Triggered");
 
@@ -375,7 +375,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
             SendAgentMessage("Triggered");
 
@@ -453,7 +453,7 @@ namespace Acquisition_Agent.Behaviors
             // cancels, or the token is cancelled.
             while (!NciWrapper.IsCancelled && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 if (NciWrapper.Images.Any(i => Path.GetExtension(i).ToLower() == ".tif"))
                 {
                     break;

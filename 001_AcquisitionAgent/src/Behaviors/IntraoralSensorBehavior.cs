@@ -285,7 +285,7 @@ namespace Acquisition_Agent.Behaviors
                 // Once it has succeeded, the loop only waits for IsArmed or a cancel.
                 while (!wrapper.IsArmed && !cancellationToken.IsCancellationRequested)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     if (armed)
                     {
@@ -305,7 +305,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!wrapper.IsTriggered && !cancellationToken.IsCancellationRequested)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 // A cancel is only honoured if no trigger arrived. A trigger seen together with a
@@ -319,7 +319,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (wrapper.Image == null)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 SendAgentMessage("ImageReady", new DeviceAttributes());
@@ -378,7 +378,7 @@ namespace Acquisition_Agent.Behaviors
                 {
                     Program.Logger.LogInfo("Polaris init/arm failed; releasing driver and retrying once.");
                     AgentNativeWrapper.ReleaseConnection();
-                    Thread.Sleep(1000);
+                    Thread.Sleep(ExtraLongWait);
 
                     if (AgentNativeWrapper.HasExternalPolarisLock())
                     {
@@ -471,7 +471,7 @@ namespace Acquisition_Agent.Behaviors
                                     throw new Exception("Calibration files are downloading.");
                                 }
 
-                                Thread.Sleep(250);
+                                Thread.Sleep(LongWait);
                                 break;
                             case -10:
                                 var lastArmError = AgentNativeWrapper.GetLastApiError();
@@ -504,7 +504,7 @@ namespace Acquisition_Agent.Behaviors
                     while (!cancellationToken.IsCancellationRequested && !AgentNativeWrapper.IsArmed())
                     {
                         AgentNativeWrapper.ThrowIfDexisSensorDisconnected();
-                        Thread.Sleep(100);
+                        Thread.Sleep(MediumWait);
                     }
 
                     cancellationToken.ThrowIfCancellationRequested();
@@ -543,7 +543,7 @@ namespace Acquisition_Agent.Behaviors
                 while (!cancellationToken.IsCancellationRequested && !AgentNativeWrapper.IsTriggered())
                 {
                     AgentNativeWrapper.ThrowIfDexisSensorDisconnected();
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -553,7 +553,7 @@ namespace Acquisition_Agent.Behaviors
                 while (!cancellationToken.IsCancellationRequested && !AgentNativeWrapper.IsImageReady())
                 {
                     AgentNativeWrapper.ThrowIfDexisSensorDisconnected();
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -765,7 +765,7 @@ namespace Acquisition_Agent.Behaviors
 
             FusionLib.CheckFusionReturn("fuse_ArmSensor", fusionResult);
 
-            while (!fusionWrapper.XrayReady && !fusionWrapper.HardwareError) Thread.Sleep(100);
+            while (!fusionWrapper.XrayReady && !fusionWrapper.HardwareError) Thread.Sleep(MediumWait);
             if (fusionWrapper.HardwareError) throw new Exception("Hardware error.");
 
             SendAgentMessage("Armed");
@@ -778,14 +778,14 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             if (fusionWrapper.HardwareError) throw new Exception("Hardware error.");
 
             SendAgentMessage("Triggered");
 
-            while (!fusionWrapper.ImageReady && !fusionWrapper.HardwareError) Thread.Sleep(100);
+            while (!fusionWrapper.ImageReady && !fusionWrapper.HardwareError) Thread.Sleep(MediumWait);
             if (fusionWrapper.HardwareError) throw new Exception("Hardware error.");
 
             fusionResult = fusionWrapper.GetImageSize();
@@ -877,7 +877,7 @@ namespace Acquisition_Agent.Behaviors
             Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), initializeGrabbingRetcode);
 
             short status = 0;
-            while (Didapi.DIDAPI_get_device_status(ref status) == 7) Thread.Sleep(250);
+            while (Didapi.DIDAPI_get_device_status(ref status) == 7) Thread.Sleep(LongWait);
 
             SendAgentMessage("Armed");
 
@@ -897,7 +897,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 short sdwStatus = 0;
                 sdwRetcode = Didapi.DIDAPI_get_device_status(ref sdwStatus);
@@ -1002,7 +1002,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
             }
 
             SendAgentMessage("Triggered");
@@ -1052,7 +1052,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (true)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 var imageStatus = wrapper.GetImageStatus();
 
@@ -1184,7 +1184,7 @@ namespace Acquisition_Agent.Behaviors
 
                     while (true)
                     {
-                        Thread.Sleep(100);
+                        Thread.Sleep(MediumWait);
 
                         var status = sirona.GetAcquisitionStatus(session.SessionId);
 
@@ -1333,7 +1333,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!triggered && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 var infFiles = Directory.GetFiles(tempPath, "*.nfo",
                     SearchOption.TopDirectoryOnly);
@@ -1350,7 +1350,7 @@ namespace Acquisition_Agent.Behaviors
                     }
 
                     var parser = new FileIniDataParser();
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
 
                     IniParser.Model.IniData data;
 
@@ -1370,7 +1370,7 @@ namespace Acquisition_Agent.Behaviors
                         "/close");
                     SendAgentMessage("Triggered");
 
-                    if (!processInfo.WaitForExit(5000))
+                    if (!processInfo.WaitForExit(ProcessCloseWait))
                     {
                         processInfo.Kill();
                     }
@@ -1415,7 +1415,7 @@ namespace Acquisition_Agent.Behaviors
             Process.Start(Path.Combine(System.Windows.Forms.Application.StartupPath, "MAS2W.EXE"),
                 "/close");
 
-            if (!processInfo.WaitForExit(5000))
+            if (!processInfo.WaitForExit(ProcessCloseWait))
             {
                 processInfo.Kill();
             }
@@ -1455,7 +1455,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!triggered && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 var infFiles = Directory.GetFiles(tempPath, "*.nfo", SearchOption.TopDirectoryOnly);
 
@@ -1469,7 +1469,7 @@ namespace Acquisition_Agent.Behaviors
                     }
 
                     var parser = new FileIniDataParser();
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
 
                     IniParser.Model.IniData data;
 
@@ -1488,7 +1488,7 @@ namespace Acquisition_Agent.Behaviors
                     Process.Start(axamExePath, "/close");
                     SendAgentMessage("Triggered");
 
-                    if (!processInfo.WaitForExit(5000))
+                    if (!processInfo.WaitForExit(ProcessCloseWait))
                     {
                         processInfo.Kill();
                     }
@@ -1530,7 +1530,7 @@ namespace Acquisition_Agent.Behaviors
 
             Process.Start(axamExePath, "/close");
 
-            if (!processInfo.WaitForExit(5000))
+            if (!processInfo.WaitForExit(ProcessCloseWait))
             {
                 processInfo.Kill();
             }
@@ -1556,7 +1556,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!acquireIoProcessInfo.HasExited && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             if (cancellationToken.IsCancellationRequested)
@@ -1566,7 +1566,7 @@ namespace Acquisition_Agent.Behaviors
                     // Asks the helper window to close first and kills it only if it is still
                     // running after 5 seconds.
                     acquireIoProcessInfo.CloseMainWindow();
-                    acquireIoProcessInfo.WaitForExit(5000);
+                    acquireIoProcessInfo.WaitForExit(ProcessCloseWait);
 
                     if (!acquireIoProcessInfo.HasExited)
                     {
@@ -1661,7 +1661,7 @@ namespace Acquisition_Agent.Behaviors
             // process is left as it is.
             while (!resultImageProcessRunInfo.HasExited && DateTime.Now - startTime < TimeSpan.FromMilliseconds(15000))
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             if (!resultImageProcessRunInfo.HasExited)
@@ -1762,7 +1762,7 @@ namespace Acquisition_Agent.Behaviors
                     break;
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 status = wrapper.GetStatus();
             }
@@ -2394,7 +2394,7 @@ namespace Acquisition_Agent.Behaviors
 
             do
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 ret = OwandyLib.XRaySensorGetSensorState();
 
                 if (cancellationToken.IsCancellationRequested)
@@ -2413,7 +2413,7 @@ namespace Acquisition_Agent.Behaviors
 
             do
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 ret = OwandyLib.XRaySensorIsImageAvailable();
             } while (ret != 1 && !cancellationToken.IsCancellationRequested);
 
@@ -2462,7 +2462,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 status = DCAirWrapper.GetDeviceStatus();
             } while (status.state != DCAirWrapper.athlos_DeviceState.ATHLOS_DEV_SENSOR_DOCKED &&
@@ -2507,7 +2507,7 @@ namespace Acquisition_Agent.Behaviors
 
             do
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 status = DCAirWrapper.GetDeviceStatus();
             } while (status.last_image_id == -1 && !cancellationToken.IsCancellationRequested);
@@ -2528,7 +2528,7 @@ namespace Acquisition_Agent.Behaviors
 
             do
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 // A preview is requested until one arrives. It is sent once as a preview and the
                 // loop keeps waiting for the full image.
                 image = DCAirWrapper.GetImage(!previewReady, out var isPreview);
@@ -2588,7 +2588,7 @@ namespace Acquisition_Agent.Behaviors
                 wrapper.ArmDevices(parameters.Name);
 
                 while (!wrapper.XrayReady && !wrapper.CorrectionFilesError && !wrapper.HardwareError)
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                 if (wrapper.CorrectionFilesError)
                 {
@@ -2612,7 +2612,7 @@ namespace Acquisition_Agent.Behaviors
                         cancellationToken.ThrowIfCancellationRequested();
                     }
 
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 if (wrapper.HardwareError)
@@ -2624,7 +2624,7 @@ namespace Acquisition_Agent.Behaviors
                 SendAgentMessage("Triggered");
 
                 while (!wrapper.ImageReady && !wrapper.HardwareError)
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                 if (wrapper.HardwareError)
                 {
@@ -2737,7 +2737,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 retcode = NativeMethods.Jazz_IsSensorArmed(sensorHandle, ref isArmed);
 
@@ -2763,7 +2763,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             SendAgentMessage("Triggered");
@@ -2778,7 +2778,7 @@ namespace Acquisition_Agent.Behaviors
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             var processingMode = JazzWrapper.SetJazzImageProcessing(sensorHandle);
@@ -2864,7 +2864,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested && wrapper.LastImage == null)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     var evt = wrapper.LastEvent;
 
@@ -2969,7 +2969,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!triggered && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
                 triggered = HandyWrapper.IsTriggered();
             }
 
@@ -3017,7 +3017,7 @@ namespace Acquisition_Agent.Behaviors
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Cancel is checked every 25 ms, and a disconnect throws right away.
-                    Thread.Sleep(25);
+                    Thread.Sleep(ShortWait);
 
                     if (!iRayWrapper.IsConnected())
                     {
@@ -3029,7 +3029,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (iRayWrapper.AcquiredImage == null)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     if (!iRayWrapper.IsConnected())
                     {
@@ -3098,7 +3098,7 @@ namespace Acquisition_Agent.Behaviors
                         cancellationToken.ThrowIfCancellationRequested();
                     }
 
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
 
                 SendAgentMessage("Triggered");

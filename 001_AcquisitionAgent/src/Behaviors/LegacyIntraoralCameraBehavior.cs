@@ -132,7 +132,7 @@ namespace Acquisition_Agent.Behaviors
             // does not report closed too early.
             LegacyCaptureWrapper.ShowDialog();
 
-            System.Threading.Thread.Sleep(250);
+            System.Threading.Thread.Sleep(LongWait);
 
             while (LegacyCaptureWrapper.IsDialogShown() && !cancellationToken.IsCancellationRequested)
             {
@@ -150,7 +150,7 @@ namespace Acquisition_Agent.Behaviors
                     }
                 }
 
-                System.Threading.Thread.Sleep(250);
+                System.Threading.Thread.Sleep(LongWait);
             }
 
             try

@@ -91,7 +91,7 @@ namespace Acquisition_Agent.Behaviors
                     SendImageAndThumbnail(image, parameters.Category, parameters.Name);
 
                     // If we are still here, wait a while to prevent files being overwritten too fast
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     // If it's a single acquisition, break after the first file in the collection
                     if (parameters.IsSingleAcquisition)
@@ -157,7 +157,7 @@ namespace Acquisition_Agent.Behaviors
                     SendModelAndThumbnail(fileData);
 
                     // If we are still here, wait a while to prevent files being overwritten too fast
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
                 catch (Exception ex)
                 {

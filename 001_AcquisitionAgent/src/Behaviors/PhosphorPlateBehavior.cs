@@ -158,7 +158,7 @@ namespace Acquisition_Agent.Behaviors
                         break;
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             // Runs after a single-image break as well as after cancellation, so the scanner is
@@ -198,7 +198,7 @@ namespace Acquisition_Agent.Behaviors
                     if (!process.HasExited)
                     {
                         process.CloseMainWindow();
-                        process.WaitForExit(5 * 1000);
+                        process.WaitForExit(ProcessCloseWait);
                         if (!process.HasExited)
                         {
                             process.Kill();
@@ -219,7 +219,7 @@ namespace Acquisition_Agent.Behaviors
             // exit.
             while (!process.HasExited && !cancellationToken.IsCancellationRequested)
             {
-                System.Threading.Thread.Sleep(100);
+                System.Threading.Thread.Sleep(MediumWait);
             }
 
             if (cancellationToken.IsCancellationRequested)
@@ -229,7 +229,7 @@ namespace Acquisition_Agent.Behaviors
                 if (!process.HasExited)
                 {
                     process.CloseMainWindow();
-                    process.WaitForExit(5 * 1000);
+                    process.WaitForExit(ProcessCloseWait);
                     if (!process.HasExited)
                     {
                         process.Kill();
@@ -285,7 +285,7 @@ namespace Acquisition_Agent.Behaviors
                 // treated as a failure.
                 while (!processProcess.HasExited && DateTime.Now - processStart < TimeSpan.FromMilliseconds(15000))
                 {
-                    System.Threading.Thread.Sleep(100);
+                    System.Threading.Thread.Sleep(MediumWait);
                 }
 
                 if (!processProcess.HasExited)
@@ -374,7 +374,7 @@ namespace Acquisition_Agent.Behaviors
                         break;
                     }
                 }
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
             // Commit comes before FreeGxPicture and runs on every normal exit from the loop,
             // including cancellation.
@@ -436,7 +436,7 @@ namespace Acquisition_Agent.Behaviors
                         SendAgentMessage("Triggered");
                         FileIniDataParser parser = new FileIniDataParser();
 
-                        System.Threading.Thread.Sleep(250);
+                        System.Threading.Thread.Sleep(LongWait);
                         IniData data;
 
                         try
@@ -495,7 +495,7 @@ namespace Acquisition_Agent.Behaviors
                     break;
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             // MAP2W is closed by starting it again with /close, not by ending the first process.
@@ -540,7 +540,7 @@ namespace Acquisition_Agent.Behaviors
                         break;
                 }
 
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
             }
 
             dsdWrapper.CloseScanner();
@@ -712,7 +712,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 if (!File.Exists(statusFilePath))
                     continue;
@@ -814,7 +814,7 @@ namespace Acquisition_Agent.Behaviors
 
             // The short pause gives VistaEasy time to release the status file before it is
             // deleted.
-            Thread.Sleep(100);
+            Thread.Sleep(MediumWait);
             File.Delete(statusFilePath);
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -873,7 +873,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 // Only .tif files are taken. A file still locked by the writer is retried on the
                 // next poll.

@@ -93,7 +93,7 @@ namespace Acquisition_Agent.Behaviors
             // 10 seconds.
             while ((DateTime.Now - startTime) < TimeSpan.FromMilliseconds(TriggerWait))
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 lock (_locker)
                 {

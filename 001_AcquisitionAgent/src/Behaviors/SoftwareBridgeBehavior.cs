@@ -221,7 +221,7 @@ namespace Acquisition_Agent.Behaviors
                                     {
                                         while (!cancellationToken.IsCancellationRequested && Utility.IsFileLocked(fileName))
                                         {
-                                            Thread.Sleep(25);
+                                            Thread.Sleep(ShortWait);
                                         }
 
                                         cancellationToken.ThrowIfCancellationRequested();
@@ -310,7 +310,7 @@ namespace Acquisition_Agent.Behaviors
                                         {
                                             while (!cancellationToken.IsCancellationRequested && Utility.IsFileLocked(fileName))
                                             {
-                                                Thread.Sleep(25);
+                                                Thread.Sleep(ShortWait);
                                             }
 
                                             cancellationToken.ThrowIfCancellationRequested();
@@ -352,7 +352,7 @@ namespace Acquisition_Agent.Behaviors
 
                         while (!cancellationToken.IsCancellationRequested)
                         {
-                            Thread.Sleep(100);
+                            Thread.Sleep(MediumWait);
 
                             if (parameters.IsSingleAcquisition && importedFiles.Count > 0)
                             {
@@ -393,7 +393,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested && !process.HasExited)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                     process.Refresh();
                 }
 
@@ -428,7 +428,7 @@ namespace Acquisition_Agent.Behaviors
                     {
                         while (!cancellationToken.IsCancellationRequested && Utility.IsFileLocked(fileInFolder))
                         {
-                            Thread.Sleep(25);
+                            Thread.Sleep(ShortWait);
                         }
                     }
 
@@ -504,7 +504,7 @@ namespace Acquisition_Agent.Behaviors
                     {
                         while (!cancellationToken.IsCancellationRequested && Utility.IsFileLocked(file))
                         {
-                            Thread.Sleep(25);
+                            Thread.Sleep(ShortWait);
                         }
 
                         cancellationToken.ThrowIfCancellationRequested();
@@ -638,7 +638,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 var imageTransfers = Slida.ReadMailbox();
 
@@ -803,7 +803,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 returnCode = PmBridge.DxSelectPatient_Ext(patientId, ref imageCount);
 
@@ -868,7 +868,7 @@ namespace Acquisition_Agent.Behaviors
 
                         while (returnCode == 14 && DateTime.Now - pullTimeout < TimeSpan.FromSeconds(60))
                         {
-                            Thread.Sleep(250);
+                            Thread.Sleep(LongWait);
                             returnCode = PmBridge.DxGetOverviewImageByID(imageId, 2, Encoding.ASCII.GetBytes(bridgeFile));
                         }
 
@@ -889,7 +889,7 @@ namespace Acquisition_Agent.Behaviors
 
                         while (returnCode == 14 && DateTime.Now - pullTimeout < TimeSpan.FromSeconds(60))
                         {
-                            Thread.Sleep(250);
+                            Thread.Sleep(LongWait);
                             returnCode = PmBridge.DxGetImageByID(imageId, 1, 1, 2, Encoding.ASCII.GetBytes(bridgeFile));
                         }
 
@@ -1046,7 +1046,7 @@ namespace Acquisition_Agent.Behaviors
 
                     while (!cancellationToken.IsCancellationRequested)
                     {
-                        Thread.Sleep(100);
+                        Thread.Sleep(MediumWait);
 
                         if (isFetchingVolumes)
                         {
@@ -1238,7 +1238,7 @@ namespace Acquisition_Agent.Behaviors
                         if (File.Exists(imageFile))
                         {
                             var parser = new IniParser.FileIniDataParser();
-                            Thread.Sleep(250); // Short delay to prevent possibly parsing file while it is still being written to
+                            Thread.Sleep(LongWait); // Short delay to prevent possibly parsing file while it is still being written to
                             IniParser.Model.IniData iDixelData;
 
                             try
@@ -1287,7 +1287,7 @@ namespace Acquisition_Agent.Behaviors
 
                                 while (DateTime.Now - timeoutDate < TimeSpan.FromSeconds(2))
                                 {
-                                    Thread.Sleep(250);
+                                    Thread.Sleep(LongWait);
 
                                     var currentCount = files.Length;
                                     files = Directory.GetFiles(iDixelFolders[0]);
@@ -1330,7 +1330,7 @@ namespace Acquisition_Agent.Behaviors
                         break;
                     }
 
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
                 }
             }
             else
@@ -1344,7 +1344,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -1443,7 +1443,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (CarestreamWrapper.GetRunningState())
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -1456,7 +1456,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 if (parameters.Category == "ThreeDeeVolume")
                 {
@@ -1710,7 +1710,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 // Continuously poll throughout the workflow
                 if (EzBridgeHelper.TryGetImages(parameters.PreferredPatientId, cancellationToken, out var currentImages))
@@ -1990,7 +1990,7 @@ namespace Acquisition_Agent.Behaviors
             // Wait for OneSystem to Initialize
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(25);
+                Thread.Sleep(ShortWait);
 
                 if (OneSystemHelper.IsInitialized())
                 {
@@ -2004,7 +2004,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(100);
+                Thread.Sleep(MediumWait);
 
                 if (OneSystemHelper.IsAcquired())
                 {
@@ -2063,7 +2063,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!process.HasExited && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 process.Refresh();
             }
 
@@ -2201,7 +2201,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(1000);
+                Thread.Sleep(ExtraLongWait);
                 var folders = AisWrapper.GetThreeDeeVolumeImageIds(parameters.PreferredPatientId).Except(idsInPatientBeforeVolume).ToArray();
 
                 if (folders.Length != 0)
@@ -2283,7 +2283,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!process.HasExited && !cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 process.Refresh();
             }
 
@@ -2376,7 +2376,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested && DateTime.UtcNow - dateTime < TimeSpan.FromSeconds(2))
                 {
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
                 }
 
                 if (cancellationToken.IsCancellationRequested)
@@ -2456,7 +2456,7 @@ namespace Acquisition_Agent.Behaviors
                             break;
                         }
 
-                        Thread.Sleep(250);
+                        Thread.Sleep(LongWait);
                     }
 
                     if (parameters.IsSingleAcquisition && sentSingleAcquisitionImage)
@@ -2582,7 +2582,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(1000);
+                Thread.Sleep(ExtraLongWait);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 if (cancellationToken.IsCancellationRequested)
@@ -2695,7 +2695,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                Thread.Sleep(1000);
+                Thread.Sleep(ExtraLongWait);
 
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -2773,7 +2773,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    Thread.Sleep(1000);
+                    Thread.Sleep(ExtraLongWait);
 
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -2905,7 +2905,7 @@ namespace Acquisition_Agent.Behaviors
 
                     if (exportFolder == null)
                     {
-                        Thread.Sleep(1000);
+                        Thread.Sleep(ExtraLongWait);
                     }
                 }
 
@@ -2920,7 +2920,7 @@ namespace Acquisition_Agent.Behaviors
 
                 while (!cancellationToken.IsCancellationRequested && !File.Exists(treatmentDataPath))
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(MediumWait);
 
                     var meshFiles = Directory.GetFiles(exportFolder!, "*.*").Where(f => f.EndsWith(".stl", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".ply", StringComparison.OrdinalIgnoreCase)).ToArray();
 

@@ -61,7 +61,7 @@ namespace Acquisition_Agent.Behaviors
 
             // Polls every 250 ms until the helper exits or the enumeration timeout passes. The
             // same timeout is reused below as the wait for the file.
-            do { Thread.Sleep(250); } while (!process.HasExited && 
+            do { Thread.Sleep(LongWait); } while (!process.HasExited && 
                 (DateTime.Now - timeOutDelta < timeOut));
 
             var timeOutOccurred = false;
@@ -84,7 +84,7 @@ namespace Acquisition_Agent.Behaviors
 
                 do
                 {
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
 
                     // The helper may still hold the file open after exiting, so a locked file is
                     // retried until the timeout.
@@ -228,7 +228,7 @@ namespace Acquisition_Agent.Behaviors
             var processExited = false;
 
             do {
-                Thread.Sleep(250);        
+                Thread.Sleep(LongWait);        
 
                 var dataFiles = Directory.GetFiles(Path.GetTempPath(), "TwainNative*.dat",
                     SearchOption.TopDirectoryOnly);
@@ -371,7 +371,7 @@ namespace Acquisition_Agent.Behaviors
                 // dialog is asked to close. It gets 5 s before it is killed.
                 User32.SendMessage(User32.FindWindow("#32770","TwainNative"), User32.Messages.WM_CLOSE, 
                     IntPtr.Zero, IntPtr.Zero);
-                process.WaitForExit(5000);
+                process.WaitForExit(ProcessCloseWait);
                 if (!process.HasExited)
                 {
                     Program.Logger.LogWarning("Killing TWAIN process.");

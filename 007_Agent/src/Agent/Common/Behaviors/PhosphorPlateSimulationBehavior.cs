@@ -64,7 +64,7 @@ namespace Agent.Common.Behaviors
                 var start = DateTime.Now;
                 while (DateTime.Now - start < TimeSpan.FromMilliseconds(ScanImageWait))
                 {
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 

@@ -93,7 +93,7 @@ namespace Agent.Common.Behaviors
 
             while (DateTime.Now - start < TimeSpan.FromMilliseconds(TriggerWait))
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
 
                 lock (_locker)
                 {
@@ -192,7 +192,7 @@ namespace Agent.Common.Behaviors
                 var start = DateTime.Now;
                 while (DateTime.Now - start < TimeSpan.FromMilliseconds(ScanImageWait))
                 {
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 

@@ -103,7 +103,7 @@ namespace Agent.Common.WebSockets
             var endTime = DateTime.Now;
             while (DateTime.Now - endTime < TimeSpan.FromMilliseconds(TriggerWait))
             {
-                Thread.Sleep(250);
+                Thread.Sleep(LongWait);
                 lock (_locker)
                 {
                     if (_triggerSimulation)
@@ -179,7 +179,7 @@ namespace Agent.Common.WebSockets
                 var endTime = DateTime.Now;
                 while (DateTime.Now - endTime < TimeSpan.FromMilliseconds(ScanImageWait))
                 {
-                    Thread.Sleep(250);
+                    Thread.Sleep(LongWait);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
