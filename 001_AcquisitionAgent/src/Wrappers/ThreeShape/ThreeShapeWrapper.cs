@@ -125,9 +125,9 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                 return false;
             }
             await RefreshAccessToken(cancellationToken);
-            bool flag = IsAccessTokenValid();
-            Program.Logger.LogDebug($"IsAccessTokenValid: {flag}");
-            return flag;
+            bool isAccessTokenValid = IsAccessTokenValid();
+            Program.Logger.LogDebug($"IsAccessTokenValid: {isAccessTokenValid}");
+            return isAccessTokenValid;
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
             TokenResponse authResponse;
             using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, AgentSettings.ThreeShapeOAuthBaseUrl + "/connect/token"))
             {
-                Dictionary<string, string> dictionary = new Dictionary<string, string>
+                Dictionary<string, string> formFields = new Dictionary<string, string>
                 {
                     { "code", authorizationCode },
                     { "client_id", AgentSettings.ThreeShapeClientId },
@@ -155,7 +155,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                     { "redirect_uri", AgentSettings.ThreeShapeOAuthRedirectUri },
                     { "code_verifier", codeVerifier }
                 };
-                requestMessage.Content = new FormUrlEncodedContent(dictionary);
+                requestMessage.Content = new FormUrlEncodedContent(formFields);
                 Program.Logger.LogDebug($"Posting to: {requestMessage.RequestUri}");
                 foreach (KeyValuePair<string, IEnumerable<string>> header in requestMessage.Headers)
                 {
@@ -164,7 +164,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                         Program.Logger.LogDebug("Header: " + header.Key + ", " + item);
                     }
                 }
-                Program.Logger.LogDebug($"Form data: {dictionary}");
+                Program.Logger.LogDebug($"Form data: {formFields}");
                 using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 cancellationToken.ThrowIfCancellationRequested();
                 string responseBody = await responseMessage.Content.ReadAsStringAsync();
@@ -213,13 +213,13 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
             TokenResponse authResponse;
             using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, AgentSettings.ThreeShapeOAuthBaseUrl + "/connect/token"))
             {
-                Dictionary<string, string> dictionary = new Dictionary<string, string>
+                Dictionary<string, string> formFields = new Dictionary<string, string>
                 {
                     { "grant_type", "refresh_token" },
                     { "refresh_token", RefreshToken },
                     { "client_id", AgentSettings.ThreeShapeClientId }
                 };
-                requestMessage.Content = new FormUrlEncodedContent(dictionary);
+                requestMessage.Content = new FormUrlEncodedContent(formFields);
                 Program.Logger.LogDebug($"Posting to: {requestMessage.RequestUri}");
                 foreach (KeyValuePair<string, IEnumerable<string>> header in requestMessage.Headers)
                 {
@@ -228,7 +228,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                         Program.Logger.LogDebug("Header: " + header.Key + ", " + item);
                     }
                 }
-                Program.Logger.LogDebug($"Form data: {dictionary}");
+                Program.Logger.LogDebug($"Form data: {formFields}");
                 using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 cancellationToken.ThrowIfCancellationRequested();
                 string responseBody = await responseMessage.Content.ReadAsStringAsync();
@@ -272,8 +272,8 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
             }
             // With an unknown issue time, the absolute check cannot fail here; only the stored
             // expiry limits the token.
-            DateTime dateTime = ((RefreshTokenIssued == DateTime.MinValue) ? DateTime.Now : RefreshTokenIssued);
-            if (dateTime + RefreshTokenAbsoluteLifetime <= DateTime.Now)
+            DateTime issued = ((RefreshTokenIssued == DateTime.MinValue) ? DateTime.Now : RefreshTokenIssued);
+            if (issued + RefreshTokenAbsoluteLifetime <= DateTime.Now)
             {
                 return false;
             }
@@ -284,10 +284,10 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
         {
             // Example: issued 20 days before the one-year limit, the sliding value now+30d is
             // later than issued+365d, so the expiry becomes issued+365d.
-            DateTime dateTime = ((RefreshTokenIssued == DateTime.MinValue) ? DateTime.Now : RefreshTokenIssued);
-            DateTime dateTime2 = DateTime.Now + RefreshTokenSlidingLifetime;
-            DateTime dateTime3 = dateTime + RefreshTokenAbsoluteLifetime;
-            RefreshTokenExpiration = ((dateTime2 < dateTime3) ? dateTime2 : dateTime3);
+            DateTime issued = ((RefreshTokenIssued == DateTime.MinValue) ? DateTime.Now : RefreshTokenIssued);
+            DateTime slidingExpiration = DateTime.Now + RefreshTokenSlidingLifetime;
+            DateTime absoluteExpiration = issued + RefreshTokenAbsoluteLifetime;
+            RefreshTokenExpiration = ((slidingExpiration < absoluteExpiration) ? slidingExpiration : absoluteExpiration);
         }
 
         public static AuthenticationHeaderValue GetAuthHeaderWithToken()
@@ -301,38 +301,38 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
             // The base URL is resolved again on each workflow start; the media calls reuse
             // _baseUrl from the last call here.
             await RefreshAccessToken(cancellationToken);
-            string text = TryGetManualThreeShapeBaseUrl();
-            string text2;
+            string manualBaseUrl = TryGetManualThreeShapeBaseUrl();
+            string baseUrlSource;
             string endpointUrl;
-            if (text != null)
+            if (manualBaseUrl != null)
             {
-                _baseUrl = text;
-                text2 = "manual INI (ThreeShapeServerBaseUrl)";
+                _baseUrl = manualBaseUrl;
+                baseUrlSource = "manual INI (ThreeShapeServerBaseUrl)";
                 Program.Logger.LogDebug("3Shape base URL from settings: " + _baseUrl);
             }
             else
             {
                 // Lookup for the company's local 3Shape host, bounded at 5 seconds.
-                string text3 = await ThreeShapeMdnsResolver.ResolveBaseUrlAsync(_companyId, TimeSpan.FromSeconds(5.0), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                if (text3 != null)
+                string mdnsBaseUrl = await ThreeShapeMdnsResolver.ResolveBaseUrlAsync(_companyId, TimeSpan.FromSeconds(5.0), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                if (mdnsBaseUrl != null)
                 {
-                    _baseUrl = text3;
-                    text2 = "mDNS";
+                    _baseUrl = mdnsBaseUrl;
+                    baseUrlSource = "mDNS";
                     Program.Logger.LogDebug("3Shape base URL from mDNS: " + _baseUrl);
                 }
                 else
                 {
                     // Used when neither the setting nor mDNS gives a host.
                     _baseUrl = "https://localhost:5492";
-                    text2 = "fallback (no mDNS match)";
+                    baseUrlSource = "fallback (no mDNS match)";
                     Program.Logger.LogDebug("3Shape mDNS found no host; falling back to " + _baseUrl);
                 }
             }
-            Program.Logger.LogInfo("ThreeShape: API base URL = '" + _baseUrl + "' (source: " + text2 + ").");
+            Program.Logger.LogInfo("ThreeShape: API base URL = '" + _baseUrl + "' (source: " + baseUrlSource + ").");
             endpointUrl = _baseUrl + "/v3/patients/initiate-workflow";
             using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, endpointUrl);
             requestMessage.Headers.Authorization = GetAuthHeaderWithToken();
-            PatientDetails value = new PatientDetails
+            PatientDetails patientDetails = new PatientDetails
             {
                 patientId = parameters.PreferredPatientId,
                 integrationId = parameters.PreferredPatientId,
@@ -341,20 +341,20 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                 dateOfBirth = (parameters.DateOfBirth.HasValue ? parameters.DateOfBirth.Value.ToDateTimeFromEpochMilliseconds().ToString("yyyy-MM-dd") : string.Empty),
                 gender = (parameters.Gender == "Male" ? 1 : (parameters.Gender == "Female" ? 2 : 0))
             };
-            string text4 = Jss.Serialize(new
+            string requestJson = Jss.Serialize(new
             {
-                patient = value
+                patient = patientDetails
             });
-            requestMessage.Content = new StringContent(text4, Encoding.UTF8, "application/json");
+            requestMessage.Content = new StringContent(requestJson, Encoding.UTF8, "application/json");
             try
             {
                 using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 cancellationToken.ThrowIfCancellationRequested();
-                string arg = await responseMessage.Content.ReadAsStringAsync();
-                Program.Logger.LogDebug($"Status: {responseMessage.StatusCode} Response: {arg}");
+                string responseBody = await responseMessage.Content.ReadAsStringAsync();
+                Program.Logger.LogDebug($"Status: {responseMessage.StatusCode} Response: {responseBody}");
                 if (!responseMessage.IsSuccessStatusCode)
                 {
-                    throw new Exception(arg);
+                    throw new Exception(responseBody);
                 }
             }
             catch (Exception ex)
@@ -368,11 +368,11 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
         {
             Program.Logger.LogDebug("3Shape Wrapper Get Media Information.");
             await RefreshAccessToken(cancellationToken);
-            MediaResponse authResponse;
-            using (HttpRequestMessage requestCasesMessage = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/v3/patients/" + integrationID + "/media"))
+            MediaResponse mediaResponse;
+            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/v3/patients/" + integrationID + "/media"))
             {
-                requestCasesMessage.Headers.Authorization = GetAuthHeaderWithToken();
-                using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestCasesMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                requestMessage.Headers.Authorization = GetAuthHeaderWithToken();
+                using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 cancellationToken.ThrowIfCancellationRequested();
                 string responseBody = await responseMessage.Content.ReadAsStringAsync();
                 Program.Logger.LogDebug($"Status: {responseMessage.StatusCode} Response: {responseBody}");
@@ -386,18 +386,18 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                 {
                     throw new Exception(responseBody);
                 }
-                authResponse = Jss.Deserialize<MediaResponse>(responseBody);
+                mediaResponse = Jss.Deserialize<MediaResponse>(responseBody);
             }
-            return authResponse.media;
+            return mediaResponse.media;
         }
 
         public static async Task<byte[]> GetDownloadData(string mediaId, string fileId, CancellationToken cancellationToken)
         {
             Program.Logger.LogDebug("3Shape Wrapper Get Media Information.");
             await RefreshAccessToken(cancellationToken);
-            using HttpRequestMessage requestCasesMessage = new HttpRequestMessage(HttpMethod.Get, (_baseUrl + "/v3/media/" + mediaId + "/download") + "?fileId=" + fileId);
-            requestCasesMessage.Headers.Authorization = GetAuthHeaderWithToken();
-            using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestCasesMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, (_baseUrl + "/v3/media/" + mediaId + "/download") + "?fileId=" + fileId);
+            requestMessage.Headers.Authorization = GetAuthHeaderWithToken();
+            using HttpResponseMessage responseMessage = await HttpClient.SendAsync(requestMessage, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             cancellationToken.ThrowIfCancellationRequested();
             responseMessage.EnsureSuccessStatusCode();
             return responseMessage.Content.ReadAsByteArrayAsync().Result;
@@ -410,22 +410,22 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
         private static string TryGetManualThreeShapeBaseUrl()
         {
             Program.Logger.LogDebug("ThreeShapeWrapper Try Get Manual ThreeShape Base Url.");
-            string text = AgentSettings.ThreeShapeServerBaseUrl?.Trim();
+            string configuredUrl = AgentSettings.ThreeShapeServerBaseUrl?.Trim();
             // A value with no scheme separator, such as a bare host, is rejected instead of being
             // guessed at.
-            if (string.IsNullOrEmpty(text) || text.IndexOf("://", StringComparison.Ordinal) < 0)
+            if (string.IsNullOrEmpty(configuredUrl) || configuredUrl.IndexOf("://", StringComparison.Ordinal) < 0)
             {
                 return null;
             }
-            if (!Uri.TryCreate(text, UriKind.Absolute, out Uri result))
+            if (!Uri.TryCreate(configuredUrl, UriKind.Absolute, out Uri uri))
             {
                 return null;
             }
-            if (result.Scheme != Uri.UriSchemeHttp && result.Scheme != Uri.UriSchemeHttps)
+            if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
             {
                 return null;
             }
-            return result.GetLeftPart(UriPartial.Authority).TrimEnd('/');
+            return uri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
         }
     }
 }
