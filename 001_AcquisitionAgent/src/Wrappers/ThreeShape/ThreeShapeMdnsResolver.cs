@@ -72,7 +72,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                         continue;
                     }
 
-                    candidates.AddRange(GetCadidatesFromHost(host, companyId));
+                    candidates.AddRange(GetCandidatesFromHost(host, companyId));
                 }
                 if (candidates.Count == 0)
                 {
@@ -102,7 +102,7 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
         /// Each TXT property set on each service is checked on its own, so one host can yield
         /// several candidates.
         /// </summary>
-        private static List<UniteHostCandidate> GetCadidatesFromHost(IZeroconfHost host, string companyId)
+        private static List<UniteHostCandidate> GetCandidatesFromHost(IZeroconfHost host, string companyId)
         {
             var candidates = new List<UniteHostCandidate>();
             foreach (var svc in host.Services.Values)
@@ -172,14 +172,14 @@ namespace Acquisition_Agent.Wrappers.ThreeShape
                 return false;
             }
 
-            var a = txtCompanyId.Trim();
-            var b = jwtCompanyId.Trim();
-            if (Guid.TryParse(a, out var ga) && Guid.TryParse(b, out var gb))
+            var txtId = txtCompanyId.Trim();
+            var jwtId = jwtCompanyId.Trim();
+            if (Guid.TryParse(txtId, out var txtGuid) && Guid.TryParse(jwtId, out var jwtGuid))
             {
-                return ga == gb;
+                return txtGuid == jwtGuid;
             }
 
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(txtId, jwtId, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
