@@ -565,11 +565,11 @@ namespace Acquisition_Agent.Wrappers.AgentNative
                 if (_process == null || _process.HasExited)
                     throw new Exception("Polaris worker process is not running.");
 
-                var json = JsonConvert.SerializeObject(request);
+                var requestJson = JsonConvert.SerializeObject(request);
                 string line;
                 try
                 {
-                    _stdin.WriteLine(json);
+                    _stdin.WriteLine(requestJson);
                     _stdin.Flush();
                 }
                 catch (Exception ex)
@@ -622,11 +622,11 @@ namespace Acquisition_Agent.Wrappers.AgentNative
                     }
                 }
 
-                var json2 = line.Substring(ResponseMarker.Length);
+                var responseJson = line.Substring(ResponseMarker.Length);
                 PolarisWorker.WorkerResponse response;
                 try
                 {
-                    response = JsonConvert.DeserializeObject<PolarisWorker.WorkerResponse>(json2);
+                    response = JsonConvert.DeserializeObject<PolarisWorker.WorkerResponse>(responseJson);
                 }
                 catch (JsonException ex)
                 {

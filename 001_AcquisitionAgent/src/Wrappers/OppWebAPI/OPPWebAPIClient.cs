@@ -88,20 +88,20 @@ namespace Acquisition_Agent.Wrappers.OppWebAPI
 
 		public async Task<OPPWebAPIContracts.CTDataResponseMessage> RequestCTData(string patientGuid, System.Threading.CancellationToken cancellationToken)
 		{
-			string imageResponse = await Put(MessageUrl, OPPWebAPIContracts.GetCTDataRequest(patientGuid), cancellationToken);
-			var imageResponseMessage = JsonConvert.DeserializeObject<OPPWebAPIContracts.CTDataResponse>(imageResponse);
+			string ctDataResponse = await Put(MessageUrl, OPPWebAPIContracts.GetCTDataRequest(patientGuid), cancellationToken);
+			var ctDataResponseMessage = JsonConvert.DeserializeObject<OPPWebAPIContracts.CTDataResponse>(ctDataResponse);
 
-			CheckResponseMessage(imageResponseMessage.message);
-			return imageResponseMessage.message;
+			CheckResponseMessage(ctDataResponseMessage.message);
+			return ctDataResponseMessage.message;
 		}
 
 		public async Task<OPPWebAPIContracts.ThreeDeeSurfacesResponseMessage> RequestThreeDeeSurfaces(string patientGuid, System.Threading.CancellationToken cancellationToken)
 		{
-			string imageResponse = await Put(MessageUrl, OPPWebAPIContracts.GetThreeDeeSurfacesRequest(patientGuid), cancellationToken);
-			var imageResponseMessage = JsonConvert.DeserializeObject<OPPWebAPIContracts.ThreeDeeSurfaceResponse>(imageResponse);
+			string surfacesResponse = await Put(MessageUrl, OPPWebAPIContracts.GetThreeDeeSurfacesRequest(patientGuid), cancellationToken);
+			var surfacesResponseMessage = JsonConvert.DeserializeObject<OPPWebAPIContracts.ThreeDeeSurfaceResponse>(surfacesResponse);
 
-			CheckResponseMessage(imageResponseMessage.message);
-			return imageResponseMessage.message;
+			CheckResponseMessage(surfacesResponseMessage.message);
+			return surfacesResponseMessage.message;
 		}
 
 		/// <summary>
