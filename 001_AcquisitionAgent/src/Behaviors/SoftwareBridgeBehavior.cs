@@ -199,15 +199,15 @@ namespace Acquisition_Agent.Behaviors
                 SendAgentMessage(AgentMessages.Initialized);
                 SendAgentMessage(AgentMessages.Armed);
 
-                using (FileSystemWatcher fileSystemWatcher = new FileSystemWatcher())
+                using (FileSystemWatcher tiffWatcher = new FileSystemWatcher())
                 {
-                    using (FileSystemWatcher fileSystemWatcher2 = new FileSystemWatcher())
+                    using (FileSystemWatcher pngWatcher = new FileSystemWatcher())
                     {
-                        fileSystemWatcher.Filter = useDexisNine ? "*.tif" : "*.tiff";
-                        fileSystemWatcher.IncludeSubdirectories = true;
-                        fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite;
-                        fileSystemWatcher.Path = AgentSettings.DexisImagesPath;
-                        fileSystemWatcher.Changed += delegate (object sender, FileSystemEventArgs e)
+                        tiffWatcher.Filter = useDexisNine ? "*.tif" : "*.tiff";
+                        tiffWatcher.IncludeSubdirectories = true;
+                        tiffWatcher.NotifyFilter = NotifyFilters.LastWrite;
+                        tiffWatcher.Path = AgentSettings.DexisImagesPath;
+                        tiffWatcher.Changed += delegate (object sender, FileSystemEventArgs e)
                         {
                             var fileName = string.Empty;
 
@@ -231,7 +231,7 @@ namespace Acquisition_Agent.Behaviors
                                             return;
                                         }
 
-                                        var sn = 0;
+                                        var toothMask = 0;
 
                                         using (var tiff = Tiff.Open(fileName, "r"))
                                         {
@@ -240,20 +240,20 @@ namespace Acquisition_Agent.Behaviors
                                                 return;
                                             }
 
-                                            var tifffield = tiff.GetField((TiffTag)1797);
-                                            if(tifffield == null || tifffield.Length != 2 || !tifffield[1].ToString().ToLower().Contains(dexisPatientId.ToLower()))
+                                            var patientIdField = tiff.GetField((TiffTag)1797);
+                                            if(patientIdField == null || patientIdField.Length != 2 || !patientIdField[1].ToString().ToLower().Contains(dexisPatientId.ToLower()))
                                             {
                                                 return;
                                             }
 
                                             if (parameters.Category == "DigitalSensor")
                                             {
-                                                var fv = tiff.GetField((TiffTag)1810);
-                                                if (fv == null || fv.Length != 2 || fv[1].ToIntArray()[0] == 0)
+                                                var toothField = tiff.GetField((TiffTag)1810);
+                                                if (toothField == null || toothField.Length != 2 || toothField[1].ToIntArray()[0] == 0)
                                                 {
                                                     return;
                                                 }
-                                                sn = BitConverter.ToInt32(fv[1].ToByteArray(), 0);
+                                                toothMask = BitConverter.ToInt32(toothField[1].ToByteArray(), 0);
                                             }
                                         }
 
@@ -270,7 +270,7 @@ namespace Acquisition_Agent.Behaviors
                                         {
                                             BridgeKey = "DEXIS",
                                             BridgeFilename = Path.GetFileNameWithoutExtension(fileName),
-                                            BridgeTeeth = DexisSoftwareWrapper.GetToothNumbers(sn),
+                                            BridgeTeeth = DexisSoftwareWrapper.GetToothNumbers(toothMask),
                                             PerformAutoRotate = true
                                         };
 
@@ -286,17 +286,17 @@ namespace Acquisition_Agent.Behaviors
                             }
                         };
 
-                        fileSystemWatcher.EnableRaisingEvents = true;
+                        tiffWatcher.EnableRaisingEvents = true;
 
                         var pngWatcherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Danaher_Dental", "DexCaptureImages");
 
                         if (!useDexisNine && Directory.Exists(pngWatcherPath))
                         {
-                            fileSystemWatcher2.Filter = "*.png";
-                            fileSystemWatcher2.IncludeSubdirectories = false;
-                            fileSystemWatcher2.NotifyFilter = NotifyFilters.LastWrite;
-                            fileSystemWatcher2.Path = pngWatcherPath;
-                            fileSystemWatcher2.Changed += delegate (object sender, FileSystemEventArgs e)
+                            pngWatcher.Filter = "*.png";
+                            pngWatcher.IncludeSubdirectories = false;
+                            pngWatcher.NotifyFilter = NotifyFilters.LastWrite;
+                            pngWatcher.Path = pngWatcherPath;
+                            pngWatcher.Changed += delegate (object sender, FileSystemEventArgs e)
                             {
                                 var fileName = string.Empty;
 
@@ -347,7 +347,7 @@ namespace Acquisition_Agent.Behaviors
                                 }
                             };
 
-                            fileSystemWatcher2.EnableRaisingEvents = true;
+                            pngWatcher.EnableRaisingEvents = true;
                         }
 
                         while (!cancellationToken.IsCancellationRequested)
