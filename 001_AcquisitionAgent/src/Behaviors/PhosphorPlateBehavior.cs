@@ -269,12 +269,12 @@ namespace Acquisition_Agent.Behaviors
                 // image name without its first character. For example, I123.dcm gives
                 // Processing123.xml.
                 string xmlPath = Path.Combine(fileDirectory, "Processing" + fileNameWithoutExtension.Substring(1) + ".xml");
-                Process processProcess;
+                Process processingProcess;
                 string processedFilePath;
 
-                processProcess = RvgWrapper.ProcessImage(fileName, xmlPath, modelName, out processedFilePath);
+                processingProcess = RvgWrapper.ProcessImage(fileName, xmlPath, modelName, out processedFilePath);
 
-                if (processProcess == null)
+                if (processingProcess == null)
                 {
                     throw new Exception("An error occurred during acquisition. Could not start RVG processing process.");
                 }
@@ -283,12 +283,12 @@ namespace Acquisition_Agent.Behaviors
 
                 // Waits at most 15 seconds for processing; a process still running after that is
                 // treated as a failure.
-                while (!processProcess.HasExited && DateTime.Now - processStart < TimeSpan.FromMilliseconds(15000))
+                while (!processingProcess.HasExited && DateTime.Now - processStart < TimeSpan.FromMilliseconds(15000))
                 {
                     System.Threading.Thread.Sleep(MediumWait);
                 }
 
-                if (!processProcess.HasExited)
+                if (!processingProcess.HasExited)
                 {
                     throw new Exception("An error occurred during acquisition. RVG processing process did not complete.");
                 }
