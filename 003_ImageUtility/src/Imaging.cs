@@ -157,7 +157,7 @@ namespace ImageUtility
             {
                 if (i <= blackLevel)
                 {
-                    lut[i] = 0;
+                    lut[i] = MinLevel;
                 }
                 else if (i >= whiteLevel)
                 {
@@ -216,9 +216,9 @@ namespace ImageUtility
                 tmp *= factor;
                 tmp += 0.5;
 
-                tmp = (int) Math.Round(tmp * 255.0);
+                tmp = Math.Round(tmp * 255.0);
 
-                lut[i] = (byte) Math.Max(0, Math.Min(255, tmp));
+                lut[i] = (byte) Math.Max(MinLevel, Math.Min(MaxLevel, tmp));
             }
 
             return lut;
@@ -323,12 +323,12 @@ namespace ImageUtility
         {
             Array.Clear(hist, 0, hist.Length);
 
-            for (var x = imageY; x < imageY + side; x++)
+            for (var y = imageY; y < imageY + side; y++)
             {
-                var y = x * frameWidth;
-                for (var xx = 0; xx < side; xx++)
+                var row = y * frameWidth;
+                for (var x = 0; x < side; x++)
                 {
-                    hist[src[y + xx]]++;
+                    hist[src[row + x]]++;
                 }
             }
 
@@ -528,7 +528,7 @@ namespace ImageUtility
                         detail *= amount / 10.0f;
                         detail += pixel.PackedValue;
 
-                        pixel.PackedValue = (byte)Math.Max(0, Math.Min(255, detail));
+                        pixel.PackedValue = (byte)Math.Max(MinLevel, Math.Min(MaxLevel, detail));
                     }
                 }
             });
@@ -559,7 +559,7 @@ namespace ImageUtility
                         detail *= amount / 10.0f;
                         detail += pixel.PackedValue;
 
-                        pixel.PackedValue = (byte)Math.Max(0, Math.Min(255, detail));
+                        pixel.PackedValue = (byte)Math.Max(MinLevel, Math.Min(MaxLevel, detail));
                     }
                 }
             });
@@ -620,8 +620,7 @@ namespace ImageUtility
             Parallel.For(0, n, (i) =>
             {
                 var varI = meanII[i] - (meanI[i] * meanI[i]);
-                var tmp = varI;
-                a[i] = tmp / (varI + eps);
+                a[i] = varI / (varI + eps);
                 b[i] = meanI[i] - (a[i] * meanI[i]);
             });
 
@@ -708,8 +707,8 @@ namespace ImageUtility
             var height = framedImage.Height;
 
             // Extract the intensity data into a byte array, to make our integral buffer calculation faster below.
-            var singleArray = new byte[width * height];
-            CopyImageToBytes(framedImage, singleArray);
+            var framedPixels = new byte[width * height];
+            CopyImageToBytes(framedImage, framedPixels);
 
             // Create the integral buffers. They hold, for any given point in the framed image, the running totals of the
             // non-black/white pixel values and of their count. Each buffer has an extra row and column so we don't have
@@ -717,7 +716,7 @@ namespace ImageUtility
             var bufferWidth = width + 1;
             var bufferHeight = height + 1;
             var nonBlackWhiteAccumulator = new int[bufferWidth * bufferHeight];
-            var sumAccumulator = new int[bufferWidth * bufferHeight];
+            var countAccumulator = new int[bufferWidth * bufferHeight];
 
             // Prime the integral buffers with the running sums.
             for (var y = 0; y < height; y++)
@@ -728,7 +727,7 @@ namespace ImageUtility
                 for (var x = 0; x < width; x++)
                 {
                     // If the pixel is neither black nor white, count it. Otherwise count it as zero in the running total.
-                    var pixel = singleArray[rowStart + x];
+                    var pixel = framedPixels[rowStart + x];
                     var pixelAccum = 0;
                     var countAccum = 0;
                     if (pixel > black && pixel < white)
@@ -740,7 +739,7 @@ namespace ImageUtility
                     // Standard integral-image recurrence: above + left - above-left + current. The
                     // buffers are int, so the window sums are exact.
                     nonBlackWhiteAccumulator[intNextRow + x + 1] = nonBlackWhiteAccumulator[intRow + x + 1] + nonBlackWhiteAccumulator[intNextRow + x] - nonBlackWhiteAccumulator[intRow + x] + pixelAccum;
-                    sumAccumulator[intNextRow + x + 1] = sumAccumulator[intRow + x + 1] + sumAccumulator[intNextRow + x] - sumAccumulator[intRow + x] + countAccum;
+                    countAccumulator[intNextRow + x + 1] = countAccumulator[intRow + x + 1] + countAccumulator[intNextRow + x] - countAccumulator[intRow + x] + countAccum;
                 }
             }
 
@@ -762,13 +761,13 @@ namespace ImageUtility
                     // The average is the sum of the non-black/white pixel values divided by their count, within a square
                     // around the current pixel. Both are taken from the integral buffers.
                     var nonBlackWhiteSum = nonBlackWhiteAccumulator[intNextRow + r] - nonBlackWhiteAccumulator[intRow + r] - nonBlackWhiteAccumulator[intNextRow + l] + nonBlackWhiteAccumulator[intRow + l];
-                    var sumSum = sumAccumulator[intNextRow + r] - sumAccumulator[intRow + r] - sumAccumulator[intNextRow + l] + sumAccumulator[intRow + l];
+                    var count = countAccumulator[intNextRow + r] - countAccumulator[intRow + r] - countAccumulator[intNextRow + l] + countAccumulator[intRow + l];
 
                     // Save the count of averaged pixels; a count of zero marks a pixel that could not be averaged.
-                    mask[maskIndex++] = sumSum;
+                    mask[maskIndex++] = count;
                     // The integer division truncates the mean. Example: sum 250 over 3 pixels
                     // gives 83.
-                    averagedData[row + x] = sumSum == 0 ? (byte)0 : (byte)(nonBlackWhiteSum / sumSum);
+                    averagedData[row + x] = count == 0 ? (byte)0 : (byte)(nonBlackWhiteSum / count);
                 }
             }
 
@@ -844,8 +843,7 @@ namespace ImageUtility
                 var satNextRow = (y + 1) * satStride;
                 for (var x = 0; x < width; x++)
                 {
-                    var p = src[rowStart + x];
-                    var pixel = (double)p;
+                    var pixel = (double)src[rowStart + x];
                     sat[satNextRow + x + 1] = sat[satRow + x + 1] + sat[satNextRow + x] - sat[satRow + x] + pixel;
                     satSq[satNextRow + x + 1] = satSq[satRow + x + 1] + satSq[satNextRow + x] - satSq[satRow + x] + pixel * pixel;
                 }
