@@ -199,11 +199,11 @@ namespace ImageUtility
 
         public static Image LoadDicomFromFile(string filename)
         {
-            var dicomFile = new DicomImage(filename);
+            var dicomImage = new DicomImage(filename);
 
-            var dicomImage = dicomFile.RenderImage().AsSharpImage();
+            var image = dicomImage.RenderImage().AsSharpImage();
 
-            return dicomImage;
+            return image;
         }
 
         public static byte[] SanitizePreviewBitmap(Image image, bool createGrayscale)
