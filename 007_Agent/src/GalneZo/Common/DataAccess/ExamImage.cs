@@ -1052,12 +1052,12 @@ namespace GalneZo.Common.DataAccess
 
                         // A null acquisitionDate means the database stamps the row with its own
                         // UTC time, and no @AcquisitionDate parameter is added further down.
-                        var commandText = acquisitionDate != null
+                        var mssqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + mssqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
@@ -1070,25 +1070,25 @@ namespace GalneZo.Common.DataAccess
 
                         // now() gives the server's current time in PostgreSQL, standing in for
                         // GETUTCDATE() on the other engines.
-                        var commandText2 = acquisitionDate != null
+                        var postgresqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "now()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText2 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + postgresqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
                         break;
                     case DataProvider.VistaDB:
-                        var commandText3 = acquisitionDate != null
+                        var vistaDbAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         // VistaDB has no ExamImageID in the column list. The batch ends with
                         // SELECT @@IDENTITY, so ExecuteScalar returns the generated key.
                         command = GetCommand(
-                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText3 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale); SELECT @@IDENTITY;",
+                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, IsGrayscale) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + vistaDbAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @IsGrayscale); SELECT @@IDENTITY;",
                             connection);
 
                         break;
@@ -1107,8 +1107,9 @@ namespace GalneZo.Common.DataAccess
                 command.Parameters.AddWithValue("@ImageFormatId", (short)imageFormat);
                 command.Parameters.AddWithValue("@ThumbnailFormatId", (short)thumbnailFormat);
                 command.Parameters.AddWithValue("@FilterId", (short)filter);
-                // This must match the commandText choice above: the parameter exists only when the
-                // SQL text refers to it.
+                // This must match the mssqlAcquisitionDate, postgresqlAcquisitionDate and
+                // vistaDbAcquisitionDate choice above: the parameter exists only when the SQL text
+                // refers to it.
                 if (acquisitionDate != null)
                 {
                     command.Parameters.AddWithValue("@AcquisitionDate", acquisitionDate.Value);
@@ -1175,12 +1176,12 @@ namespace GalneZo.Common.DataAccess
 
                         // A null date means the database uses its current UTC time, and no date
                         // parameter is bound.
-                        var commandText = acquisitionDate != null
+                        var mssqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + mssqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
@@ -1191,25 +1192,25 @@ namespace GalneZo.Common.DataAccess
                             newExamImageId = Convert.ToInt64(sequenceCommand.ExecuteScalar());
                         }
 
-                        var commandText2 = acquisitionDate != null
+                        var postgresqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "now()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText2 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + postgresqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
                         break;
                     case DataProvider.VistaDB:
-                        var commandText3 = acquisitionDate != null
+                        var vistaDbAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         // On VistaDB the identity column assigns the ID, and the trailing SELECT
                         // @@IDENTITY returns it.
                         command = GetCommand(
-                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText3 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale); SELECT @@IDENTITY;",
+                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, IsMirrored, IsFlipped, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @IsMirrored, @IsFlipped, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + vistaDbAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale); SELECT @@IDENTITY;",
                             connection);
 
                         break;
@@ -1293,12 +1294,12 @@ namespace GalneZo.Common.DataAccess
                             
                         // When acquisitionDate is null the server clock fills the column, and the
                         // parameter is skipped further down.
-                        var commandText10 = acquisitionDate != null
+                        var mssqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText10 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + mssqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
@@ -1309,25 +1310,25 @@ namespace GalneZo.Common.DataAccess
                             newExamImageId = Convert.ToInt64(sequenceCommand.ExecuteScalar());
                         }
 
-                        var commandText42 = acquisitionDate != null
+                        var postgresqlAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "now()";
 
                         command = GetCommand(
-                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText42 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted)",
+                            "INSERT INTO ExamImage (ExamImageID, OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@ExamImageId, @OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + postgresqlAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted)",
                             connection);
                         command.Parameters.AddWithValue("@ExamImageId", newExamImageId);
 
                         break;
                     case DataProvider.VistaDB:
-                        var commandText44 = acquisitionDate != null
+                        var vistaDbAcquisitionDate = acquisitionDate != null
                             ? "@AcquisitionDate"
                             : "GETUTCDATE()";
 
                         // VistaDB omits ExamImageID and returns the identity through the trailing
                         // SELECT.
                         command = GetCommand(
-                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + commandText44 + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted); SELECT @@IDENTITY;",
+                            "INSERT INTO ExamImage (OrganizationID, LocationID, OnlineUserID, PatientID, ExamID, ImageCategoryID, AcquisitionDeviceID, RotationID, Image_FormatID, Thumbnail_FormatID, FilterID, AcquisitionDate, Timezone, ToothNumbers, AcquisitionDeviceAttributes, ImagePath, ImageWidth, ImageHeight, ImageHash, ThumbnailPath, ThumbnailWidth, ThumbnailHeight, TemplateIndex, IsGrayscale, IsFlipped, IsMirrored, AdditionalRotation, IsInverted, Gamma, Contrast, BlackLevel, WhiteLevel, Annotations, CalibrationLine, CalibrationValue, CalibratedPixelSize, Measurements, IsHidden, IsDeleted) VALUES (@OrganizationId, @LocationId, @OnlineUserId, @PatientId, @ExamId, @ImageCategoryId, @AcquisitionDeviceId, @RotationId, @ImageFormatId, @ThumbnailFormatId, @FilterId, " + vistaDbAcquisitionDate + ", @Timezone, @ToothNumbers, @AcquisitionDeviceAttributes, @ImagePath, @ImageWidth, @ImageHeight, @ImageHash, @ThumbnailPath, @ThumbnailWidth, @ThumbnailHeight, @TemplateIndex, @IsGrayscale, @IsFlipped, @IsMirrored, @AdditionalRotation, @IsInverted, @Gamma, @Contrast, @BlackLevel, @WhiteLevel, @Annotations, @CalibrationLine, @CalibrationValue, @CalibratedPixelSize, @Measurements, @IsHidden, @IsDeleted); SELECT @@IDENTITY;",
                             connection);
 
                         break;
