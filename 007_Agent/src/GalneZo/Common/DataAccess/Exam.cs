@@ -418,8 +418,8 @@ namespace GalneZo.Common.DataAccess
                 // The SET list and the parameter list are built in step, so every placeholder in
                 // the text has a matching parameter.
                 DbCommand dbCommand = GetCommand("UPDATE Exam SET " + String.Join(", ", columnNames) + " WHERE ExamID = @ExamId", lockedConnection);
-                foreach ((string item1, object item2) in columns)
-                    dbCommand.Parameters.AddWithValue(item1, item2);
+                foreach ((string parameterName, object value) in columns)
+                    dbCommand.Parameters.AddWithValue(parameterName, value);
                 dbCommand.Parameters.AddWithValue("@ExamId", examId);
                 int result = dbCommand.ExecuteNonQuery();
                 dbCommand.Dispose();
