@@ -210,13 +210,13 @@ namespace GalneZo.Common
             // Empty entries are dropped, so "1,,2" gives [1,2]. Whitespace is not trimmed, but
             // int.Parse accepts leading and trailing spaces. A non-numeric entry or one outside
             // the int range throws.
-            string[] array = arrayString.Split(new []{','}, StringSplitOptions.RemoveEmptyEntries);
-            int[] array2 = new int[array.Length];
-            for (int i = 0; i < array.Length; i++)
+            string[] parts = arrayString.Split(new []{','}, StringSplitOptions.RemoveEmptyEntries);
+            int[] values = new int[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
             {
-                array2[i] = int.Parse(array[i], CultureInfo.InvariantCulture);
+                values[i] = int.Parse(parts[i], CultureInfo.InvariantCulture);
             }
-            return array2;
+            return values;
         }
 
         /// <summary>

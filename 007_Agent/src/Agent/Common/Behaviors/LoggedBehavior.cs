@@ -64,9 +64,9 @@ namespace Agent.Common.Behaviors
 
             if (ReadyState == WebSocketSharp.WebSocketState.Open)
             {
-                var message1 = new AgentErrorMessage { Message = "Errored", ErrorMessage = message, ErrorDetail = exception?.Message ?? string.Empty };
+                var errorMessage = new AgentErrorMessage { Message = "Errored", ErrorMessage = message, ErrorDetail = exception?.Message ?? string.Empty };
 
-                var agentMessage = MessageBroker.Serialize(message1);
+                var agentMessage = MessageBroker.Serialize(errorMessage);
                 
                 Send(agentMessage);
             }
