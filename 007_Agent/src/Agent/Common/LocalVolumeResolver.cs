@@ -45,8 +45,8 @@ namespace Agent.Common
             // The trailing separator stops a sibling folder from passing the prefix test. For
             // example, D:\Images2\a.jpg does not start with D:\Images\. GetFullPath runs first so
             // ".." segments are resolved before the comparison.
-            var storageFull = EnsureTrailingSeparator(Path.GetFullPath(storagePath));
-            if (!candidate.StartsWith(storageFull, StringComparison.OrdinalIgnoreCase))
+            var storageRoot = EnsureTrailingSeparator(Path.GetFullPath(storagePath));
+            if (!candidate.StartsWith(storageRoot, StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (!File.Exists(candidate))

@@ -364,8 +364,8 @@ namespace Agent.Common.Behaviors
         {
             string pid;
 
-            var result = DicomFile.Open(dcmPath, FileReadOption.Default).Dataset;
-            return result.TryGetString(DicomTag.PatientID, out pid) && pid.Equals(patientId);
+            var dataset = DicomFile.Open(dcmPath, FileReadOption.Default).Dataset;
+            return dataset.TryGetString(DicomTag.PatientID, out pid) && pid.Equals(patientId);
         }
 
         /// <summary>

@@ -382,9 +382,9 @@ namespace Agent.Common.WebSockets
 					{
 						foreach (DicomTag subSequenceTagName in subSequences)
 						{
-							if (dicomDataset.TryGetSequence(subSequenceTagName, out DicomSequence subssequence))
+							if (dicomDataset.TryGetSequence(subSequenceTagName, out DicomSequence subSequence))
 							{
-								if (subssequence.Items.Count == 0)
+								if (subSequence.Items.Count == 0)
 								{
 									dicomDataset.Remove(new DicomTag[] { subSequenceTagName });
 								}
