@@ -952,9 +952,9 @@ namespace TorriZa
 				chars[i] = (char)current;
 			}
 
-			string mashed = new string(chars);
+			string entropyString = new string(chars);
 
-			byte[] utf8Bytes = Encoding.UTF8.GetBytes(mashed);
+			byte[] utf8Bytes = Encoding.UTF8.GetBytes(entropyString);
 			return utf8Bytes;
 		}
 
@@ -1047,13 +1047,13 @@ namespace TorriZa
 				}
 			}
 
-			string str = iniData[iniSection][propertyName];
+			string iniValue = iniData[iniSection][propertyName];
 			// There may be valid strings that could not be converted. Ex: "5432x" -> Int would throw.
 			// In that case, fall back to the default value.
 			object returnValue;
 			try
 			{
-				returnValue = converter.ConvertFromInvariantString(str);
+				returnValue = converter.ConvertFromInvariantString(iniValue);
 			}
 			catch (Exception)
 			{

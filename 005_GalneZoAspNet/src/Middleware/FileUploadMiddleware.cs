@@ -87,14 +87,14 @@ public class FileUploadMiddleware
       await output.DisposeAsync();
     }
 
-    string? thumbnaolDirectory = Path.GetDirectoryName(thumbnailPath);
-    if (thumbnaolDirectory == null)
+    string? thumbnailDirectory = Path.GetDirectoryName(thumbnailPath);
+    if (thumbnailDirectory == null)
     {
       throw new NullReferenceException();
     }
-    if (!Directory.Exists(thumbnaolDirectory))
+    if (!Directory.Exists(thumbnailDirectory))
     {
-      Directory.CreateDirectory(thumbnaolDirectory);
+      Directory.CreateDirectory(thumbnailDirectory);
     }
 
     output = File.Create(thumbnailPath);
