@@ -578,7 +578,7 @@ public partial class BasePageModel
 
         long[] examIds = Exam.GetExamsByPatientId(patientId).ToArray();
 
-        return new JsonResult(examIds.Select(id => new ViewExamData(id)).ToArray().ToArray());
+        return new JsonResult(examIds.Select(id => new ViewExamData(id)).ToArray());
     }
     
     protected IActionResult OnPostGetAllFeatureFlags()
@@ -1308,7 +1308,7 @@ public partial class BasePageModel
 
         long[] examIds = Exam.GetAttachableExamsByPatientId(patientId).ToArray();
 
-        return new JsonResult(examIds.Select(id => new ExamData(id)).ToArray().ToArray());
+        return new JsonResult(examIds.Select(id => new ExamData(id)).ToArray());
     }
     
     protected IActionResult OnPostGetNonHiddenExamsForView(long patientId)
@@ -1322,7 +1322,7 @@ public partial class BasePageModel
 
         long[] examIds = Exam.GetNonHiddenExamsByPatientId(patientId).ToArray();
 
-        return new JsonResult(examIds.Select(id => new ViewExamData(id)).ToArray().ToArray());
+        return new JsonResult(examIds.Select(id => new ViewExamData(id)).ToArray());
     }
     
     protected IActionResult OnPostGetNonHiddenExamsForPeek(long patientId)
@@ -1391,7 +1391,7 @@ public partial class BasePageModel
 
         long[] examIds = Exam.GetNonHiddenExamsByPatientId(patientId).ToArray();
 
-        return new JsonResult(examIds.Select(id => new ExamData(id)).ToArray().ToArray());
+        return new JsonResult(examIds.Select(id => new ExamData(id)).ToArray());
     }
 
     protected IActionResult OnPostGetPatientImages(long patientId)
