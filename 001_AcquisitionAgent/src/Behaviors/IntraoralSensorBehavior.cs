@@ -1659,7 +1659,7 @@ namespace Acquisition_Agent.Behaviors
 
             // The processing process gets 15 seconds; after that the acquisition fails and the
             // process is left as it is.
-            while (!resultImageProcessRunInfo.HasExited && DateTime.Now - startTime < TimeSpan.FromMilliseconds(15000))
+            while (!resultImageProcessRunInfo.HasExited && DateTime.Now - startTime < TimeSpan.FromMilliseconds(TimeoutWait))
             {
                 Thread.Sleep(MediumWait);
             }
@@ -1862,7 +1862,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (backgroundThread.IsAlive && !cancellationToken.IsCancellationRequested)
             {
-                backgroundThread.Join(25);
+                backgroundThread.Join(ShortWait);
             }
 
             // On cancel, the bulk pipe is aborted and a forced dummy trigger (mode 8) is read
@@ -1896,7 +1896,7 @@ namespace Acquisition_Agent.Behaviors
                 
                 while (correctionImageThread.IsAlive && !cancellationToken.IsCancellationRequested)
                 {
-                    correctionImageThread.Join(25);
+                    correctionImageThread.Join(ShortWait);
                 }
 
                 if (cancellationToken.IsCancellationRequested)
@@ -1936,13 +1936,13 @@ namespace Acquisition_Agent.Behaviors
                 height = 1506;
                 cornerA = new PointF[]
                 {
-                    new PointF(0f, (float) (118.0)), new PointF(0f, 0f),
-                    new PointF((float) (118.0), 0f)
+                    new PointF(0f, 118f), new PointF(0f, 0f),
+                    new PointF(118f, 0f)
                 };
                 cornerB = new PointF[]
                 {
-                    new PointF((float) (1000.0), (float) (119.0)), new PointF((float) (1000.0), 0f),
-                    new PointF((float) (1000.0 - 119.0), 0f)
+                    new PointF(1000f, 119f), new PointF(1000f, 0f),
+                    new PointF(1000f - 119f, 0f)
                 };
             }
             else if (bufferLength == 1300u * 1706u * 2u + 16u)
@@ -1951,13 +1951,13 @@ namespace Acquisition_Agent.Behaviors
                 height = 1706;
                 cornerA = new PointF[]
                 {
-                    new PointF(0f, (float) (273.0)), new PointF(0f, 0f),
-                    new PointF((float) (273.0), 0f)
+                    new PointF(0f, 273f), new PointF(0f, 0f),
+                    new PointF(273f, 0f)
                 };
                 cornerB = new PointF[]
                 {
-                    new PointF((float) (1300.0), (float) (274.0)), new PointF((float) (1300.0), 0f),
-                    new PointF((float) (1300.0 - 274.0), 0f)
+                    new PointF(1300f, 274f), new PointF(1300f, 0f),
+                    new PointF(1300f - 274f, 0f)
                 };
             }
             else
@@ -2402,7 +2402,7 @@ namespace Acquisition_Agent.Behaviors
                     OwandyLib.XRaySensorClose();
                     cancellationToken.ThrowIfCancellationRequested();
                 }
-            } while (ret != 2 && DateTime.Now - startTime < TimeSpan.FromMilliseconds(15000));
+            } while (ret != 2 && DateTime.Now - startTime < TimeSpan.FromMilliseconds(TimeoutWait));
 
             if (ret != 2)
             {
@@ -2467,7 +2467,7 @@ namespace Acquisition_Agent.Behaviors
                 status = DCAirWrapper.GetDeviceStatus();
             } while (status.state != DCAirWrapper.athlos_DeviceState.ATHLOS_DEV_SENSOR_DOCKED &&
                      status.state != DCAirWrapper.athlos_DeviceState.ATHLOS_DEV_SENSOR_READY &&
-                     DateTime.Now - startTime < TimeSpan.FromMilliseconds(15000));
+                     DateTime.Now - startTime < TimeSpan.FromMilliseconds(TimeoutWait));
 
             // A docked sensor may still hold an image from an earlier session. It is downloaded
             // only if the last one was not already sent; otherwise the user must undock.

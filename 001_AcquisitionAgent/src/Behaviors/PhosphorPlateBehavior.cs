@@ -283,7 +283,7 @@ namespace Acquisition_Agent.Behaviors
 
                 // Waits at most 15 seconds for processing; a process still running after that is
                 // treated as a failure.
-                while (!processingProcess.HasExited && DateTime.Now - processStart < TimeSpan.FromMilliseconds(15000))
+                while (!processingProcess.HasExited && DateTime.Now - processStart < TimeSpan.FromMilliseconds(TimeoutWait))
                 {
                     System.Threading.Thread.Sleep(MediumWait);
                 }

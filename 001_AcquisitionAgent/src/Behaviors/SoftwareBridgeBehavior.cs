@@ -1898,7 +1898,7 @@ namespace Acquisition_Agent.Behaviors
 
             while (data.Length == 0)
             {
-                Task.Delay(TimeSpan.FromMilliseconds(250), cancellationToken).GetAwaiter().GetResult();
+                Task.Delay(TimeSpan.FromMilliseconds(LongWait), cancellationToken).GetAwaiter().GetResult();
                 cancellationToken.ThrowIfCancellationRequested();
                 var isModel = parameters.Category == "ThreeDeeModel";
                 var contentUrl = isModel ? practiceOrder.IdeFileUrl : practiceOrder.ScreenCaptureFileUrl;
