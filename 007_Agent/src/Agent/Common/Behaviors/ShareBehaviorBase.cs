@@ -140,7 +140,6 @@ namespace Agent.Common.Behaviors
                     throw new Exception("An error occurred while unzipping the volume", exception);
                 }
 
-                shareImage.VolumeDirectory = extractionPath;
                 shareImage.VolumePaths = Directory.GetFiles(extractionPath, "*.dcm", SearchOption.TopDirectoryOnly);
             }
         }

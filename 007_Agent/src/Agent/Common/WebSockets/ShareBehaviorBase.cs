@@ -141,7 +141,6 @@ namespace Agent.Common.WebSockets
                 {
                     throw new Exception("An error occurred while unzipping the volume", ex);
                 }
-                shareImage.VolumeDirectory = volumeDirectoryPath;
                 shareImage.VolumePaths = Directory.GetFiles(volumeDirectoryPath, "*.dcm", SearchOption.TopDirectoryOnly);
             }
             
