@@ -205,12 +205,13 @@ namespace GalneZo.Core
                 app.MapWhen(context => context.Request.Path.ToString().StartsWith("/cassette.axd/file"),
                     appBranch => { appBranch.UseCassette(); });
 
-                // Upload is branched before HTTPS redirection, static files and session, so
-                // uploads get none of them. It is skipped when S3 is used.
+                // Upload is branched before HTTPS redirection and static files, so uploads get
+                // neither; it loads the session to check the patient's organization. It is
+                // skipped when S3 is used.
                 if (!useAwsStorage)
                 {
                     app.MapWhen(context => context.Request.Path.ToString().EndsWith("FileUpload.ashx"),
-                        appBranch => { appBranch.UseFileUpload(); });
+                        appBranch => { appBranch.UseSession(); appBranch.UseSessionLoad(); appBranch.UseFileUpload(); });
                 }
 
                 app.UseHttpsRedirection();
@@ -632,6 +633,7 @@ namespace GalneZo.Core
             AscendAuthModel.AscendUrl = builder.Configuration.GetValue<string>("AscendUrl");
             QuaroroAuthModel.QuaroroUrl = builder.Configuration.GetValue<string>("QuaroroUrl");
             CodeExchangeModel.CallbackUrl = builder.Configuration.GetValue<string>("CodeExchangeCallbackUrl");
+            LoginModel.Password = builder.Configuration.GetValue("LoginPassword", "GalneZo");
 
             builder.Services.AddAntiforgery(options =>
             {

@@ -504,7 +504,19 @@ namespace Agent.Tests
                 if (file != "c")
                     File.Copy(Path.Combine(Files, "b.jpg"), Path.Combine(sync, "1", file + "_t.jpg"));
             }
+            // Two models of another patient captured in the same millisecond.
+            long scanPatientId = Patient.AddPatient(0, "Bo", null, "Scan", null, null, null, "M", null);
+            long scan = Exam.AddExam(0, 0, 0, 0, scanPatientId, ExamCategory.ThreeDeeModel, "D0470", null, Template.None, "Scan", null, "UTC");
+            foreach (var file in new[] { "m", "n" })
+            {
+                ExamImage.AddSingleExamImage(0, 0, 0, scanPatientId, scan, ImageCategory.ThreeDeeModel, AcquisitionDevice.Simulation, Rotation.None, Format.Stl, Format.Jpeg,
+                    Filter.None, acquired.AddSeconds(3), "UTC", new int[0], "{}", "1/" + file + ".stl", 0, 0, "hash", "1/" + file + "_t.jpg", 64, 48, true);
+                using (var gzip = new GZipStream(File.Create(Path.Combine(sync, "1", file + ".stl")), CompressionMode.Compress))
+                    gzip.Write(Encoding.ASCII.GetBytes("solid " + file), 0, 7);
+            }
             DataStore.ClearConnectionPools();
+            var recoveredModel = Path.Combine(CoreAgent.AgentDirectory, "Recovery", acquired.AddSeconds(3).ToEpochMilliseconds() + ".stl");
+            File.Delete(recoveredModel);
             var recovered = new[] { 0, 1 }.Select(seconds => Path.Combine(CoreAgent.AgentDirectory, "Recovery", acquired.AddSeconds(seconds).ToEpochMilliseconds() + ".png")).ToArray();
             Array.ForEach(recovered, File.Delete);
 
@@ -513,6 +525,8 @@ namespace Agent.Tests
                 client.Send("OfflineInfo", new OfflineInfo { CountryCode = "DE", ToothNotation = "FDI", Timezone = "UTC" });
                 client.Send("CheckForOfflineExams");
                 client.Expect("OfflineExamsAreAvailable");
+                // The second model keeps its file and row rather than overwrite the first's recovery copy.
+                client.Send("HideProcedure", scan);
                 Assert.Equal("FDI", JsonConvert.DeserializeObject<OfflineInfo>(File.ReadAllText(Path.Combine(content, "offline.json"))).ToothNotation);
 
                 client.Send("ListOfflinePatients");
@@ -537,13 +551,15 @@ namespace Agent.Tests
                 client.Send("ListOfflinePatients");
                 Assert.Equal(1, client.Data<OfflinePatient[]>("ListOfflinePatients").Single().OfflineImageCount);
                 Assert.True(recovered.All(File.Exists));
+                var keptModel = new[] { "m", "n" }.Single(file => File.Exists(Path.Combine(sync, "1", file + ".stl")));
+                Assert.Equal("solid " + (keptModel == "m" ? "n" : "m"), File.ReadAllText(recoveredModel));
                 Assert.False(File.Exists(Path.Combine(sync, "1", "a.png")));
 
                 client.Send("ProcedureSynced", exams[1]);
                 client.Send("ListOfflinePatients");
                 Assert.Empty(client.Data<OfflinePatient[]>("ListOfflinePatients"));
             }
-            Array.ForEach(recovered, File.Delete);
+            Array.ForEach(recovered.Append(recoveredModel).ToArray(), File.Delete);
         }
 
         [Fact]

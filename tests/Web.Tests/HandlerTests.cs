@@ -226,6 +226,9 @@ public class HandlerTests(AnonymousServer server) : IClassFixture<AnonymousServe
         Assert.Equal(s.Id, (await s.Post("Gallery/GetInternalProviderId", s.Id.ToString())).GetInt64());
         Assert.Equal(2, (await s.Post("DashboardThumbnails/GetImagesForDashboard", new { Param0 = s.Id, Param1 = true, Param2 = true, Param3 = new[] { 3 } })).GetArrayLength());
         Assert.Equal("Thumbnail.ashx?Id=" + shown, Text((await s.Post("DashboardImagePreview/GetImages", new[] { shown }))[0], "ThumbnailSrc"));
+        // A tooth matches whole entries of the list only: tooth 3 does not find tooth 13.
+        await s.Post("View/SetImageTeeth", new { Param0 = shown, Param1 = new[] { 13 }, Param2 = s.Id });
+        Assert.Equal(new[] { hidden }, Ids(await s.Post("Chart/GetAllImages", new { Param0 = new[] { 3 }, Param1 = s.Id })));
     }
 
     [Fact]
@@ -365,6 +368,9 @@ public class HandlerTests(AnonymousServer server) : IClassFixture<AnonymousServe
             Assert.StartsWith("/AccessDenied", response.Headers.Location!.AbsolutePath);
         foreach (string path in new[] { "/Image.ashx?Id=", "/Thumbnail.ashx?Id=" })
             Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync(path + image)).StatusCode);
+        var form = new MultipartFormDataContent { { new StringContent("image"), "image", "image.png" }, { new StringContent("thumb"), "thumb", "thumb.jpg" } };
+        string upload = $"/FileUpload.ashx?PatientId={owner.Id}&Guid={Guid.NewGuid()}&ImageContentType=image/png&ThumbContentType=image/jpeg";
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.PostAsync(upload, form)).StatusCode);
         Assert.Equal(JsonValueKind.Null, (await other.Post("Desktop/GetInternalPatientData", owner.Id)).ValueKind);
         Assert.Equal(("FMX", "Pat"), (Row("SELECT Name FROM Exam WHERE ExamID = @id", exam), Row("SELECT FirstName FROM Patient WHERE PatientID = @id", owner.Id)));
     }

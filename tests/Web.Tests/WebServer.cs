@@ -69,6 +69,6 @@ public abstract class WebServer : IDisposable
     }
 }
 
-public class LocalServer() : WebServer("Internal");
+public class LocalServer() : WebServer("Internal", null, "--LoginPassword", "practice-secret");
 
 public class AnonymousServer() : WebServer("Anonymous");

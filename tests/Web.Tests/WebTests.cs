@@ -20,13 +20,14 @@ public class LocalModeTests(LocalServer server) : IClassFixture<LocalServer>
         Assert.Contains("Healthy", await response.Content.ReadAsStringAsync());
     }
 
-    [Fact]
-    public async Task WrongPasswordShowsTheError()
+    [Theory]
+    [InlineData("wrong"), InlineData("GalneZo")] // the default is refused once LoginPassword is set
+    public async Task WrongPasswordShowsTheError(string password)
     {
         using HttpClient client = server.NewClient();
         string token = await WebServer.GetTokenAsync(client, "/Login");
         HttpResponseMessage response = await client.PostAsync("/Login", new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["Password"] = "wrong", ["__RequestVerificationToken"] = token }));
+            new Dictionary<string, string> { ["Password"] = password, ["__RequestVerificationToken"] = token }));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("Invalid credentials.", await response.Content.ReadAsStringAsync());
     }
@@ -38,7 +39,7 @@ public class LocalModeTests(LocalServer server) : IClassFixture<LocalServer>
         Assert.StartsWith("/Login", (await client.GetAsync("/Acquire")).Headers.Location!.PathAndQuery);
         string token = await WebServer.GetTokenAsync(client, "/Login");
         HttpResponseMessage login = await client.PostAsync("/Login?ReturnUrl=%2FAcquire", new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["Password"] = "GalneZo", ["__RequestVerificationToken"] = token }));
+            new Dictionary<string, string> { ["Password"] = "practice-secret", ["__RequestVerificationToken"] = token }));
         Assert.Equal("/Acquire", login.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Acquire")).StatusCode);
 

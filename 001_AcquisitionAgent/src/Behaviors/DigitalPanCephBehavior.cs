@@ -140,57 +140,68 @@ namespace Acquisition_Agent.Behaviors
 
             // Check the status
             short eDevice_sts = 0;
-            do
+            try
             {
-                // Cancellation while waiting closes the patient and exits Didapi before throwing.
-                // The finally block further down is not reached from inside this loop, so this is
-                // the only cleanup on this path.
-                if (cancellationToken.IsCancellationRequested)
+                do
                 {
-                    // Close the patient
-                    retVal = Didapi.DIDAPI_patient_selected((int)Didapi.answ.NO);
-                    Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retVal);
+                    // Cancellation while waiting closes the patient and exits Didapi before throwing.
+                    // The finally block further down is not reached from inside this loop, and the
+                    // catch below lets the cancellation pass, so this is the only cleanup on this path.
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        // Close the patient
+                        retVal = Didapi.DIDAPI_patient_selected((int)Didapi.answ.NO);
+                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_patient_selected), retVal);
 
-                    // Terminate the Didapi framework.
-                    Didapi.DIDAPI_exit();
-                    cancellationToken.ThrowIfCancellationRequested();
-                }
+                        // Terminate the Didapi framework.
+                        Didapi.DIDAPI_exit();
+                        cancellationToken.ThrowIfCancellationRequested();
+                    }
 
-                Thread.Sleep(MediumWait);
-                retVal = Didapi.DIDAPI_get_device_status(ref eDevice_sts);
-                switch (retVal)
-                {
-                    case (int)Didapi.retvals.DIDAPI_GRAB_SUCCESSFUL:
-                        retVal = Didapi.DIDAPI_finish_grabbing();
-                        // A sensor resync means the grab has to be armed again. retVal is
-                        // overwritten with a non-success code so the loop keeps polling instead of
-                        // ending on GRAB_SUCCESSFUL.
-                        if (retVal == (int)Didapi.retvals.DIDAPI_SENSOR_RESYNC)
-                        {
-                            retVal = Didapi.DIDAPI_init_grabbing((int)Didapi.acquire.PREVIEW_IMAGE);
-                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), retVal);
-                            retVal = (int)Didapi.retvals.DIDAPI_GET_DEVICE_STATUS_OK;
-                        }
-                        else
-                        {
-                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), retVal);
-                        }
-                        break;
-                    case (int)Didapi.retvals.DIDAPI_TIME_OUT_ERROR:
-                        throw new Exception("Acquisition time out.");
-                    case (int)Didapi.retvals.DIDAPI_X_RAY_ACTIVE:
-                        break;
-                    case (int)Didapi.retvals.DIDAPI_ACQUISITION_ACTIVE:
-                        break;
-                    // X-ray active, acquisition active and before-exposure are in-progress states,
-                    // so they only lead to another poll after the 100 ms sleep.
-                    case (int)Didapi.retvals.DIDAPI_SENSOR_BEFORE_EXPOSURE:
-                        break;
-                    default:
-                        Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), retVal);
-                        break;
-                }
-            } while (retVal != (int)Didapi.retvals.DIDAPI_GRAB_SUCCESSFUL);
+                    Thread.Sleep(MediumWait);
+                    retVal = Didapi.DIDAPI_get_device_status(ref eDevice_sts);
+                    switch (retVal)
+                    {
+                        case (int)Didapi.retvals.DIDAPI_GRAB_SUCCESSFUL:
+                            retVal = Didapi.DIDAPI_finish_grabbing();
+                            // A sensor resync means the grab has to be armed again. retVal is
+                            // overwritten with a non-success code so the loop keeps polling instead of
+                            // ending on GRAB_SUCCESSFUL.
+                            if (retVal == (int)Didapi.retvals.DIDAPI_SENSOR_RESYNC)
+                            {
+                                retVal = Didapi.DIDAPI_init_grabbing((int)Didapi.acquire.PREVIEW_IMAGE);
+                                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_init_grabbing), retVal);
+                                retVal = (int)Didapi.retvals.DIDAPI_GET_DEVICE_STATUS_OK;
+                            }
+                            else
+                            {
+                                Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_finish_grabbing), retVal);
+                            }
+                            break;
+                        case (int)Didapi.retvals.DIDAPI_TIME_OUT_ERROR:
+                            throw new Exception("Acquisition time out.");
+                        case (int)Didapi.retvals.DIDAPI_X_RAY_ACTIVE:
+                            break;
+                        case (int)Didapi.retvals.DIDAPI_ACQUISITION_ACTIVE:
+                            break;
+                        // X-ray active, acquisition active and before-exposure are in-progress states,
+                        // so they only lead to another poll after the 100 ms sleep.
+                        case (int)Didapi.retvals.DIDAPI_SENSOR_BEFORE_EXPOSURE:
+                            break;
+                        default:
+                            Didapi.CheckDidapiReturn(nameof(Didapi.DIDAPI_get_device_status), retVal);
+                            break;
+                    }
+                } while (retVal != (int)Didapi.retvals.DIDAPI_GRAB_SUCCESSFUL);
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                // A timeout or a failed status check closes the patient and exits Didapi, as
+                // cancellation does, so later acquisitions are not blocked.
+                Didapi.DIDAPI_patient_selected((int)Didapi.answ.NO);
+                Didapi.DIDAPI_exit();
+                throw;
+            }
 
             SendAgentMessage("Triggered");
             // Save the image in TIFF-format

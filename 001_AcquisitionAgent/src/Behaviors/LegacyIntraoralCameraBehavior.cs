@@ -134,27 +134,27 @@ namespace Acquisition_Agent.Behaviors
 
             System.Threading.Thread.Sleep(LongWait);
 
-            while (LegacyCaptureWrapper.IsDialogShown() && !cancellationToken.IsCancellationRequested)
-            {
-                if (LegacyCaptureWrapper.IsImageAvailable())
-                {
-                    SendAgentMessage(AgentMessageIdentifiers.Trigger);
-                    SendAgentMessage(AgentMessageIdentifiers.ImageReady, new DeviceAttributes());
-                    SendImageAndThumbnail(LegacyCaptureWrapper.GetImage(), parameters.Category, parameters.Name);
-
-                    // In single mode the loop ends after the first image. Otherwise it keeps
-                    // polling until the dialog closes or the token is cancelled.
-                    if (parameters.IsSingleAcquisition)
-                    {
-                        break;
-                    }
-                }
-
-                System.Threading.Thread.Sleep(LongWait);
-            }
-
             try
             {
+                while (LegacyCaptureWrapper.IsDialogShown() && !cancellationToken.IsCancellationRequested)
+                {
+                    if (LegacyCaptureWrapper.IsImageAvailable())
+                    {
+                        SendAgentMessage(AgentMessageIdentifiers.Trigger);
+                        SendAgentMessage(AgentMessageIdentifiers.ImageReady, new DeviceAttributes());
+                        SendImageAndThumbnail(LegacyCaptureWrapper.GetImage(), parameters.Category, parameters.Name);
+
+                        // In single mode the loop ends after the first image. Otherwise it keeps
+                        // polling until the dialog closes or the token is cancelled.
+                        if (parameters.IsSingleAcquisition)
+                        {
+                            break;
+                        }
+                    }
+
+                    System.Threading.Thread.Sleep(LongWait);
+                }
+
                 // Check, whether the capture window has closed manually alias IsCancelled
                 if (!(LegacyCaptureWrapper.IsDialogShown()))
                 {

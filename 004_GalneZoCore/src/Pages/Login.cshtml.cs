@@ -11,11 +11,13 @@ namespace GalneZo.Core.Pages;
 [Authorize(Policy = "VerificationOnly")]
 public class LoginModel : PageModel
 {
+    public static string Password { get; set; }
+
     public IActionResult OnPost(string returnUrl = null)
     {
         var password = Request.Form["Password"].ToString();
 
-        if(password != "GalneZo")
+        if(password != Password)
         {
             ViewData["ErrorMessage"] = "Invalid credentials.";
             return Page();

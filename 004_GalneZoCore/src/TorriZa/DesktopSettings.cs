@@ -752,7 +752,7 @@ namespace TorriZa
 				FileInfo commonSettingsFileInfo = new FileInfo(CommonSettingsPath);
 				FileSecurity commonSettingsFileAccess = commonSettingsFileInfo.GetAccessControl();
 				commonSettingsFileAccess.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), 
-					FileSystemRights.FullControl, AccessControlType.Allow));
+					FileSystemRights.Modify, AccessControlType.Allow));
 				commonSettingsFileInfo.SetAccessControl(commonSettingsFileAccess);
 			}
 			catch (Exception ex)

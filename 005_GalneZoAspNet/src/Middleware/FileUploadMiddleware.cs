@@ -19,7 +19,7 @@ public class FileUploadMiddleware
     _webHostEnvironment = webHostEnvironment;
   }
 
-  public async Task Invoke(HttpContext context)
+  public async Task Invoke(HttpContext context, SessionVariables sessionVariables)
   {
     _logger.LogDebug("FileUpload middleware called.");
 
@@ -44,6 +44,19 @@ public class FileUploadMiddleware
     {
       _logger.LogWarning("Invalid patient id passed to FileUpload middleware.");
       context.Response.StatusCode = StatusCodes.Status400BadRequest;
+      return;
+    }
+
+    if (!sessionVariables.OrganizationId.HasValue ||
+        !sessionVariables.OnlineUserId.HasValue)
+    {
+      throw new NullReferenceException();
+    }
+
+    if (Patient.GetOrganizationIdForPatient(patientId) != sessionVariables.OrganizationId)
+    {
+      _logger.LogWarning($"Session does not have permission to upload for patient. OnlineUserId: {sessionVariables.OnlineUserId} PatientId: {patientId}");
+      context.Response.StatusCode = StatusCodes.Status403Forbidden;
       return;
     }
 

@@ -420,7 +420,11 @@ namespace Agent.Common.Behaviors
                 var bytes = File.ReadAllBytes(imagePath);
                 bytes = Utility.DecompressBytes(bytes);
 
-                File.WriteAllBytes(recoveryPath, bytes);
+                // Like File.Copy below, an existing recovery file with the same name throws.
+                using (var stream = new FileStream(recoveryPath, FileMode.CreateNew))
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
             }
             else
             {

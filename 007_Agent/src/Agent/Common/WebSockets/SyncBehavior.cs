@@ -323,7 +323,11 @@ namespace Agent.Common.WebSockets
             {
                 var compressedBytes = File.ReadAllBytes(imagePath);
                 var decompressedBytes = Utility.DecompressBytes(compressedBytes);
-                File.WriteAllBytes(destinationPath, decompressedBytes);
+                // Like File.Copy below, an existing recovery file with the same name throws.
+                using (var stream = new FileStream(destinationPath, FileMode.CreateNew))
+                {
+                    stream.Write(decompressedBytes, 0, decompressedBytes.Length);
+                }
             }
             else
             {

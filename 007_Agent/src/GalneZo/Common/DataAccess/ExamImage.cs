@@ -303,15 +303,16 @@ namespace GalneZo.Common.DataAccess
         public static IEnumerable<long> GetPeekExamImagesForPatient(int[] toothNumbers, long patientId)
         {
             var toothConditionString = "";
-            // Builds an OR chain with one LIKE per tooth. For example, teeth {3, 14} give:
-            // ToothNumbers LIKE '%3%' OR ToothNumbers LIKE '%14%'.
+            // Builds an OR chain matching each tooth as a whole entry of the comma-separated list.
+            // For example, tooth 3 gives: ToothNumbers = '3' OR ToothNumbers LIKE '3,%' OR
+            // ToothNumbers LIKE '%,3,%' OR ToothNumbers LIKE '%,3'.
             foreach (var toothNumber in toothNumbers)
             {
                 if (!string.IsNullOrEmpty(toothConditionString))
                 {
                     toothConditionString += " OR ";
                 }
-                toothConditionString += "ToothNumbers LIKE '%" + toothNumber + "%'";
+                toothConditionString += "ToothNumbers = '" + toothNumber + "' OR ToothNumbers LIKE '" + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + "'";
             }
             if (string.IsNullOrEmpty(toothConditionString))
             {
@@ -589,7 +590,7 @@ namespace GalneZo.Common.DataAccess
                 {
                     toothConditionString += " OR ";
                 }
-                toothConditionString += "ToothNumbers LIKE '%" + toothNumber + "%'";
+                toothConditionString += "ToothNumbers = '" + toothNumber + "' OR ToothNumbers LIKE '" + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + ",%' OR ToothNumbers LIKE '%," + toothNumber + "'";
             }
             var query = DataStore.DataProvider == DataProvider.MSSQL ?
                 "SELECT ExamImageID FROM ExamImage INNER JOIN Exam ON ExamImage.ExamID = Exam.ExamID WHERE ExamImage.PatientID = @PatientID AND ExamImage.IsDeleted = 0 AND (" + toothConditionString + ") AND Exam.IsDeleted = 0 ORDER BY AcquisitionDate DESC" :
