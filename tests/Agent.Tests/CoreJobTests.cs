@@ -511,8 +511,9 @@ namespace Agent.Tests
             {
                 ExamImage.AddSingleExamImage(0, 0, 0, scanPatientId, scan, ImageCategory.ThreeDeeModel, AcquisitionDevice.Simulation, Rotation.None, Format.Stl, Format.Jpeg,
                     Filter.None, acquired.AddSeconds(3), "UTC", new int[0], "{}", "1/" + file + ".stl", 0, 0, "hash", "1/" + file + "_t.jpg", 64, 48, true);
+                var model = Encoding.ASCII.GetBytes("solid " + file);
                 using (var gzip = new GZipStream(File.Create(Path.Combine(sync, "1", file + ".stl")), CompressionMode.Compress))
-                    gzip.Write(Encoding.ASCII.GetBytes("solid " + file), 0, 7);
+                    gzip.Write(model, 0, model.Length);
             }
             DataStore.ClearConnectionPools();
             var recoveredModel = Path.Combine(CoreAgent.AgentDirectory, "Recovery", acquired.AddSeconds(3).ToEpochMilliseconds() + ".stl");
